@@ -1,0 +1,4 @@
+namespace RecordImporter.Enums
+{
+    public enum RuleSourceFormat { XML = 1, Excel, API, DB};
+}

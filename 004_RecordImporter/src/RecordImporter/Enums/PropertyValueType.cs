@@ -1,0 +1,4 @@
+namespace RecordImporter.Enums
+{
+    public enum PropertyValueType { IntegerType, StringType, CollectionType, DateTimeType, Unknown};
+}

@@ -1,0 +1,4 @@
+namespace RecordImporter.Enums
+{
+    public enum XMLConverterSpecialCondition { None, ForChromebooks, ForMicrosoftGraphUsers };
+}

@@ -1,0 +1,9 @@
+using RecordImporter.Enums;
+
+namespace RecordImporter
+{
+    public interface IRecordImporter
+    {
+        void Import(System.Data.DataTable records);
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace CyneZo
+{
+    public class TableComparisonResults
+    {
+        public List<string> IDsNotFound { get; set; } = new List<string>();
+
+        public int ChangedCount { get; set; }
+    }
+}
