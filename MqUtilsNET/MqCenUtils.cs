@@ -95,6 +95,16 @@ namespace MqUtilsNET
             return Uri.EscapeDataString(value ?? "");
         }
 
+        public static bool FieldExistsInRec(this ADODB.Recordset recordset, string fieldName)
+        {
+            foreach (ADODB.Field field in recordset.Fields)
+            {
+                if (String.Equals(field.Name, fieldName, StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+            return false;
+        }
+
         /// <summary>Decrypts a stored password. The stored form is the Base64 of the password's UTF-8 bytes.</summary>
         public static string Decrypt(string value)
         {

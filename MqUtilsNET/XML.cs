@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
@@ -7,7 +8,7 @@ using System.Xml;
 namespace MqUtilsNET
 {
     /// <summary>
-    /// XML: reads files in the ADO XML rowset format (s:Schema with s:AttributeType, rs:data with z:row elements).
+    /// XML: reads and writes files in the ADO XML rowset format (s:Schema with s:AttributeType, rs:data with z:row elements).
     /// </summary>
     public static class XML
     {
@@ -41,14 +42,16 @@ namespace MqUtilsNET
                 ns.AddNamespace("z", NS_ROW);
 
                 DataTable table = new DataTable("row");
+                Dictionary<string, DataColumn> columns = new Dictionary<string, DataColumn>();
                 foreach (XmlElement attributeType in doc.SelectNodes("//s:ElementType/s:AttributeType", ns))
                 {
+                    // rs:name holds the column's name when it is not a valid XML name
                     string name = attributeType.GetAttribute("name", NS_ROWSET);
                     if (name == "")
                         name = attributeType.GetAttribute("name");
                     XmlElement dataType = (XmlElement)attributeType.SelectSingleNode("s:datatype", ns);
                     string type = dataType == null ? "string" : dataType.GetAttribute("type", NS_DATATYPE);
-                    table.Columns.Add(name, ToColumnType(type));
+                    columns[attributeType.GetAttribute("name")] = table.Columns.Add(name, ToColumnType(type));
                 }
 
                 XmlNodeList rows = doc.SelectNodes("//z:row", ns);
@@ -56,8 +59,8 @@ namespace MqUtilsNET
                 {
                     foreach (XmlAttribute attribute in row.Attributes)
                     {
-                        if (!table.Columns.Contains(attribute.LocalName))
-                            table.Columns.Add(attribute.LocalName, typeof(string));
+                        if (!columns.ContainsKey(attribute.LocalName))
+                            columns[attribute.LocalName] = table.Columns.Add(attribute.LocalName, typeof(string));
                     }
                 }
                 foreach (XmlElement row in rows)
@@ -65,7 +68,7 @@ namespace MqUtilsNET
                     DataRow dataRow = table.NewRow();
                     foreach (XmlAttribute attribute in row.Attributes)
                     {
-                        DataColumn column = table.Columns[attribute.LocalName];
+                        DataColumn column = columns[attribute.LocalName];
                         dataRow[column] = ToColumnValue(attribute.Value, column.DataType);
                     }
                     table.Rows.Add(dataRow);
@@ -79,6 +82,63 @@ namespace MqUtilsNET
             {
                 MqEventLog.LogError(ex);
                 return null;
+            }
+        }
+
+        /// <summary>Writes the recordset's fields and rows to an ADO XML file (all values as strings, null values left out)</summary>
+        public static void RecordsetToADOXML(this ADODB.Recordset recordset, string path)
+        {
+            XmlWriterSettings settings = new XmlWriterSettings { Indent = true, Encoding = new System.Text.UTF8Encoding(false) };
+            using (XmlWriter writer = XmlWriter.Create(path, settings))
+            {
+                writer.WriteStartElement("xml");
+                writer.WriteAttributeString("xmlns", "s", null, NS_SCHEMA);
+                writer.WriteAttributeString("xmlns", "dt", null, NS_DATATYPE);
+                writer.WriteAttributeString("xmlns", "rs", null, NS_ROWSET);
+                writer.WriteAttributeString("xmlns", "z", null, NS_ROW);
+                writer.WriteStartElement("s", "Schema", NS_SCHEMA);
+                writer.WriteAttributeString("id", "RowsetSchema");
+                writer.WriteStartElement("s", "ElementType", NS_SCHEMA);
+                writer.WriteAttributeString("name", "row");
+                writer.WriteAttributeString("content", "eltOnly");
+                string[] names = new string[recordset.Fields.Count];
+                for (int i = 0; i < names.Length; i++)
+                {
+                    ADODB.Field field = recordset.Fields[i];
+                    names[i] = XmlConvert.EncodeLocalName(field.Name);
+                    writer.WriteStartElement("s", "AttributeType", NS_SCHEMA);
+                    writer.WriteAttributeString("name", names[i]);
+                    if (names[i] != field.Name)
+                        writer.WriteAttributeString("rs", "name", NS_ROWSET, field.Name);
+                    writer.WriteAttributeString("rs", "number", NS_ROWSET, (i + 1).ToString());
+                    writer.WriteStartElement("s", "datatype", NS_SCHEMA);
+                    writer.WriteAttributeString("dt", "type", NS_DATATYPE, "string");
+                    writer.WriteAttributeString("dt", "maxLength", NS_DATATYPE, field.DefinedSize.ToString());
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                }
+                writer.WriteStartElement("s", "extends", NS_SCHEMA);
+                writer.WriteAttributeString("type", "rs:rowbase");
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+                writer.WriteStartElement("rs", "data", NS_ROWSET);
+                if (recordset.RecordCount > 0)
+                {
+                    for (recordset.MoveFirst(); !recordset.EOF; recordset.MoveNext())
+                    {
+                        writer.WriteStartElement("z", "row", NS_ROW);
+                        for (int i = 0; i < names.Length; i++)
+                        {
+                            object value = recordset.Fields[i].Value;
+                            if (value != null && value != DBNull.Value)
+                                writer.WriteAttributeString(names[i], Convert.ToString(value, CultureInfo.InvariantCulture));
+                        }
+                        writer.WriteEndElement();
+                    }
+                }
+                writer.WriteEndElement();
+                writer.WriteEndElement();
             }
         }
 

@@ -71,7 +71,7 @@ namespace CyneZo
         {
             try
             {
-
+                ChoicesDataStore = dsColl.Get((int)dsType);
                 Load(tableName, dsType, false, -1, dsColl);
             }
             catch (Exception ex)
@@ -177,7 +177,7 @@ namespace CyneZo
 
                 if (m_oMqLookupValueCol == null)
                 {
-                    Type type = Marshal.GetTypeFromCLSID(new Guid("47BB8639-4F78-4529-90CE-9D4D7F88090B"));
+                    Type type = typeof(CMqLookupValCol);
                     m_oMqLookupValueCol = (CMqLookupValCol)Activator.CreateInstance(type);
                     CMqDataStore lookupDataStore = dsColl.Get((int)DSType).MQDataStore;
                     string lookupTableName = SourceTableName;
@@ -222,6 +222,14 @@ namespace CyneZo
             MqEventLog.LogWarning("Is null m_oMqLookupValueCol:" + (m_oMqLookupValueCol == null).ToString());
             int startValue = 0;
             return m_oMqLookupValueCol.GetFirstIDFromName(ref sChoiceName, ref startValue);
+        }
+
+        /// <summary>
+        /// Returns the name of the specified choice ID, or "" when there is none.
+        /// </summary>
+        public string GetName(int choiceID)
+        {
+            return MqCenUtils.IfNull(new DBTable(ChoicesDataStore, SourceTableName).GetRecordValue(choiceID, FLD_ID, FLD_NAME));
         }
 
         /// <summary>

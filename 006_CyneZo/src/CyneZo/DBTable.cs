@@ -67,7 +67,7 @@ namespace CyneZo
         private string GetSQLFieldDefinition(string fieldName, DataType dataType, int dataSize)
         {
             string sSqlDataType = DataTypeConverter.ConvertToSQLName(dataType, dataSize);
-            if (dataType == DataType.Text)
+            if (dataType == DataType.Text || dataType == DataType.Password)
             {
                 sSqlDataType = sSqlDataType + " (" + dataSize + ")";
             }
@@ -104,7 +104,7 @@ namespace CyneZo
                         _ds.ExecuteScalar(sSql);
                         MqEventLog.LogInformation(("DBTable.AddField, Field: [" + fieldName + "] added with: " + sSql), MqEventLog.EventLogLevel.Forwarding);
 
-                        bReturn = true;
+                        bReturn = FieldExists(fieldName);
                     }
                     else
                     {
@@ -138,7 +138,7 @@ namespace CyneZo
                         _ds.ExecuteScalar(sSql);
                         MqEventLog.LogInformation(("DBTable.DeleteField, Field: [" + fieldName + "] deleted with: " + sSql), MqEventLog.EventLogLevel.Forwarding);
 
-                        bReturn = true;
+                        bReturn = !FieldExists(fieldName);
                     }
                     else
                     {

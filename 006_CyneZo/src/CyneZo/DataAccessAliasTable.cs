@@ -65,6 +65,7 @@ namespace CyneZo
             IList<AliasTable> returnList = new List<AliasTable>();
             try
             {
+                QueryHelper = new SQLStatementBuilder();
                 QueryHelper.SelectAll(_TableName + "_Alias");
                 QueryHelper.AddEqualCondition(queryField, filter);
 

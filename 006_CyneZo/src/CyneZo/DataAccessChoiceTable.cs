@@ -45,6 +45,7 @@ namespace CyneZo
         {
             IList<IChoiceValue> choiceList = new List<IChoiceValue>();
             QueryHelper.SelectAll(_tableName);
+            QueryHelper.AndToAllWhere(WhereConditions);
             MqEventLog.LogInformation("DataAccesChoiceTable.GetAll sql:" + QueryHelper.ToString(), MqEventLog.EventLogLevel.Forwarding);
             using (DataSet rowCountTable = VNDataStore.ExecuteQuery(QueryHelper.ToString()))
             {

@@ -3,7 +3,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Linq;
 using MqUtilsNET;
-using VNDataStore;
+using static CyneZo.VNDataStore;
 
 namespace CyneZo
 {
@@ -302,7 +302,7 @@ namespace CyneZo
                 Random randNbr = new Random();
                 string strRandNbr = randNbr.Next(1000, 9999).ToString();
                 char cTemp = ' ';
-                while ((name.IndexOf(strRandNbr) > 0))
+                while ((name.IndexOf(strRandNbr) >= 0))
                 {
                     strRandNbr = randNbr.Next(1000, 9999).ToString();
                 }
@@ -670,6 +670,7 @@ namespace CyneZo
         {
             SQLStatement s = this.Clone();
             s.Select = "COUNT(*) ";
+            s._orderBy = null;
             return s;
         }
         public SQLStatement Clone()
@@ -686,7 +687,7 @@ namespace CyneZo
         public SQLStatement GetFetchRangeSQL(int fromRow, int toRow, string sortColumn)
         {
             SQLStatement s = this.Clone();
-            var newSort = sortColumn + " OFFSET " + fromRow + " ROWS FETCH NEXT " + (toRow - fromRow + 1) + " ROWS ONLY";
+            var newSort = sortColumn + " OFFSET " + (fromRow - 1) + " ROWS FETCH NEXT " + (toRow - fromRow + 1) + " ROWS ONLY";
             if (string.IsNullOrEmpty(s.OrderBy))
             {
                 s.OrderBy = newSort;

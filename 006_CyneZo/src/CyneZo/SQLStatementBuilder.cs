@@ -489,7 +489,7 @@ namespace CyneZo
 			{
 				var sWhere = " WHERE ".Trim();
 				var idxFound = whereToAppend.IndexOf(sWhere, StringComparison.OrdinalIgnoreCase);
-				if ((idxFound > 0) && (idxFound < 5))
+				if ((idxFound >= 0) && (idxFound < 5))
 				{
 					whereToAppend = whereToAppend.Remove(idxFound, sWhere.Length);
                 }

@@ -81,7 +81,10 @@ namespace CyneZo
                 {
                     string sColName = GetRowColumnName(oField.ID);
                     if (sColName != null)
+                    {
                         oRow[sColName] = value;
+                        bRet = true;
+                    }
                 }
                 return bRet;
 

@@ -53,7 +53,7 @@ namespace CyneZo
                     if (sDB != "")
                     {
                         MqDBTools404.CMqSQLServer oServer;
-                        oServer = (MqDBTools404.CMqSQLServer)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("AC25F5FA-4227-11D4-9703-00105AA730A1")));
+                        oServer = (MqDBTools404.CMqSQLServer)Activator.CreateInstance(typeof(MqDBTools404.CMqSQLServer));
                         MqDBTools404.CMqSQLServer oSQL = (MqDBTools404.CMqSQLServer)oServer;
                         String szCaption = "";
                         bool bUseNetworkAuthentication = true; //there are SQL stored procedures, so needs to use admin permission
@@ -150,13 +150,13 @@ namespace CyneZo
                                 {
                                     sSubSQL = sSQL.Substring(iStart - 1);
                                 }
-                                bRet = ExecuteSQL(sSubSQL, oSQLSvr);
+                                bRet = ExecuteSQL(sSubSQL, oSQLSvr) && bRet;
                                 iStart = iNextStart;
                             }
                         }
                         else
                         {
-                            bRet = ExecuteSQL(sSQL, oSQLSvr);
+                            bRet = ExecuteSQL(sSQL, oSQLSvr) && bRet;
                         }
                     }
                 }

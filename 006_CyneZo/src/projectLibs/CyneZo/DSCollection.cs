@@ -38,7 +38,7 @@ namespace CyneZo
     {
       try
       {
-        Type typeforCMqDataStore = Marshal.GetTypeFromCLSID(new Guid("AC25F5E5-4227-11D4-9703-00105AA730A1"));
+        Type typeforCMqDataStore = typeof(CMqDataStore);
 
         _oMQDataStore = (CMqDataStore) Activator.CreateInstance(typeforCMqDataStore);
   
@@ -180,7 +180,8 @@ namespace CyneZo
     public string ExecuteScalarList(string sSQL, string sValDelimiter, string sValWrapChar)
     {
       DataSet rsValues = this.ExecuteQuery(sSQL);
-      return VNDataSet.ToCSV(rsValues.Tables[0], false, sValDelimiter, "", sValWrapChar);
+      string sList = VNDataSet.ToCSV(rsValues.Tables[0], false, sValDelimiter, "", sValWrapChar);
+      return sList.EndsWith(sValDelimiter) ? sList.Substring(0, sList.Length - sValDelimiter.Length) : sList;
     }
 
     public int[] Execute_GetIDs(SQLStatement sql)
@@ -356,7 +357,7 @@ namespace CyneZo
       VNDataRow oRow = null;
       
       DataSet rs = this.ExecuteQuery(sql.GetSQL());
-      if (rs != null && rs.Tables.Count > 0)
+      if (rs != null && rs.Tables.Count > 0 && rs.Tables[0].Rows.Count > 0)
       {
         oRow = new VNDataRow(rs.Tables[0].Rows[0]);
       }
@@ -399,7 +400,18 @@ namespace CyneZo
       cenLicensesDat = 16385,
       cenPurchasesDat = 8194, 
       cenSecuredDB = 65536, 
-      cenAuth = 131072
+      cenAuth = 131072,
+      None = 0,
+      Users = cenUsers,
+      dstWeb = cenWeb,
+      AccessDB = cenDat,
+      MSSQL2000 = cenDat,
+      DTERR = cenDef
+    }
+
+    public enum VNDataStoreEnum : int
+    {
+      vncensusdevelopment = DataStoreType.cenDef
     }
   }
 
@@ -442,6 +454,11 @@ namespace CyneZo
         MqEventLog.LogWarning("VNDataStoreCollection.Get, No datastore found for id:" + dataStoreID);
       }
       return returnValue;
+    }
+
+    public VNDataStore Get(VNDataStore.VNDataStoreEnum dataStore)
+    {
+      return Get((int)dataStore);
     }
 
     public IEnumerator GetEnumerator()
@@ -608,7 +625,7 @@ namespace CyneZo
         //get it from file
         foreach (string infoFilePath in filesToSearchIn)
         {
-          if (!string.IsNullOrEmpty(infoFilePath))
+          if (!string.IsNullOrEmpty(infoFilePath) && File.Exists(infoFilePath))
           {
             TableComparisonResults compResults;
             this.CompareAndRemoveUnchanged(infoFilePath, rowIDsToSearch
@@ -616,7 +633,7 @@ namespace CyneZo
               , excludeColumns
               , out compResults);
             comparisonResultsOfSearches.ChangedCount+= compResults.ChangedCount;
-            comparisonResultsOfSearches.IDsNotFound = compResults.IDsNotFound;
+            comparisonResultsOfSearches.IDsNotFound = rowIDsToSearch = compResults.IDsNotFound;
 
             if(compResults.IDsNotFound.Count==0)
             {
@@ -652,6 +669,7 @@ namespace CyneZo
             try
             {
               recordset.AddNew(Missing.Value, Missing.Value);
+              this.DataRowToRecord(row, recordset);
               if(mergeToSID!=null)
               {
                 string tSidValue = "";
@@ -663,9 +681,8 @@ namespace CyneZo
                   }
                   tSidValue += VNDataRow.Get(row, oFld);
                 }       
-                row[tSIDFieldName] = tSidValue;
+                recordset.Fields[tSIDFieldName].Value = tSidValue;
               }
-              this.DataRowToRecord(row, recordset);
               recordset.Update(Missing.Value, Missing.Value);
             }
             catch(Exception ex)
@@ -756,7 +773,7 @@ namespace CyneZo
             oObj.Add(oCol.ColumnName, oRow[oCol]);
           }
           oObjs.Add(oObj);
-          if (ix >= maxRows)
+          if (ix >= maxRows - 1)
           {
             break;
           }

@@ -33,7 +33,7 @@ namespace CyneZo
             StringBuilder sb = new StringBuilder(3000);
             try
             {
-                string sSQL = "SELECT * FROM [" + srcTable + "]";
+                string sSQL = "SELECT * FROM [" + srcTable + "] ORDER BY [nID]";
 
                 VNDataStore ds = _dsColl.Get(VNDataStore.VNDataStoreEnum.vncensusdevelopment);
                 _source = ds.DatabaseName + " >> " +  srcTable;
@@ -122,6 +122,10 @@ namespace CyneZo
         /// <param name="sFieldName"></param>
         /// <param name="iRelationShipType"></param>
         /// <returns></returns>
+        public Field GetFirstField(string sFieldName)
+        {
+            return GetFirstField(sFieldName, TableRelationshipType.RelationshipTypeMainTable);
+        }
         public Field GetFirstField(string sFieldName, TableRelationshipType iRelationShipType)
         {
             Field result = _fields.FirstOrDefault(
