@@ -23,6 +23,7 @@ namespace VNExtConnector
                 Profiler profiler = new Profiler(true);
 
                 string dirOutput = Path.Combine(appPath, DIR_OUTPUT);
+                Directory.CreateDirectory(dirOutput);
                 _settingsFile = new XMLSettingsFile(Path.Combine(appPath, FILE_EXPORT_SETTINGS));
                 ExtSystemFileTx tx = new ExtSystemFileTx(_settingsFile, dirOutput);
                 DataSet sysDS = XML.XMLADOFileToDataSet(Path.Combine(appPath, FILE_DATASTORES), XML.Encoding.Unicode);

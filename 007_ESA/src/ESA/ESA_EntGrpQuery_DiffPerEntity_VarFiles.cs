@@ -101,6 +101,9 @@ namespace VNExtConnector
                     VNDataTable vnTable = new VNDataTable(dsTbl.Tables[0]);
                     string tempFileName = targetFileName + _rnd.Next(0, 10000);
                     vnTable.SaveToADOXML(tempFileName, _mergeToSID, "tSID", "_");
+                    //Entities are compared as saved, with the merged tSID of the last data
+                    vnTable = new VNDataTable(XML.XMLADOFileToDataSet(tempFileName).Tables[0]);
+                    bool sent = true;
                     // We identify changes comparing each entity with the same entity in other files, even far. Diff file would generate only 1 file with the exact same content for all changes, so we have files for other entities and sum of changes are more.
                     LastData lastData = new LastData(targetFileName);
                     DataSet lastDS = lastData.Get();
@@ -119,18 +122,22 @@ namespace VNExtConnector
                         if (vnTable.Table.Rows.Count > 0)
                         {
                             string diffTargetName = baseExportFilePath + DataRangeFile.FileDiffSuffix(firstInRange, lastInRange);
-                            vnTable.SaveToADOXML(diffTargetName, _mergeToSID, "tSID", "_");
-                            fileTx.Transfer(diffTargetName, uploadServerFolder);
+                            vnTable.SaveToADOXML(diffTargetName, null, "tSID", "_");
+                            sent = fileTx.Transfer(diffTargetName, uploadServerFolder);
                         }
                     }
                     else
                     {
                         //First file creation, no check or filter to see changes
                         MqEventLog.LogInformation("ESA_EntGrpQuery_DiffPerEntity_VarFiles.QueryAndTransferRange, No Last data to identify changes. Transfering the full range file:" + targetFileName, MqEventLog.EventLogLevel.General);
-                        System.IO.File.Copy(tempFileName, targetFileName);
-                        fileTx.Transfer(targetFileName, uploadServerFolder);
+                        System.IO.File.Copy(tempFileName, targetFileName, true);
+                        sent = fileTx.Transfer(targetFileName, uploadServerFolder);
                     }
-                    lastData.Create(tempFileName);
+                    //A failed transfer keeps the last data, so its changes are sent again in the next run
+                    if (sent)
+                    {
+                        lastData.Create(tempFileName);
+                    }
                     System.IO.File.Delete(tempFileName);
                 }
                 else

@@ -11,7 +11,7 @@ namespace VNExtConnector
 
         public bool MoveToLastTxFolder { get; set; } = true;
         string _transferQueuePath = "";
-        string _settingsPath = "";
+        string _settingsPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         string _uploadURL = "";
         XMLSettingsFile _settingsFile;
 
@@ -22,8 +22,9 @@ namespace VNExtConnector
             _uploadURL = GetUploadURL();
         }
 
-        public void Transfer(string fileToTransfer, string uploadFolder)
+        public bool Transfer(string fileToTransfer, string uploadFolder)
         {
+            bool ok = false;
             try
             {
                 if (!String.IsNullOrEmpty(fileToTransfer))
@@ -32,7 +33,7 @@ namespace VNExtConnector
                     string url = _uploadURL + "?ImpID=" + MqCenUtils.URLEncode(uploadFolder) + "&FN=" + MqCenUtils.URLEncode(Path.GetFileName(fileToTransfer));
                     string param = "--data-binary \"@" + fileToTransfer + "\" \"" + url.Replace("\"", "%22") + "\"";
                     VNProcess vnProcess = new VNProcess();
-                    bool ok = vnProcess.RunCommand(Path.Combine(_settingsPath, UPLOAD_EXE).SurroundQuote(), param, true, false);
+                    ok = vnProcess.RunCommand(Path.Combine(_settingsPath, UPLOAD_EXE).SurroundQuote(), param, true, false);
                     if (ok && MoveToLastTxFolder)
                     {
                         //Move
@@ -52,6 +53,7 @@ namespace VNExtConnector
             {
                 MqEventLog.LogError(ex);
             }
+            return ok;
         }
 
         public void Prepare()

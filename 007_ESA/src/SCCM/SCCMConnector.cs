@@ -52,8 +52,9 @@ namespace VNExtConnector
             {
                 string xmlRules = Path.Combine(rulesPath, FILE_EXPORT_RULES_ARP);
                 MqEventLog.LogInformation("SCCMConnector.SwitchRulesIfNeeded, Switching query rules to:" + xmlRules + "\nRecords in " + VW_INSTAL_SW + ": " + softRows);
-                dtExportRules = new DataTable();
-                dtExportRules.ReadXml(xmlRules);
+                DataSet dsRules = new DataSet();
+                dsRules.ReadXml(xmlRules);
+                dtExportRules = dsRules.Tables[0];
             }
         }
     }

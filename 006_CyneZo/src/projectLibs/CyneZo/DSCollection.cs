@@ -328,7 +328,7 @@ namespace CyneZo
     {
       int cnt = 0;
       //do a query if distinct is part of the query
-      if (sql.Select.IndexOf("DISTINCT ",StringComparison.InvariantCultureIgnoreCase) >=0)
+      if (sql.Select.IndexOf("DISTINCT ",StringComparison.InvariantCultureIgnoreCase) >=0 || !string.IsNullOrEmpty(sql.GroupBy))
       {
         cnt = GetRowCount(sql);
       }
