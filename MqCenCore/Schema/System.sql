@@ -1,0 +1,22 @@
+-- The product's system database (the session file), with the columns the code reads (SQL Server types).
+CREATE TABLE [tblProjects] (
+    [nID] INT NOT NULL PRIMARY KEY,
+    [tName] NVARCHAR(255) NOT NULL,
+    [nTemplateID] INT NOT NULL
+);
+-- The features a project supports (VNProject.ProjectFeature)
+CREATE TABLE [tblProjectFeatures] (
+    [nProjectID] INT NOT NULL,
+    [nFeatureID] INT NOT NULL
+);
+-- The data stores of each project, nProjectID 0 for those of the whole system. tSecurityAccess is user:password.
+CREATE TABLE [tblDataStores] (
+    [nProjectID] INT NOT NULL,
+    [nDSType] INT NOT NULL,
+    [tName] NVARCHAR(255) NOT NULL,
+    [tLocation] NVARCHAR(255) NOT NULL,
+    [nProviderType] INT NULL,
+    [tSecurityAccess] NVARCHAR(255) NULL,
+    [tAltConnString] NVARCHAR(MAX) NULL,
+    [nAltConnStringOperation] INT NULL
+);
