@@ -25,6 +25,7 @@ namespace MqCenCore
             VAMIntegration = 203,
             GoldenParachuteSyncInminutes = 301,
             SendEmailInMinutes = 302,
+            SMTPServer = 303,           // host[:port] of the mail server through which the queued actions are sent
             WebAPIURL = 401
         }
 

@@ -13,8 +13,11 @@ namespace MqCenX20
     {
         internal CMqProject(VNProject project)
         {
+            ID = project.ID;
             Record = new CMqRecordsMgr(project);
         }
+
+        public int ID { get; private set; }
 
         public CMqRecordsMgr Record { get; private set; }
     }

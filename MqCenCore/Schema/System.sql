@@ -20,3 +20,11 @@ CREATE TABLE [tblDataStores] (
     [tAltConnString] NVARCHAR(MAX) NULL,
     [nAltConnStringOperation] INT NULL
 );
+-- The money transactions of the records of every project (MoneyTransactionMonitor): each books a change of a record's Cost.
+CREATE TABLE [tblMoneyTransactions] (
+    [nID] INT NOT NULL PRIMARY KEY,
+    [nProjectID] INT NOT NULL,
+    [nRecordID] INT NOT NULL,
+    [cAmount] MONEY NOT NULL,
+    [dDate] DATETIME NOT NULL
+);
