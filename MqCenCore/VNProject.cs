@@ -19,7 +19,8 @@ namespace MqCenCore
             Licensing = 2,
             Settings = 3,
             ConfigurationItem = Settings,
-            vnrpATADataImportSettings2 = 4
+            vnrpATADataImportSettings2 = 4,
+            Customers = 5
         }
 
         public enum ProjectFeature

@@ -58,6 +58,7 @@ namespace RoutingServiceElbetix
             }
         }
 
+        [OperationContract]
         [WebGet(ResponseFormat = WebMessageFormat.Json,UriTemplate = "GetToken")]
         public string GetToken()
         {
@@ -81,6 +82,7 @@ namespace RoutingServiceElbetix
             return token;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ConvertUDIs")]
         public double ConvertUDIs(string valueToConvert)
         {
@@ -117,6 +119,7 @@ namespace RoutingServiceElbetix
         }
 
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "AuthPhaseOne")]
         public AuthPhaseOne AuthPhaseOne(AuthPhaseOneRequest data)
         {
@@ -187,6 +190,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "GetAuthQuestions")]
         public AuthQuestionsResponse GetAuthQuestions(AuthQuestionsRequest data)
         {
@@ -220,6 +224,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "GetCustomerInfo")]
         public CustomerInfoResponse GetCustomerInfo(GetCustomerInfoRequest data)
         {
@@ -337,6 +342,7 @@ namespace RoutingServiceElbetix
         }
 
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ValidateCustomerAnswer")]
         public ValidateAnswerResponse ValidateCustomerAnswer(ValidateAnswerRequest data)
         {
@@ -407,6 +413,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "GetGeneralCustomerInfo")]
         public GeneralInfoResponse GetGeneralCustomerInfo(GetGeneralCustomerInfoRequest data)
         {
@@ -445,6 +452,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ConsultaSaldoCuentaEje")]
         public AccountBalanceResponse GetBalanceShaftAccount(BalanceShaftAccountRequest data)
         {
@@ -481,6 +489,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ObtieneInformacionProductosCliente")]
         public CustomerInfoProductsResponse GetInfoProducts(CustomerInfoProductsRequest data)
         {
@@ -555,6 +564,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ConsultaInformacionCuentaEje")]
         public AccountInfoResponse GetAccountInfo(AccountInfoRequest data)
         {
@@ -601,6 +611,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ConsultaInformacionCuentaEjeString")]
         public string GetAccountInfoString(AccountInfoRequest data)
         {
@@ -631,6 +642,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ConsultaTransacciones")]
         public TransactionsResponse GetTransactions(TransacctionsRequest data)
         {
@@ -708,6 +720,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ActivacionTarjeta")]
         public ActivationCardResponse ActivateCard(ActivationCardRequest data)
         {
@@ -742,6 +755,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "MotivoBloqueoDesbloqueoTarjeta")]
         public ReasonBlockUnBlockResponse GetReasonsBlockUnblockCard(ReasonBlockUnBlockRequest data)
         {
@@ -776,6 +790,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "BloqueoTarjeta")]
         public BlockCardResponse BlockCard(BlockCardRequest data)
         {
@@ -860,6 +875,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "DesBloqueoTarjeta")]
         public UnBlockCardResponse UnblockCard(UnBlockCardRequest data)
         {
@@ -913,6 +929,7 @@ namespace RoutingServiceElbetix
         }
 
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ConsultaEnvioNIP")]
         public CheckPINShipmentResponse GetPINShipment(CheckPINShipmentRequest data)
         {
@@ -947,6 +964,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ConsultaEnvioTarjeta")]
         public CheckCardShipmentResponse GetCardShipment(CheckPINShipmentRequest data)
         {
@@ -981,6 +999,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "MotivoCancelacionTarjeta")]
         public ReasonCancellationResponse GetReasonsCancellationCard(ReasonCancellationRequest data)
         {
@@ -995,12 +1014,12 @@ namespace RoutingServiceElbetix
                 {
                     response = _callerJson.GetPostResponse<ReasonCancellationRequest, ReasonCancellationResponse>(
                         ServiceResource.BaseURL,
-                        ServiceResource.wsCCDesbloqueoTarjeta,
+                        ServiceResource.wsCCMotivoCancelacionTarjeta,
                         data,
                         true);
                     if (response.RespuestaWsCCMotivoCancelacionTarjeta.Resultado == WS_RESULT_RETRY)
                     {
-                        response = this.RetryCall<ReasonCancellationRequest, ReasonCancellationResponse>(data, ServiceResource.wsCCDesbloqueoTarjeta);
+                        response = this.RetryCall<ReasonCancellationRequest, ReasonCancellationResponse>(data, ServiceResource.wsCCMotivoCancelacionTarjeta);
                     }
                 }
 
@@ -1015,6 +1034,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "OrdenarNIP")]
         public OrderNIPResponse OrderNIP(OrderNIPRequest data)
         {
@@ -1067,6 +1087,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ReporteRoboExtravio")]
         public RepositionCardResponse ReportLostCard(ReportLostCardRequest data)
         {
@@ -1143,6 +1164,7 @@ namespace RoutingServiceElbetix
             return response;
         }
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "ReposicionTarjeta")]
         public RepositionCardResponse RepositioningCard(CancellRepositionCardRequest data)
         {
@@ -1217,6 +1239,7 @@ namespace RoutingServiceElbetix
         }
 
 
+        [OperationContract]
         [WebInvoke(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json, UriTemplate = "SoloReposicionTarjeta")]
         public RepositionCardResponse OnlyRepositioningCard(ReportLostCardRequest data)
         {
