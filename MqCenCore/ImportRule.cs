@@ -27,7 +27,8 @@ namespace MqCenCore
             MicrosoftAzure = 1,
             Google = 2,
             GSuite = Google,
-            GoogleTokenConfig = 3
+            GoogleTokenConfig = 3,
+            PowerSchool = 4
         }
 
         public static partial class DtsFields

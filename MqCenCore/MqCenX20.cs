@@ -24,7 +24,7 @@ namespace MqCenX20
 
     /// <summary>
     /// CMqRecordsMgr: adds and updates records of a project from a record string "fieldID=value;fieldID=value"
-    /// (values URL encoded when blnUrlDecode), in the table of the project's main fields.
+    /// (values as VNString.PropStringEncode writes them), in the table of the project's main fields.
     /// </summary>
     public class CMqRecordsMgr
     {
@@ -87,7 +87,7 @@ namespace MqCenX20
                 if (field == null)
                     throw new MqException("CMqRecordsMgr, no field " + pair.Substring(0, equals) + " in project " + _project.Name);
                 string value = pair.Substring(equals + 1);
-                values.Add(new KeyValuePair<Field, string>(field, urlDecode ? Uri.UnescapeDataString(value) : value));
+                values.Add(new KeyValuePair<Field, string>(field, Uri.UnescapeDataString(value)));
             }
             return values;
         }

@@ -20,7 +20,8 @@ namespace MqCenCore
             Settings = 3,
             ConfigurationItem = Settings,
             vnrpATADataImportSettings2 = 4,
-            Customers = 5
+            Customers = 5,
+            Users = 6
         }
 
         public enum ProjectFeature

@@ -14,3 +14,10 @@ CREATE TABLE [tblImp_Mapping] (
     [tExternalFieldName] NVARCHAR(255) NOT NULL,
     [nFieldID] INT NOT NULL
 );
+-- The Azure AD groups of a user import rule (nID, a configuration item) and the user group (tblGroup nID) that
+-- their members join (UserImportRule).
+CREATE TABLE [tblImp_MappingGroup] (
+    [nID] INT NOT NULL,
+    [ExternalGroupName] NVARCHAR(255) NOT NULL,
+    [InternalGroupName] INT NOT NULL
+);

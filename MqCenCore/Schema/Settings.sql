@@ -1,5 +1,7 @@
 -- The records of the Settings project: its configuration items (settings, connectors, internal tasks, import
 -- rules), told apart by ItemType and ItemID. Run after 006_CyneZo/Schema/CyneZo.sql on the project's database.
+-- An import rule's MappedFields and DefaultValues are record strings of fieldID=value pairs (the value: the external
+-- field name, or the default value, as VNString.PropStringEncode writes it).
 CREATE TABLE [ConfigurationItems] (
     [nID] INT NOT NULL PRIMARY KEY,
     [ItemType] INT NOT NULL,
@@ -11,7 +13,21 @@ CREATE TABLE [ConfigurationItems] (
     [UseLocalConnector] INT NULL,
     [EntityType] INT NULL,
     [SourceSystem] INT NULL,
-    [Enabled] BIT NULL
+    [Enabled] BIT NULL,
+    [ClientID] NVARCHAR(255) NULL,
+    [SecretKey] NVARCHAR(255) NULL,
+    [ServiceURL] NVARCHAR(255) NULL,
+    [TenantID] NVARCHAR(255) NULL,
+    [UniqueFields] NVARCHAR(255) NULL,
+    [MappedFields] NVARCHAR(MAX) NULL,
+    [DefaultValues] NVARCHAR(MAX) NULL,
+    [ImportAuthType] INT NULL,
+    [Log] NVARCHAR(MAX) NULL,
+    [Errors] INT NULL,
+    [TotalAdded] INT NULL,
+    [TotalImported] INT NULL,
+    [TotalSynchronized] INT NULL,
+    [TotalToImport] INT NULL
 );
 INSERT INTO [tblDtsFields] ([nID], [tTableName], [nTableDSType], [tName], [tCaption], [nDataType], [nRelationshipType]) VALUES
     (1, 'ConfigurationItems', 32, 'ItemType', 'Item Type', 102, -1),
@@ -23,4 +39,18 @@ INSERT INTO [tblDtsFields] ([nID], [tTableName], [nTableDSType], [tName], [tCapt
     (7, 'ConfigurationItems', 32, 'UseLocalConnector', 'Use Local Connector', 102, -1),
     (8, 'ConfigurationItems', 32, 'EntityType', 'Entity Type', 102, -1),
     (9, 'ConfigurationItems', 32, 'SourceSystem', 'Source System', 102, -1),
-    (10, 'ConfigurationItems', 32, 'Enabled', 'Enabled', 1, -1);
+    (10, 'ConfigurationItems', 32, 'Enabled', 'Enabled', 1, -1),
+    (11, 'ConfigurationItems', 32, 'ClientID', 'Client ID', 10, -1),
+    (12, 'ConfigurationItems', 32, 'SecretKey', 'Secret Key', 10, -1),
+    (13, 'ConfigurationItems', 32, 'ServiceURL', 'Service URL', 10, -1),
+    (14, 'ConfigurationItems', 32, 'TenantID', 'Tenant ID', 10, -1),
+    (15, 'ConfigurationItems', 32, 'UniqueFields', 'Unique Fields', 10, -1),
+    (16, 'ConfigurationItems', 32, 'MappedFields', 'Mapped Fields', 12, -1),
+    (17, 'ConfigurationItems', 32, 'DefaultValues', 'Default Values', 12, -1),
+    (18, 'ConfigurationItems', 32, 'ImportAuthType', 'Import Authentication Type', 102, -1),
+    (19, 'ConfigurationItems', 32, 'Log', 'Log', 12, -1),
+    (20, 'ConfigurationItems', 32, 'Errors', 'Errors', 102, -1),
+    (21, 'ConfigurationItems', 32, 'TotalAdded', 'Total Added', 102, -1),
+    (22, 'ConfigurationItems', 32, 'TotalImported', 'Total Imported', 102, -1),
+    (23, 'ConfigurationItems', 32, 'TotalSynchronized', 'Total Synchronized', 102, -1),
+    (24, 'ConfigurationItems', 32, 'TotalToImport', 'Total To Import', 102, -1);

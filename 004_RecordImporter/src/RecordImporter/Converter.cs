@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Data;
-using CyneZo.DBData.DataSets;
 using Microsoft.Graph;
 using ADODB;
 using MqCenCore;
@@ -213,7 +212,8 @@ namespace RecordImporter
                             valueStr = string.Empty;
                     }
 
-                    valueStr = Converter.RemoveSpecialCharacters(valueStr);
+                    if (setDefaultValue)
+                        valueStr = Converter.RemoveSpecialCharacters(valueStr);
 
                     if (recordset.FieldExistsInRec(propertyFieldName))
                     {

@@ -88,7 +88,7 @@ namespace RecordImporter
                     PropertyInfo[] propsOfProp = property.PropertyType.GetProperties();
                     if (propsOfProp != null)
                     {
-                        DataRow_LoadPropertyValues(row, propsOfProp, obj, property.Name);
+                        DataRow_LoadPropertyValues(row, propsOfProp, obj, parentName == "" ? property.Name : parentName + "." + property.Name);
                     }
                 }
                 else
@@ -191,7 +191,7 @@ namespace RecordImporter
                     PropertyInfo[] propsOfProp = property.PropertyType.GetProperties();
                     if (propsOfProp != null && propsOfProp.Length > 0)
                     {
-                        propsOfProp = SetDataStructure(dataTable, propsOfProp, property.Name);
+                        propsOfProp = SetDataStructure(dataTable, propsOfProp, parentName == "" ? property.Name : parentName + "." + property.Name);
                     }
                 }
                 else

@@ -35,7 +35,7 @@ namespace RecordImporter
                     MqEventLog.LogInformation("MSGraphGroupImporter, GetAzureUsers: there are " + azUsers.Count + " to import from " + group.DisplayName);
                     if (azUsers.Count > 0)
                     {
-                        _importRule.ImpRuleDefinition.TotalToImport =  azUsers.Count;
+                        _importRule.ImpRuleDefinition.TotalToImport += azUsers.Count;
                         DataTableConverter converter = new DataTableConverter(false);
                         DataTable records = converter.Convert<DirectoryObject>(azUsers);
 

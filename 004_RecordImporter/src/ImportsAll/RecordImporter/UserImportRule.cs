@@ -6,7 +6,7 @@ using System.Data;
 using MqCenCore;
 using System.Linq;
 using System.Text;
-using CyneZo.VNDataStore;
+using static CyneZo.VNDataStore;
 
 namespace RecordImporter
 {

@@ -64,7 +64,7 @@ namespace RecordImporter.Models
                                  LastWrite = e.LastWrite
                              };
                 // if the in-memory copy is older than the persistent copy
-                if (status.FirstOrDefault().LastWrite > Cache.LastWrite)
+                if (status.FirstOrDefault() != null && status.FirstOrDefault().LastWrite > Cache.LastWrite)
                 // read from storage, update in-memory copy
                 {
                     Cache = ApplicationDbContext.UserTokenCacheList.FirstOrDefault(c => c.webUserUniqueId == User);
@@ -88,6 +88,7 @@ namespace RecordImporter.Models
                 // update the DB and the lastwrite 
                 if (Cache.UserTokenCacheId == 0)
                 {
+                    ApplicationDbContext.UserTokenCacheList.RemoveAll(c => c.webUserUniqueId == User);
                     ApplicationDbContext.UserTokenCacheList.Add(Cache);
                 }
                 else

@@ -8,7 +8,7 @@ using System.Net.Http.Headers;
 using RecordImporter.ImportSource;
 using MqCenCore;
 using CyneZo;
-using CyneZo.VNDataStore;
+using static CyneZo.VNDataStore;
 
 namespace RecordImporter.Entities
 {

@@ -11,6 +11,7 @@ using System.Net.Cache;
 using System.Net.Mail;
 using System.Web;
 using CyneZo;
+using MqUtilsNET;
 
 namespace RecordImporter
 {
@@ -52,7 +53,7 @@ namespace RecordImporter
                             MqEventLog.LogInformation("GetAzureUsers: Getting  group = " + userGroup.ExternalName, MqEventLog.EventLogLevel.DeveloperDebug);
                             userImportRule.UserGroups = new List<MappedUserGroup>();
                             userImportRule.UserGroups.Add(userGroup);
-                            var taskGetGroups = graphClient.Groups.Request().Filter($"displayName eq '" + userGroup.ExternalName + "'").GetAsync();
+                            var taskGetGroups = graphClient.Groups.Request().Filter($"displayName eq '" + userGroup.ExternalName.Replace("'", "''") + "'").GetAsync();
                             if (taskGetGroups.Wait(MAX_WAITING_IMPORT_USERS_FROM_GROUP))
                             {
                                    IGraphServiceGroupsCollectionPage groupsCollectionPage = taskGetGroups.Result;

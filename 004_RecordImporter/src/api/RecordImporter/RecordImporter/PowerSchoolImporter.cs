@@ -6,7 +6,7 @@ using System.Net.Http;
 using System.Net;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
-using RecordImporter.Entities.PowerSchool;
+using static RecordImporter.Entities.PowerSchool;
 using MqCenCore;
 using MqUtilsNET;
 using MqRulesNET.DTO;
@@ -197,7 +197,7 @@ namespace RecordImporter
                                     AddLocation(school, studentDetail.schedule_setup.home_room);
                                 }
 
-                                _importRule.ImpRuleDefinition.TotalToImport = studentDetails.Count;
+                                _importRule.ImpRuleDefinition.TotalToImport += studentDetails.Count;
 
                                 var dataTableConverter = new DataTableConverter(true);
                                 System.Data.DataTable dataTable = dataTableConverter.Convert<PowerSchoolStudentDetail>(studentDetails);
@@ -257,7 +257,7 @@ namespace RecordImporter
                             {
                                 MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff got" + staffDetails.Count + "staffs", MqEventLog.EventLogLevel.DeveloperDebug);
 
-                                _importRule.ImpRuleDefinition.TotalToImport = staffDetails.Count;
+                                _importRule.ImpRuleDefinition.TotalToImport += staffDetails.Count;
 
                                 var dataTableConverter = new DataTableConverter(true);
                                 System.Data.DataTable dataTable = dataTableConverter.Convert<PowerSchoolStaffDetail>(staffDetails);
@@ -309,7 +309,7 @@ namespace RecordImporter
                 loc.ShortName = school.name;
                 loc.Level = Role.Level.SiteBuilding;
                 loc.Country = DefaultCountry();
-                loc.City = school.addresses.physical.city;
+                loc.City = school.addresses?.physical?.city;
                 strSchool = loc.GetLocationName(((int)Role.Level.SiteBuilding));
             }
             return strSchool;

@@ -18,6 +18,7 @@ namespace RecordImporter
             _rule.TotalAdded = 0;
             _rule.TotalImported = 0;
             _rule.TotalSynchronized = 0;
+            _rule.TotalToImport = 0;
             _rule.Log = "";
         }
 
