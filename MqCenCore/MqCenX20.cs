@@ -9,12 +9,13 @@ namespace MqCenX20
     /// <summary>
     /// CMqProject: the product's COM project object, written as a plain class over a VNProject.
     /// </summary>
-    public class CMqProject
+    public partial class CMqProject
     {
         internal CMqProject(VNProject project)
         {
             ID = project.ID;
             Record = new CMqRecordsMgr(project);
+            _project = project;
         }
 
         public int ID { get; private set; }

@@ -28,3 +28,9 @@ CREATE TABLE [tblMoneyTransactions] (
     [cAmount] MONEY NOT NULL,
     [dDate] DATETIME NOT NULL
 );
+-- The properties of each project (ConfigurationItemManager.Property)
+CREATE TABLE [tblProjectProperties] (
+    [nProjectID] INT NOT NULL,
+    [nPropertyID] INT NOT NULL,
+    [tValue] NVARCHAR(255) NULL
+);

@@ -173,7 +173,7 @@ namespace BackEnd.Tests
         }
 
         /// <summary>A mail server on 127.0.0.1 that accepts every mail and keeps its text</summary>
-        private sealed class SmtpReceiver : IDisposable
+        internal sealed class SmtpReceiver : IDisposable
         {
             private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
             public readonly ConcurrentQueue<string> Mails = new ConcurrentQueue<string>();

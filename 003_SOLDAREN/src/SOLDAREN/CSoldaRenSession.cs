@@ -248,6 +248,7 @@ namespace SoldaRen
 							{
 								MqEventLog.LogError("The number of e-mails processed exceeded the total messages available in the inbox. This doesn't make sense - Integrity process terminated.", MqEventLog.EventLogLevel.Verbose);
 								l_blnEndBundleProcess = true;
+								break;
 							}
 							l_strProgress = l_strProgress + Environment.NewLine + "Grabbing a bundle..." + Environment.NewLine;
 							tempLastDateProcessed = l_objMailIntegritySettings.LastDateProcessed;
@@ -312,7 +313,7 @@ namespace SoldaRen
 							{
 								l_blnEndBundleProcess = true;
 							}
-							else if (DateTime.Compare(tempLastDateProcessed, l_oldestRecentEmailDate) == 0 & string.Compare(tempLastUIDProcessed, tempLastUIDProcessed, false) == 0)
+							else if (DateTime.Compare(tempLastDateProcessed, l_oldestRecentEmailDate) == 0 & string.Compare(tempLastUIDProcessed, l_objMailIntegritySettings.LastUIDProcessed, false) == 0)
 							{
 								//No progress made -- last UID and last date processed are same as the dates up top...
 								MqEventLog.LogWarning("Mail Integrity stopped processing because it encountered the same e-mail twice. (UID:" + tempLastUIDProcessed + ", Date:" + tempLastDateProcessed.ToString(), MqEventLog.EventLogLevel.Verbose);
@@ -511,7 +512,7 @@ namespace SoldaRen
 				{
 					if (strCodes[i] >= 1 & strCodes[i] <= 8 | strCodes[i] == 11 | strCodes[i] == 12 | strCodes[i] >= 14 & strCodes[i] <= 31)
 					{
-						strInvalidCharacters = strInvalidCharacters + "[" + Conversions.ToString(strCodes[i - 1]) + " " + Conversions.ToString(strCodes[i]) + " " + Conversions.ToString(strCodes[i + 1]) + "] ";
+						strInvalidCharacters = strInvalidCharacters + "[" + Conversions.ToString(strCodes[Math.Max(i - 1, 0)]) + " " + Conversions.ToString(strCodes[i]) + " " + Conversions.ToString(strCodes[Math.Min(i + 1, strCodes.Length - 1)]) + "] ";
 						blnFoundInvalidCharacter = true;
 					}
 				}
@@ -575,7 +576,7 @@ namespace SoldaRen
 						_tempMqMsg.MessageDate = l_utcEmailDate;
 						_tempMqMsg.TimeStamp = l_utcEmailDate.ToLocalTime();
 						_tempMqMsg.EmailUTCDate = chilkatEmail.EmailDate;
-						MqEventLog.LogInformation("UTC Date retrieved from header: " + _tempMqMsg.MessageDate.ToString() + "; Local Date retrieved from header: " + _tempMqMsg.TimeStamp.ToString() + "; UTC Date retrieved from email: " + chilkatEmail.LocalDate.ToString() + "; Local Date retrieved from email: " + chilkatEmail.EmailDate.ToString(), MqEventLog.EventLogLevel.Verbose);
+						MqEventLog.LogInformation("UTC Date retrieved from header: " + _tempMqMsg.MessageDate.ToString() + "; Local Date retrieved from header: " + _tempMqMsg.TimeStamp.ToString() + "; UTC Date retrieved from email: " + chilkatEmail.EmailDate.ToString() + "; Local Date retrieved from email: " + chilkatEmail.LocalDate.ToString(), MqEventLog.EventLogLevel.Verbose);
 					}
 					else
 					{
@@ -832,7 +833,7 @@ namespace SoldaRen
 			}
 			catch (System.Exception e)
 			{
-				MqEventLog.LogError(GetFormattedMessage(e, ";UID: " + Conversions.ToString(chilkatEmail.uidl) + "; Subject: " + Conversions.ToString(chilkatEmail.subject) + "; Date: " + Conversions.ToString(chilkatEmail.EmailDate) + "; From: " + Conversions.ToString(chilkatEmail.From) + ", @Line#" + Conversions.ToString(Information.Erl())));
+				MqEventLog.LogError(GetFormattedMessage(e, ";UID: " + Conversions.ToString(chilkatEmail.uidl) + "; Subject: " + Conversions.ToString(chilkatEmail.subject) + "; Date: " + Conversions.ToString(chilkatEmail.EmailDate) + "; From: " + Conversions.ToString(chilkatEmail.From)));
 
 			}
 			return l_objMail;
@@ -1007,15 +1008,15 @@ namespace SoldaRen
 					}
 				}
 
+				UnInitializeCensus();
+				UnInitializeChilkatManager();
+				GC.Collect(); //'Clear memory - this call is needed as the Chilkat components leak like a sieve!
+
 				if (_mailIntegrityInterval > 0 && intIntegritySleepCounter >= _mailIntegrityInterval)
 				{
 					StartMailIntegrityCheck();
 					intIntegritySleepCounter = 0;
 				}
-
-				UnInitializeCensus();
-				UnInitializeChilkatManager();
-				GC.Collect(); //'Clear memory - this call is needed as the Chilkat components leak like a sieve!
 			}
 			catch (System.Exception e)
 			{

@@ -276,6 +276,8 @@ namespace RalmeVik
         /// <param name="session"></param>
         private void AssetsMaintenance(MqCensusSessionCore session)
         {
+            try
+            {
             // Performs asset operations.
             AssetMaintenance assMaintenance = new AssetMaintenance(session);
             assMaintenance.SetAssetTypeCost();
@@ -283,7 +285,11 @@ namespace RalmeVik
 
             // Reconcile the number of installations to manage and the number of installed including assigned automated instances.
             ReconcileInstallations(session);
-            
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
         }
 
         /// <summary>
