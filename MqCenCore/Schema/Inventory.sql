@@ -1,6 +1,7 @@
 -- The records of the Inventory project: its assets. Run after 006_CyneZo/Schema/CyneZo.sql on the project's database.
 -- An asset's type (Asset_Type) is a row of AssetTypes, which holds the cost of an asset of the type. LastDiscovery is
--- when an inventory import last found the asset, LastAudit when it was last audited. A software asset may be an
+-- when an inventory import last found the asset, LastAudit when it was last audited,
+-- User_Confirmation when its user last confirmed it, Location the place it is at. A software asset may be an
 -- instance of an installation of the Licensing project (Installation), numbered among its instances (InstallationSequence).
 CREATE TABLE [Assets] (
     [nID] INT NOT NULL PRIMARY KEY,
@@ -15,7 +16,9 @@ CREATE TABLE [Assets] (
     [LastDiscovery] DATETIME NULL,
     [LastAudit] DATETIME NULL,
     [Installation] INT NULL,
-    [InstallationSequence] INT NULL
+    [InstallationSequence] INT NULL,
+    [Location] INT NULL,
+    [User_Confirmation] DATETIME NULL
 );
 CREATE TABLE [AssetTypes] (
     [nID] INT NOT NULL PRIMARY KEY,
@@ -33,6 +36,8 @@ INSERT INTO [tblDtsFields] ([nID], [tTableName], [nTableDSType], [tName], [tCapt
     (9, 'Assets', 32, 'LastDiscovery', 'Last Discovery', 109, -1),
     (10, 'Assets', 32, 'LastAudit', 'Last Audit', 109, -1),
     (11, 'Assets', 32, 'Installation', 'Installation', 102, -1),
-    (12, 'Assets', 32, 'InstallationSequence', 'Installation Sequence', 102, -1);
+    (12, 'Assets', 32, 'InstallationSequence', 'Installation Sequence', 102, -1),
+    (13, 'Assets', 32, 'Location', 'Location', 102, -1),
+    (14, 'Assets', 32, 'User_Confirmation', 'User Confirmation', 109, -1);
 INSERT INTO [tblDtsFields] ([nID], [tTableName], [nTableDSType], [tName], [tCaption], [nDataType], [nRelationshipType], [tFieldValuesTable], [nValueTableDSType]) VALUES
     (7, 'Assets', 32, 'Asset_Type', 'Asset Type', 103, -1, 'AssetTypes', 32);
