@@ -1,17 +1,25 @@
-// The types that the web app's G Suite and Azure AD sign-in jobs name, declared so that the web app builds; the sign-in
-// itself (ExternalLogon) and the Google authorization flow (AuthorizationCodeMvcApp) do nothing yet.
+// The web app's sign-in hand-offs (ExternalLogon) and the Google authorization flow of its G Suite jobs
+// (Google.Apis.Sample.MVC4, Google's MVC sample, over the served Google.Apis.Auth).
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
+using CyneZo;
+using Google.Apis.Auth.OAuth2;
+using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Web;
+using GSuiteAPI;
 using MqCenCore;
+using MqUtilsNET;
 
 namespace ServiceCensusCore
 {
     /// <summary>
-    /// ExternalLogon: signs a user that an outside service (Azure AD, Google) identified in to the census web app.
+    /// ExternalLogon: signs a user that an outside service (Azure AD, Google) identified in to the census web app: when
+    /// the system has an account of the user (by user name, e-mail or external ID), a new logon token of the account
+    /// (tblLogonTokens), which the census logon (/connect/logon.asp) takes as its query value Token.
     /// </summary>
     public class ExternalLogon
     {
@@ -27,6 +35,33 @@ namespace ServiceCensusCore
         public bool SignIn(ExternalLogonInfo info, out string redirectSuffix)
         {
             redirectSuffix = "";
+            MqCensusSessionCore session = null;
+            try
+            {
+                if (!string.IsNullOrEmpty(info.UserName))
+                {
+                    session = CenSessionFactory.CreateNew();
+                    UserAccount account = new UserAccountCollection(session).FirstWithAnyKey(info.UserName);
+                    if (account == null)
+                    {
+                        MqEventLog.LogWarning("ExternalLogon.SignIn, No account of the user " + info.UserName);
+                        return false;
+                    }
+                    string token = Guid.NewGuid().ToString("N");
+                    session.DataStore(VNDataStore.DataStoreType.cenSystemDB).ExecuteNonQuery("INSERT INTO [tblLogonTokens] ([tToken], [tUserName], [nAuthenticationID]) VALUES ('"
+                        + token + "', " + VNString.SurroundSingleQuote(account.Name.Replace("'", "''")) + ", " + info.UserAccount.AuthenticationID + ")");
+                    redirectSuffix = "?" + LogonURL.GetQS("", "", "", token, "");
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+            finally
+            {
+                session?.CloseSession();
+            }
             return false;
         }
     }
@@ -47,33 +82,6 @@ namespace ServiceCensusCore
         public string ExternalID { get; set; }
         public int AuthenticationID { get; set; }
         public string[] Groups { get; set; }
-    }
-
-    /// <summary>
-    /// OrganizationCollection: the organizations the system is linked to.
-    /// </summary>
-    public class OrganizationCollection
-    {
-        public OrganizationCollection(MqCensusSessionCore session)
-        {
-        }
-
-        public UserAccount FindFromMemberEmail(string email)
-        {
-            return null;
-        }
-
-        public int Create(OrganizationAccount organization)
-        {
-            return 0;
-        }
-    }
-
-    public class OrganizationAccount
-    {
-        public string Email { get; set; }
-        public string ExternalID { get; set; }
-        public string Name { get; set; }
     }
 
     public partial class GoogleDataConverter
@@ -104,23 +112,55 @@ namespace Google.Apis.Sample.MVC4
         public static AppFlowMetadata AppFlowMetadata { get; set; }
     }
 
-    /// <summary>AppFlowMetadata: the Google authorization flow of a client ID and secret</summary>
+    /// <summary>
+    /// AppFlowMetadata: the Google authorization flow of a client ID and secret, with the scopes of the Directory API
+    /// calls, keeping its tokens in GSuiteDataStore; the user of a browser is kept in its ASP.NET session.
+    /// </summary>
     public class AppFlowMetadata
     {
         public AppFlowMetadata(string clientID, string clientSecret)
         {
+            Flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
+            {
+                ClientSecrets = new ClientSecrets { ClientId = clientID, ClientSecret = clientSecret },
+                Scopes = new[] { "https://www.googleapis.com/auth/admin.directory.device.chromeos", "https://www.googleapis.com/auth/admin.directory.customer.readonly",
+                    "https://www.googleapis.com/auth/admin.directory.domain.readonly", "https://www.googleapis.com/auth/admin.directory.user.readonly" },
+                DataStore = new GSuiteDataStore()
+            });
+        }
+
+        public IAuthorizationCodeFlow Flow { get; }
+
+        public string AuthCallback
+        {
+            get { return "/AuthCallback/IndexAsync"; }
+        }
+
+        public string GetUserId(Controller controller)
+        {
+            if (controller.Session["user"] == null)
+                controller.Session["user"] = Guid.NewGuid();
+            return controller.Session["user"].ToString();
         }
     }
 
-    public class AuthorizationCodeMvcApp
+    /// <summary>
+    /// AuthorizationCodeMvcApp (Google.Apis.Auth.Mvc, not served): the authorization of the controller's user: the
+    /// credential of the token stored for the user, or else the address of Google's consent page
+    /// </summary>
+    public class AuthorizationCodeMvcApp : AuthorizationCodeWebApp
     {
+        private readonly string _userID;
+
         public AuthorizationCodeMvcApp(Controller controller, AppFlowMetadata flowData)
+            : base(flowData.Flow, new Uri(controller.Request.Url, flowData.AuthCallback).ToString(), controller.Request.Url.ToString())
         {
+            _userID = flowData.GetUserId(controller);
         }
 
-        public Task<AuthorizationCodeWebApp.AuthResult> AuthorizeAsync(CancellationToken taskCancellationToken)
+        public Task<AuthResult> AuthorizeAsync(CancellationToken taskCancellationToken)
         {
-            return Task.FromResult(new AuthorizationCodeWebApp.AuthResult());
+            return AuthorizeAsync(_userID, taskCancellationToken);
         }
     }
 }

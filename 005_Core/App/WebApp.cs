@@ -3,7 +3,9 @@ using System.Collections;
 using System.Globalization;
 using System.Linq;
 using System.Web.Http;
+using Microsoft.Owin.Security.Cookies;
 using Microsoft.Owin.Security.OAuth;
+using Microsoft.Owin.Security.OpenIdConnect;
 using MqCenCore;
 using MqUtilsNET;
 using Owin;
@@ -93,12 +95,29 @@ namespace ServiceCensusCore
     }
 
     /// <summary>
-    /// MSAzureClient: the Azure AD sign-in of the web app, set up on its OWIN pipeline.
+    /// MSAzureClient: the Azure AD sign-in of the web app, set up on its OWIN pipeline when the setting AzureAuth is 1
+    /// (kept for MSAuth's IsEnabled): sign-in cookies and OpenID Connect with the tenant and client of the Azure AD
+    /// import rule.
     /// </summary>
     public class MSAzureClient
     {
         public void ConfigureAuthentication(IAppBuilder app, MqCensusSessionCore session)
         {
+            try
+            {
+                int azureAuth = MqCenUtils.IfNullL(session.Settings.GetSettingValue(ConfigurationItemManager.Setting.AzureAuth));
+                GlobalVariables.Set(ConfigurationItemManager.Setting.AzureAuth.ToString(), azureAuth);
+                ImportRule rule = ImportRuleCollection.GetFirst<ImportRule>(ImportRule.ImportEntityType.User, ImportRule.SourceSystemType.MicrosoftAzure, session);
+                if (azureAuth == 1 && rule != null)
+                {
+                    app.UseCookieAuthentication(new CookieAuthenticationOptions());
+                    app.UseOpenIdConnectAuthentication(new OpenIdConnectAuthenticationOptions { ClientId = rule.ClientID, Authority = "https://login.microsoftonline.com/" + rule.TenantID });
+                }
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
         }
     }
 }

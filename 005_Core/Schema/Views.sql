@@ -12,3 +12,9 @@ CREATE TABLE [tblViewSessions] (
     [tProject] NVARCHAR(255) NOT NULL,
     [nViewID] INT NOT NULL
 );
+-- The logon tokens of the users that an outside service (Azure AD, Google: nAuthenticationID 99) signed in (ExternalLogon)
+CREATE TABLE [tblLogonTokens] (
+    [tToken] NVARCHAR(255) NOT NULL PRIMARY KEY,
+    [tUserName] NVARCHAR(255) NOT NULL,
+    [nAuthenticationID] INT NULL
+);

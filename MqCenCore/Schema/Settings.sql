@@ -27,7 +27,9 @@ CREATE TABLE [ConfigurationItems] (
     [TotalAdded] INT NULL,
     [TotalImported] INT NULL,
     [TotalSynchronized] INT NULL,
-    [TotalToImport] INT NULL
+    [TotalToImport] INT NULL,
+    [Configuration] NVARCHAR(MAX) NULL,
+    [ImportAnnotatedFields] INT NULL
 );
 INSERT INTO [tblDtsFields] ([nID], [tTableName], [nTableDSType], [tName], [tCaption], [nDataType], [nRelationshipType]) VALUES
     (1, 'ConfigurationItems', 32, 'ItemType', 'Item Type', 102, -1),
@@ -53,4 +55,6 @@ INSERT INTO [tblDtsFields] ([nID], [tTableName], [nTableDSType], [tName], [tCapt
     (21, 'ConfigurationItems', 32, 'TotalAdded', 'Total Added', 102, -1),
     (22, 'ConfigurationItems', 32, 'TotalImported', 'Total Imported', 102, -1),
     (23, 'ConfigurationItems', 32, 'TotalSynchronized', 'Total Synchronized', 102, -1),
-    (24, 'ConfigurationItems', 32, 'TotalToImport', 'Total To Import', 102, -1);
+    (24, 'ConfigurationItems', 32, 'TotalToImport', 'Total To Import', 102, -1),
+    (25, 'ConfigurationItems', 32, 'Configuration', 'Configuration', 12, -1),
+    (26, 'ConfigurationItems', 32, 'ImportAnnotatedFields', 'Import Annotated Fields', 102, -1);

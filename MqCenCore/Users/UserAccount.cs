@@ -13,7 +13,8 @@ namespace MqCenCore
         public enum AccountType
         {
             Student = 1,
-            Staff = 2
+            Staff = 2,
+            Organization = 3
         }
 
         public static partial class DtsFields

@@ -40,6 +40,22 @@ namespace Owin
         }
     }
 
+    public static class CookieAuthenticationExtensions
+    {
+        public static IAppBuilder UseCookieAuthentication(this IAppBuilder app, Microsoft.Owin.Security.Cookies.CookieAuthenticationOptions options)
+        {
+            return app.Use(typeof(Microsoft.Owin.Security.Cookies.CookieAuthenticationOptions), options);
+        }
+    }
+
+    public static class OpenIdConnectAuthenticationExtensions
+    {
+        public static IAppBuilder UseOpenIdConnectAuthentication(this IAppBuilder app, Microsoft.Owin.Security.OpenIdConnect.OpenIdConnectAuthenticationOptions options)
+        {
+            return app.Use(typeof(Microsoft.Owin.Security.OpenIdConnect.OpenIdConnectAuthenticationOptions), options);
+        }
+    }
+
     public static class OAuthBearerAuthenticationExtensions
     {
         public static IAppBuilder UseOAuthBearerAuthentication(this IAppBuilder app, OAuthBearerAuthenticationOptions options)
@@ -162,6 +178,8 @@ namespace Microsoft.Owin.Security.OpenIdConnect
 {
     public class OpenIdConnectAuthenticationOptions
     {
+        public string ClientId { get; set; }
+        public string Authority { get; set; }
     }
 }
 

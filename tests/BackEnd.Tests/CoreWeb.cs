@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
 using System.Text;
+using System.Threading;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -43,7 +44,7 @@ namespace BackEnd.Tests
         /// </summary>
         private static RouteCollection MapRoutes()
         {
-            RouteCollection routes = new RouteCollection();
+            RouteCollection routes = RouteTable.Routes;
             Type[] controllers = typeof(ServiceCoreController).Assembly.GetTypes().Where(t => typeof(Controller).IsAssignableFrom(t)).ToArray();
             typeof(Controller).Assembly.GetType("System.Web.Mvc.Routing.AttributeRoutingMapper")
                 .GetMethod("MapAttributeRoutes", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(RouteCollection), typeof(IEnumerable<Type>) }, null)
@@ -93,9 +94,15 @@ namespace BackEnd.Tests
             {
             }
 
+            /// <summary>Runs the request as ASP.NET runs MVC's handler (asynchronously, for async actions) and waits for its end</summary>
             public void Run(HttpContextBase context)
             {
-                ProcessRequest(context);
+                using (ManualResetEvent done = new ManualResetEvent(false))
+                {
+                    IAsyncResult result = BeginProcessRequest(context, r => done.Set(), null);
+                    done.WaitOne();
+                    EndProcessRequest(result);
+                }
             }
         }
 
@@ -119,6 +126,11 @@ namespace BackEnd.Tests
         public override HttpSessionStateBase Session { get { return _session; } }
         public override IDictionary Items { get { return _items; } }
         public override IPrincipal User { get; set; }
+
+        public override object GetService(Type serviceType)
+        {
+            return null;
+        }
 
         private class WebRequest : HttpRequestBase
         {
@@ -148,6 +160,7 @@ namespace BackEnd.Tests
             public override Stream InputStream { get { return new MemoryStream(_body); } }
             public override string AppRelativeCurrentExecutionFilePath { get { return "~" + _path; } }
             public override string PathInfo { get { return ""; } }
+            public override string ApplicationPath { get { return "/"; } }
             public override string RawUrl { get { return _path; } }
             public override Uri Url { get { return new Uri("http://127.0.0.1" + _path); } }
             public override bool IsAuthenticated { get { return false; } }
@@ -201,6 +214,11 @@ namespace BackEnd.Tests
             {
                 StatusCode = 302;
                 RedirectLocation = url;
+            }
+
+            public override string ApplyAppPathModifier(string virtualPath)
+            {
+                return virtualPath;
             }
 
             public override void AppendHeader(string name, string value)

@@ -247,7 +247,7 @@ namespace BackEnd.Tests
 
     /// <summary>
     /// A local stand-in of an outside HTTP server on 127.0.0.1 (a free port): answers each request with the JSON
-    /// that the test's function gives for it, or 404 when it gives none; it keeps the requests it got.
+    /// that the test's function gives for it (an empty body for ""), or 404 when it gives none; it keeps the requests it got.
     /// </summary>
     internal sealed class StandInServer : IDisposable
     {
@@ -280,7 +280,7 @@ namespace BackEnd.Tests
                         {
                         }
                         byte[] body = Encoding.UTF8.GetBytes(json ?? "");
-                        c.Response.StatusCode = body.Length == 0 ? 404 : 200;
+                        c.Response.StatusCode = json == null ? 404 : 200;
                         c.Response.ContentType = "application/json";
                         c.Response.OutputStream.Write(body, 0, body.Length);
                         c.Response.Close();

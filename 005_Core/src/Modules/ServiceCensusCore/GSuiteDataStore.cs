@@ -29,7 +29,7 @@ namespace GSuiteAPI
             MqEventLog.LogInformation("GSuiteDataStore.ClearAsync: ", MqEventLog.EventLogLevel.Info);
             await Task.Run(() => 
             {
-                SessionGsuite.Credentials = null;
+                SessionGsuite.Credentials.Clear();
             });
         }
 

@@ -618,7 +618,7 @@ namespace GSuiteAPI
                     {
                         MqEventLog.LogInformation(@"GSuite.LinkToOrganization, Already linked to the organization:" + activeAccount.Name, MqEventLog.EventLogLevel.ApiTrace);
                     }
-                    else
+                    else if (!string.IsNullOrEmpty(domain))
                     {
                         MqEventLog.LogInformation(@"GSuite.LinkToOrganization, No organization using the domain:" + domain, MqEventLog.EventLogLevel.ApiTrace);
                         OrganizationAccount newOrg = new OrganizationAccount();

@@ -196,7 +196,7 @@ namespace ServiceCensusCore.Controllers
             {
                 MqEventLog.LogInformation("Directory Service opened, disabling devices:" + request.Devices, MqEventLog.EventLogLevel.elAuditOK);
 
-                if (client.DisableDevice(request.Devices[0]) == true)
+                if (request.Devices.FindAll(d => !client.DisableDevice(d)).Count == 0)
                 {
                     response.Result = true;
                     response.Redirect = "";

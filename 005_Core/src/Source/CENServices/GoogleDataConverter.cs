@@ -308,7 +308,7 @@ namespace ServiceCensusCore
                 {
                     ChoiceTable choices = targetField.ChoiceValues;
                     choice.ID = -5554;
-                    choice.Name = model;
+                    choice.Name = result;
                     choice.DependentValue = manID;
                     choices.AddChoiceToDB(choice);
                 }

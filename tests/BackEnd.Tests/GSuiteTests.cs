@@ -1,0 +1,174 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text;
+using CyneZo;
+using Google.Apis.Auth;
+using MqCenCore;
+using MqUtilsNET;
+using Owin;
+using RalmeVik;
+using ServiceCensusCore;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// The G Suite jobs of the web app (005) through MVC, against a local stand-in of Google's Directory API (customer
+    /// C01 of school.org, three Chrome OS devices in two pages) with the Google token stored in the system, and
+    /// RalmeVik's (008) G Suite sync; the users ann and the Azure AD and Google import rules are in the installation.
+    /// </summary>
+    public class GSuiteTests : IDisposable
+    {
+        private const string Devices = "{\"deviceId\":\"d1\",\"serialNumber\":\"S1\",\"model\":\" Acer Chromebook 14 \",\"orgUnitPath\":\"/Staff\",\"annotatedUser\":\"ann@school.org\","
+            + "\"recentUsers\":[{\"email\":\"ann@school.org\"},{\"email\":\"bo@school.org\"}],\"lastEnrollmentTime\":\"2019-08-27T19:28:35.599Z\"},{\"deviceId\":\"d2\",\"serialNumber\":\"S2\",\"model\":\"HP Chromebook\",\"orgUnitPath\":\"/Lab\"}";
+
+        private readonly ProductData _data = new ProductData();
+        private readonly StandInServer _directory;
+        private readonly ConcurrentQueue<string> _posts = new ConcurrentQueue<string>();
+
+        public GSuiteTests()
+        {
+            MqEventLog.LogFile = Path.Combine(_data.Root, "MqEventLog.log");
+            _data.System.ExecuteNonQuery(File.ReadAllText(ProductData.Schema("005_Core", "Views.sql")).Split(';').Last(s => s.Trim().Length > 0));
+            _data.AddProject(6, "Users", VNProject.ProjTemplate.Users, ProductData.Schema("MqCenCore", "Users.sql")).ExecuteNonQuery("INSERT INTO [tblUser] ([nID], [UserName], [Email_1]) VALUES (1, 'ann', 'ann@school.org')");
+            string token = "{\"access_token\":\"at1\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"refresh_token\":\"rt1\",\"IssuedUtc\":\"" + DateTime.UtcNow.ToString("o") + "\"}";
+            _data.Store("Settings").ExecuteNonQuery("INSERT INTO [ConfigurationItems] ([nID], [ItemType], [ItemID], [EntityType], [SourceSystem], [Enabled], [ClientID], [SecretKey], [TenantID], [ImportAnnotatedFields], [Configuration]) VALUES "
+                + "(1, 4, 1, 1, 2, 1, 'gclient', 'gsecret', 'C01', 1, NULL), (2, 4, 2, 2, 3, 1, NULL, NULL, NULL, NULL, '" + token + "'), (3, 4, 3, 1, 1, 0, 'aclient', NULL, 'T1', NULL, NULL)");
+            // The folder the web app writes to (Import\ExternalData\ChromeOsDevices, one name on Linux) is the import rule's
+            string import = Path.Combine(VIZORInstallation.ServerFolder(), "Import");
+            Directory.CreateDirectory(Path.Combine(import, "ExternalData\\ChromeOsDevices"));
+            System.Diagnostics.Process.Start("ln", "-s \"Import/ExternalData\\ChromeOsDevices\" \"" + import + "\\ExternalData\\ChromeOsDevices\"").WaitForExit();
+            _directory = new StandInServer(GoogleDirectory);
+            Environment.SetEnvironmentVariable("GOOGLE_DIRECTORY_BASE_URL", _directory.Url + "admin/directory/v1/");
+        }
+
+        public void Dispose()
+        {
+            _directory.Dispose();
+            Environment.SetEnvironmentVariable("GOOGLE_DIRECTORY_BASE_URL", null);
+        }
+
+        /// <summary>The Directory API of customer C01 for the stored token: devices in pages of two, the customer, moves and actions (kept)</summary>
+        private string GoogleDirectory(HttpListenerRequest r)
+        {
+            string path = r.Url.AbsolutePath.Replace("/admin/directory/v1/", "");
+            if (r.Headers["Authorization"] != "Bearer at1")
+                return null;
+            if (r.HttpMethod == "POST")
+            {
+                _posts.Enqueue(path + r.Url.Query + " " + new StreamReader(r.InputStream).ReadToEnd());
+                return "";
+            }
+            if (path == "customers/C01")
+                return "{\"customerDomain\":\"school.org\",\"postalAddress\":{\"organizationName\":\"Springfield Schools\"}}";
+            if (path == "customer/C01/devices/chromeos")
+                return r.QueryString["pageToken"] == "p2" ? "{\"chromeosdevices\":[{\"deviceId\":\"d3\",\"serialNumber\":\"S3\",\"model\":\"Acer C720\"}]}" : "{\"chromeosdevices\":[" + Devices + "],\"nextPageToken\":\"p2\"}";
+            return null;
+        }
+
+        private string[] Rows(string store, string sql)
+        {
+            return _data.Store(store).ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
+        }
+
+        [Fact]
+        public void TheImportWritesEveryDeviceOfEveryPageToTheFileAddsTheirChoicesAndLinksTheCustomer()
+        {
+            Assert.Equal("/GSuite/IndexAsync", CoreWeb.Call("/GSuite/ChomeOSDevicesToXML").RedirectLocation);
+
+            Assert.Equal(new[] { "GET /admin/directory/v1/customers/C01", "GET /admin/directory/v1/customer/C01/devices/chromeos?maxResults=50&orderBy=serialNumber&projection=FULL&sortOrder=ASCENDING",
+                "GET /admin/directory/v1/customer/C01/devices/chromeos?maxResults=50&orderBy=serialNumber&projection=FULL&sortOrder=ASCENDING&pageToken=p2" }, _directory.Requests);
+            DataTable file = XML.XMLADOFileToDataSet(Path.Combine(VIZORInstallation.ServerFolder(), @"Import\ExternalData\ChromeOsDevices", "ChromeOSDevices.xml")).Tables[0];
+            Assert.Equal(new[] { "d1|S1|Acer|Acer Chromebook 14|/Staff|ann|ann@school.org;bo@school.org", "d2|S2|HP|HP Chromebook|/Lab||", "d3|S3|Acer|Acer C720|||" },
+                file.Rows.Cast<DataRow>().Select(r => string.Join("|", new[] { "tSID", "SerialNumber", "Manufacturer", "Model", "OrgUnitPath", "AnnotatedUser", "RecentUsers" }.Select(c => r[c]))));
+            Assert.Equal(new[] { "1|Acer", "2|HP" }, Rows("Inventory", "SELECT nID, tName FROM Manufacturers ORDER BY nID"));
+            Assert.Equal(new[] { "Acer Chromebook 14|1", "HP Chromebook|2", "Acer C720|1" }, Rows("Inventory", "SELECT tName, nDependentFieldID FROM Models ORDER BY nID"));
+            Assert.Equal(new[] { "/Staff", "/Lab" }, Rows("Inventory", "SELECT tName FROM OrganisationalUnits ORDER BY nID"));
+            Assert.Equal(new[] { "Springfield Schools|school.org|C01|3" }, Rows("Users", "SELECT Full_Name, Email_1, ExternalID, Category FROM tblUser WHERE nID > 1"));
+        }
+
+        [Fact]
+        public void TwoDevicesMoveToTheOrgUnitInOneRequest()
+        {
+            Assert.Contains("OUs updated", CoreWeb.Call("/GSuite/UpdateDevicesOU", "{\"Devices\":[\"d1\",\"d2\"],\"OU\":\"/Staff/Lab 2\"}").Text);
+
+            Assert.Equal(new[] { "customer/C01/devices/chromeos/moveDevicesToOu?orgUnitPath=%2FStaff%2FLab%202 {\"deviceIds\":[\"d1\",\"d2\"]}" }, _posts);
+        }
+
+        [Fact]
+        public void EachOfTwoDevicesIsDisabled()
+        {
+            Assert.Contains("\"Result\":true", CoreWeb.Call("/GSuite/DisableDevices", "{\"Devices\":[\"d1\",\"d2\"]}").Text);
+
+            Assert.Equal(new[] { "customer/C01/devices/chromeos/d1/action {\"action\":\"disable\"}", "customer/C01/devices/chromeos/d2/action {\"action\":\"disable\"}" }, _posts);
+        }
+
+        [Fact]
+        public void AUserThatGoogleOrAzureADSignedInGetsALogonTokenOfTheirAccount()
+        {
+            // Google's certificates, as the library keeps them once fetched, sign the ID token
+            RSA google = RSA.Create();
+            Type verification = typeof(GoogleJsonWebSignature).Assembly.GetType("Google.Apis.Auth.SignedTokenVerification");
+            object cache = verification.GetField("s_certificateCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            ((IDictionary)cache.GetType().BaseType.GetField("_cache", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cache))["https://www.googleapis.com/oauth2/v3/certs"] = Activator.CreateInstance(
+                verification.GetNestedType("CertificateCacheBase", BindingFlags.NonPublic).GetNestedType("CachedCertificates", BindingFlags.NonPublic), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { new AsymmetricAlgorithm[] { google }, DateTimeOffset.UtcNow }, null);
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            string jwt = Base64Url("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "." + Base64Url("{\"iss\":\"https://accounts.google.com\",\"sub\":\"g1\",\"email\":\"ann@school.org\",\"aud\":\"gclient\",\"iat\":" + now + ",\"exp\":" + (now + 600) + "}");
+            jwt += "." + Base64Url(google.SignData(Encoding.ASCII.GetBytes(jwt), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+
+            string google1 = CoreWeb.Call("/GSuite/LogOn?id_token=" + jwt).RedirectLocation;
+            Assert.Equal("/connect/logon.asp", CoreWeb.Call("/GSuite/LogOn?id_token=" + jwt.Substring(0, jwt.Length - 4) + "AAAA").RedirectLocation);
+
+            _data.ConfigurationItem(ConfigurationItemManager.ConfigurationItemType.Setting, (int)ConfigurationItemManager.Setting.AzureAuth, "1");
+            AppBuilder app = new AppBuilder();
+            new Startup().Configuration(app);
+            Assert.Equal("True", CoreWeb.Call("/MSAuth/IsEnabled").Text);
+            Assert.Equal("aclient", app.Middleware.Select(m => m.Value[0]).OfType<Microsoft.Owin.Security.OpenIdConnect.OpenIdConnectAuthenticationOptions>().Single().ClientId);
+            ClaimsPrincipal azureUser = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "ann@school.org") }, "OpenIdConnect"));
+            string azure = CoreWeb.Call("/MSAuth/GetIdentity", user: azureUser).RedirectLocation;
+
+            Assert.StartsWith("/connect/logon.asp?Token=", google1);
+            Assert.StartsWith("/connect/logon.asp?Token=", azure);
+            Assert.Equal(new[] { google1.Split('=')[1] + "|ann|99", azure.Split('=')[1] + "|ann|0" }.OrderBy(r => r), Rows("System", "SELECT * FROM tblLogonTokens").OrderBy(r => r));
+        }
+
+        private static string Base64Url(string text)
+        {
+            return Base64Url(Encoding.UTF8.GetBytes(text));
+        }
+
+        private static string Base64Url(byte[] bytes)
+        {
+            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
+        [Fact]
+        public void RalmeVikSyncsTheDevicesThroughTheWebAppAndImportsThemWhenDueAndNotWhenTheRuleIsDisabled()
+        {
+            using (StandInServer web = new StandInServer(r => CoreWeb.Call(r.Url.PathAndQuery).RedirectLocation))
+            {
+                _data.ConfigurationItem(ConfigurationItemManager.ConfigurationItemType.Setting, (int)ConfigurationItemManager.Setting.WebAPIURL, web.Url);
+                _data.Store("Settings").ExecuteNonQuery("INSERT INTO [ConfigurationItems] ([nID], [ItemType], [ItemID], [EntityType], [SourceSystem], [Enabled], [Interval]) VALUES (5, 4, 5, 3, 2, 0, 24)");
+                _data.Store("ImportSettings").ExecuteNonQuery("INSERT INTO [tblImp_Rules] VALUES (8, 'GoogleChromebooks', 'ExternalData\\ChromeOsDevices', 1, 'tSID', 2)");
+                _data.Store("ImportSettings").ExecuteNonQuery("INSERT INTO [tblImp_Mapping] VALUES (8, 'SerialNumber', 3), (8, 'Manufacturer', 4), (8, 'Model', 5)");
+
+                new ServiceTasksExecuter().ExecuteAll();
+                Assert.Empty(web.Requests);
+
+                _data.Store("Settings").ExecuteNonQuery("UPDATE [ConfigurationItems] SET [Enabled] = 1 WHERE [nID] = 5");
+                new ServiceTasksExecuter().ExecuteAll();
+                Assert.Equal(new[] { "GET /GSuite/ChomeOSDevicesToXML" }, web.Requests);
+                Assert.Equal(new[] { "d1|S1|Acer|Acer Chromebook 14", "d2|S2|HP|HP Chromebook", "d3|S3|Acer|Acer C720" }, Rows("Inventory", "SELECT ExternalID, SerialNumber, Manufacturer, Model FROM Assets ORDER BY nID"));
+                Assert.NotEqual(DBNull.Value, _data.Store("Settings").ExecuteScalar("SELECT [LastRun] FROM [ConfigurationItems] WHERE [nID] = 5"));
+            }
+        }
+    }
+}
