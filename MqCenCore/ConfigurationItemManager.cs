@@ -17,7 +17,6 @@ namespace MqCenCore
             ClearCacheIfStale = 103,
             MailIntegrityInterval = 104,
             DefaultLanguageLCID = 105,
-            HttpCulture = 106,
             AzureAuth = 107,
             SYS_GOOGLE_AUTHID = 108,
             SCCMIntegration = 201,

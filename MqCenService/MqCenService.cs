@@ -8,7 +8,7 @@ namespace MqCenService
     /// <summary>
     /// MqCenService: the product's service (its logon is CenService.xml), hosting the service threads: the SLA
     /// evaluator (EvroTo) and the mail integration (SoldaRen). Starting the service starts each thread, with the
-    /// service as the control through which it may stop the service; stopping the service stops each thread.
+    /// service as the control through which it may stop the service; stopping the service stops the threads at once.
     /// </summary>
     public class MqCenService : ServiceBase, IMqServiceControl
     {
@@ -42,8 +42,7 @@ namespace MqCenService
         {
             try
             {
-                foreach (IMqServiceThread thread in _threads)
-                    thread.OnStop();
+                System.Threading.Tasks.Parallel.ForEach(_threads, thread => thread.OnStop());
                 MqEventLog.LogInformation("MqCenService.OnStop, The service threads have stopped", MqEventLog.EventLogLevel.Informational);
             }
             catch (Exception ex)

@@ -62,6 +62,7 @@ namespace System.Data.OleDb
             }
             var builder = new SqliteConnectionStringBuilder();
             builder.DataSource = _databaseFile ?? ":memory:";
+            builder.Enlist = false;     // the product uses no System.Transactions: an ambient one of the host (xsp4) must not roll writes back
             var sqlite = new SqliteConnection(builder.ConnectionString);
             sqlite.Open();
             _sqlite = sqlite;

@@ -127,7 +127,10 @@ namespace BackEnd.Tests
             ProductData product = new ProductData();
             VNDataStore customers = product.AddProject(5, "Customers", VNProject.ProjTemplate.Customers, ProductData.Schema("MqCenCore", "Customers.sql"));
 
-            Assert.Equal(new[] { "1", "2", "1" }, new[] { Info("A1").ID, Info("L2").ID, Info("A1").ID });
+            // As under xsp4, whose worker threads may carry an ambient transaction that nothing commits
+            using (new System.Transactions.TransactionScope())
+                Assert.Equal("1", Info("A1").ID);
+            Assert.Equal(new[] { "2", "1" }, new[] { Info("L2").ID, Info("A1").ID });
             DataRow luis = customers.ExecuteQuery("SELECT * FROM [Customers] WHERE [nID] = 2").Tables[0].Rows[0];
             Assert.Equal("L2 Luis Garcia 1975-11-02 32", string.Join(" ", luis["ExternalID"], luis["FirstName"], luis["LastName"], luis["Birthdate"], luis["SourceType"]));
             Assert.Equal(2, customers.ExecuteScalar("SELECT COUNT(*) FROM [Customers]"));

@@ -87,12 +87,11 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void TheResourcesOfAViewAreThoseOfTheWebCultureWithoutItsEdition()
+        public void TheResourcesOfAViewAreThoseOfTheCultureOfTheStartWithoutItsEdition()
         {
-            GlobalVariables.Set(ConfigurationItemManager.Setting.HttpCulture.ToString(), "es-ES_EDU");
+            _data.ConfigurationItem(ConfigurationItemManager.ConfigurationItemType.Setting, (int)ConfigurationItemManager.Setting.DefaultLanguageLCID, "es-ES_EDU");
+            new Startup().Configuration(new AppBuilder());
             Assert.Equal("/connect/Assets/localization/es-ES/Resourcesv.es-ES.js", CoreWeb.Call("/ViewUI/GetResources?view=Assets").RedirectLocation);
-            GlobalVariables.Set(ConfigurationItemManager.Setting.HttpCulture.ToString(), "en-US");
-            Assert.Equal("/connect/Stock/localization/en-US/Resourcesv.en-US.js", CoreWeb.Call("/ViewUI/GetResources?view=Stock").RedirectLocation);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace ServiceCensusCore.Controllers
         [System.Web.Mvc.HttpGet]
         public ActionResult GetResources(string view)
         {
-            string language = GlobalVariables.Get(ConfigurationItemManager.Setting.HttpCulture.ToString());
+            string language = GlobalVariables.Get(ConfigurationItemManager.Setting.DefaultLanguageLCID.ToString());
             language = Localization.RemoveEdition(language);
 
             return Redirect(URI.Combine("/connect",
