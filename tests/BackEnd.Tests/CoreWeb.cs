@@ -11,6 +11,7 @@ using System.Threading;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
+using Owin;
 using ServiceCensusCore.Controllers;
 
 namespace BackEnd.Tests
@@ -18,8 +19,8 @@ namespace BackEnd.Tests
     /// <summary>
     /// Runs a request to the web app (005) as MVC runs it: routing (the controllers' [Route] attributes, then
     /// {controller}/{action}/{id}, as Global.asax maps them), the MVC handler, action selection, filters, model binding
-    /// from the query and a JSON body, and the result written to the response. The request's cookies, user and session
-    /// are the test's.
+    /// from the query and a JSON body, and the result written to the response; with the app's OWIN pipeline around it
+    /// when the test gives one, as its ASP.NET host runs it. The request's cookies and session are the test's.
     /// </summary>
     internal class CoreWeb : HttpContextBase
     {
@@ -33,7 +34,7 @@ namespace BackEnd.Tests
         private CoreWeb(string url, string json, SessionState session)
         {
             string[] parts = url.Split(new[] { '?' }, 2);
-            _request = new WebRequest(json == null ? "GET" : "POST", parts[0], parts.Length > 1 ? parts[1] : "", json);
+            _request = new WebRequest(this, json == null ? "GET" : "POST", parts[0], parts.Length > 1 ? parts[1] : "", json);
             _session = session ?? new SessionState();
             User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
         }
@@ -56,24 +57,34 @@ namespace BackEnd.Tests
             return routes;
         }
 
-        /// <summary>A request to the url; HttpContext.Current is set to it (on 127.0.0.1) when the action reads it</summary>
-        public static Reply Call(string url, string json = null, IPrincipal user = null, SessionState session = null, bool current = false, params HttpCookie[] cookies)
+        /// <summary>A request to the url, through the app's pipeline when given; HttpContext.Current is set to it (on 127.0.0.1) when the action reads it</summary>
+        public static Reply Call(string url, string json = null, AppBuilder app = null, SessionState session = null, bool current = false, params HttpCookie[] cookies)
         {
             CoreWeb context = new CoreWeb(url, json, session);
-            context.User = user ?? context.User;
             foreach (HttpCookie cookie in cookies)
                 context._request.Cookies.Add(cookie);
             if (current)
                 HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1" + url.Split('?')[0], context._request.QueryString.ToString()), new HttpResponse(new StringWriter()));
             try
             {
-                new MvcRun(new RequestContext(context, Routes.GetRouteData(context))).Run(context);
+                if (app == null || !app.Invoke(context))
+                    new MvcRun(new RequestContext(context, Routes.GetRouteData(context))).Run(context);
+                app?.OnSendingHeaders(context);
             }
             finally
             {
                 HttpContext.Current = null;
             }
             return context._response;
+        }
+
+        /// <summary>
+        /// Signs the user in as a browser does: the url's 401 is challenged with the address of the app's sign-in page,
+        /// which is given the user name. Its reply sends back to the url with the sign-in cookie.
+        /// </summary>
+        public static Reply SignIn(AppBuilder app, string url, string userName)
+        {
+            return Call(Call(url, app: app).RedirectLocation + "&UserName=" + HttpUtility.UrlEncode(userName), app: app);
         }
 
         /// <summary>
@@ -134,15 +145,19 @@ namespace BackEnd.Tests
 
         private class WebRequest : HttpRequestBase
         {
+            private readonly HttpContextBase _context;
             private readonly string _method;
             private readonly string _path;
+            private readonly string _rawQuery;
             private readonly NameValueCollection _query;
             private readonly byte[] _body;
             private readonly HttpCookieCollection _cookies = new HttpCookieCollection();
 
-            public WebRequest(string method, string path, string query, string json)
+            public WebRequest(HttpContextBase context, string method, string path, string query, string json)
             {
+                _context = context;
                 _method = method;
+                _rawQuery = query;
                 _path = path;
                 _query = HttpUtility.ParseQueryString(query);
                 _body = Encoding.UTF8.GetBytes(json ?? "");
@@ -161,9 +176,9 @@ namespace BackEnd.Tests
             public override string AppRelativeCurrentExecutionFilePath { get { return "~" + _path; } }
             public override string PathInfo { get { return ""; } }
             public override string ApplicationPath { get { return "/"; } }
-            public override string RawUrl { get { return _path; } }
+            public override string RawUrl { get { return _path + (_rawQuery.Length > 0 ? "?" + _rawQuery : ""); } }
             public override Uri Url { get { return new Uri("http://127.0.0.1" + _path); } }
-            public override bool IsAuthenticated { get { return false; } }
+            public override bool IsAuthenticated { get { return _context.User.Identity.IsAuthenticated; } }
 
             public override void ValidateInput()
             {
@@ -202,6 +217,7 @@ namespace BackEnd.Tests
             public override TextWriter Output { get { return _text; } }
             public override Stream OutputStream { get { return _bytes; } }
             public override HttpCachePolicyBase Cache { get { return new Policy(); } }
+            public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
             public string Text { get { return _text.ToString(); } }
             public byte[] Bytes { get { return _bytes.ToArray(); } }
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 using CyneZo;
@@ -132,8 +131,10 @@ namespace BackEnd.Tests
             new Startup().Configuration(app);
             Assert.Equal("True", CoreWeb.Call("/MSAuth/IsEnabled").Text);
             Assert.Equal("aclient", app.Middleware.Select(m => m.Value[0]).OfType<Microsoft.Owin.Security.OpenIdConnect.OpenIdConnectAuthenticationOptions>().Single().ClientId);
-            ClaimsPrincipal azureUser = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "ann@school.org") }, "OpenIdConnect"));
-            string azure = CoreWeb.Call("/MSAuth/GetIdentity", user: azureUser).RedirectLocation;
+            CoreWeb.Reply signedIn = CoreWeb.SignIn(app, "/MSAuth/GetIdentity", "ann@school.org");
+            Assert.Equal("/MSAuth/GetIdentity", signedIn.RedirectLocation);
+            string azure = CoreWeb.Call("/MSAuth/GetIdentity", app: app, cookies: signedIn.Cookies[0]).RedirectLocation;
+            Assert.Equal("/connect/logon.asp", CoreWeb.Call("/MSAuth/GetIdentity", app: app, cookies: CoreWeb.SignIn(app, "/MSAuth/GetIdentity", "zoe@school.org").Cookies[0]).RedirectLocation);
 
             Assert.StartsWith("/connect/logon.asp?Token=", google1);
             Assert.StartsWith("/connect/logon.asp?Token=", azure);

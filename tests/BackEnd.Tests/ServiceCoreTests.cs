@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Security.Principal;
 using System.Web;
 using CyneZo;
 using Microsoft.Owin.Security.OAuth;
@@ -174,11 +173,47 @@ namespace BackEnd.Tests
         {
             _inventory.ExecuteNonQuery("INSERT INTO [tblQueries] VALUES (10, 'At 5', '[Location] = 5')");
             _inventory.ExecuteNonQuery("INSERT INTO [tblLayoutFields] VALUES (2, 3, 2), (2, 1, 1)");
-            IPrincipal ana = new GenericPrincipal(new GenericIdentity("ana"), new string[0]);
+            const string list = "/ServiceCore/GetList?project=Inventory&QueryID=10&LayoutID=2";
+            AppBuilder app = new AppBuilder();
+            new Startup().Configuration(app);
+            // Without AzureAuth nothing signs in
+            Assert.Equal(401, CoreWeb.Call(list, app: app).StatusCode);
+            app = AzureADSignIn();
+            HttpCookie ana = CoreWeb.SignIn(app, list, "ana").Cookies[0];
             Assert.Equal("[{\"nID\":1,\"Name\":\"PC \\u003c1\\u003e\",\"Serial Number\":\"S1\"},{\"nID\":2,\"Name\":\"PC2\",\"Serial Number\":\"S2\"}]",
-                CoreWeb.Call("/ServiceCore/GetList?project=Inventory&QueryID=10&LayoutID=2", user: ana).Text);
-            Assert.Equal("", CoreWeb.Call("/ServiceCore/GetList?project=Inventory&QueryID=11&LayoutID=2", user: ana).Text);
-            Assert.Equal(401, CoreWeb.Call("/ServiceCore/GetList?project=Inventory&QueryID=10&LayoutID=2").StatusCode);
+                CoreWeb.Call(list, app: app, cookies: ana).Text);
+            Assert.Equal("", CoreWeb.Call("/ServiceCore/GetList?project=Inventory&QueryID=11&LayoutID=2", app: app, cookies: ana).Text);
+            // Without the cookie, the 401 is challenged: to the sign-in page
+            Assert.Equal("/signin-oidc?ReturnUrl=" + HttpUtility.UrlEncode(list), CoreWeb.Call(list, app: app).RedirectLocation);
+        }
+
+        /// <summary>The web app started with the Azure AD sign-in: the setting AzureAuth 1 and an Azure AD import rule</summary>
+        private AppBuilder AzureADSignIn()
+        {
+            _data.ConfigurationItem(ConfigurationItemManager.ConfigurationItemType.Setting, (int)ConfigurationItemManager.Setting.AzureAuth, "1");
+            _data.Store("Settings").ExecuteNonQuery("INSERT INTO [ConfigurationItems] ([nID], [ItemType], [ItemID], [EntityType], [SourceSystem], [ClientID], [TenantID]) VALUES (9, 4, 9, 1, 1, 'aclient', 'T1')");
+            AppBuilder app = new AppBuilder();
+            new Startup().Configuration(app);
+            return app;
+        }
+
+        [Fact]
+        public void ARequestIsAuthenticatedWhenItCarriesTheCookieOfAnAzureADSignIn()
+        {
+            AppBuilder app = AzureADSignIn();
+            HttpCookie cookie = CoreWeb.SignIn(app, "/MSAuth/GetUser", "ana@school.org").Cookies[0];
+            Assert.Equal("True", CoreWeb.Call("/MSAuth/IsAuthenticated", app: app, cookies: cookie).Text);
+            Assert.Equal("False", CoreWeb.Call("/MSAuth/IsAuthenticated", app: app).Text);
+        }
+
+        [Fact]
+        public void TheUserIsTheNameGivenAtTheSignInUntilTheyLogOut()
+        {
+            AppBuilder app = AzureADSignIn();
+            HttpCookie cookie = CoreWeb.SignIn(app, "/MSAuth/GetUser", "ana@school.org").Cookies[0];
+            Assert.Equal("ana@school.org", CoreWeb.Call("/MSAuth/GetUser", app: app, cookies: cookie).Text);
+            Assert.True(CoreWeb.Call("/MSAuth/LogOut", app: app, cookies: cookie).Cookies[cookie.Name].Expires < DateTime.Now);
+            Assert.Equal(302, CoreWeb.Call("/MSAuth/GetUser", app: app, cookies: cookie).StatusCode);
         }
 
         [Fact]
