@@ -22,6 +22,7 @@ namespace Microsoft.Graph
         [JsonProperty("@odata.type")]
         public string ODataType { get; set; }
         public string Id { get; set; }
+        public DateTimeOffset? DeletedDateTime { get; set; }
     }
 
     public class Group : DirectoryObject
@@ -29,15 +30,70 @@ namespace Microsoft.Graph
         public string DisplayName { get; set; }
     }
 
+    /// <summary>Graph v1.0's user resource: its plain-valued properties, as the library types them, and its manager</summary>
     public class User : DirectoryObject
     {
+        public string AboutMe { get; set; }
+        public bool? AccountEnabled { get; set; }
+        public string AgeGroup { get; set; }
+        public DateTimeOffset? Birthday { get; set; }
+        public IEnumerable<string> BusinessPhones { get; set; }
+        public string City { get; set; }
+        public string CompanyName { get; set; }
+        public string ConsentProvidedForMinor { get; set; }
+        public string Country { get; set; }
+        public DateTimeOffset? CreatedDateTime { get; set; }
+        public string CreationType { get; set; }
+        public string Department { get; set; }
         public string DisplayName { get; set; }
+        public DateTimeOffset? EmployeeHireDate { get; set; }
+        public string EmployeeId { get; set; }
+        public DateTimeOffset? EmployeeLeaveDateTime { get; set; }
+        public string EmployeeType { get; set; }
+        public string ExternalUserState { get; set; }
+        public DateTimeOffset? ExternalUserStateChangeDateTime { get; set; }
+        public string FaxNumber { get; set; }
         public string GivenName { get; set; }
-        public string Surname { get; set; }
-        public string Mail { get; set; }
-        public string UserPrincipalName { get; set; }
+        public DateTimeOffset? HireDate { get; set; }
+        public IEnumerable<string> ImAddresses { get; set; }
+        public IEnumerable<string> Interests { get; set; }
+        public bool? IsResourceAccount { get; set; }
         public string JobTitle { get; set; }
+        public DateTimeOffset? LastPasswordChangeDateTime { get; set; }
+        public string LegalAgeGroupClassification { get; set; }
+        public string Mail { get; set; }
+        public string MailNickname { get; set; }
         public string MobilePhone { get; set; }
+        public string MySite { get; set; }
+        public string OfficeLocation { get; set; }
+        public string OnPremisesDistinguishedName { get; set; }
+        public string OnPremisesDomainName { get; set; }
+        public string OnPremisesImmutableId { get; set; }
+        public DateTimeOffset? OnPremisesLastSyncDateTime { get; set; }
+        public string OnPremisesSamAccountName { get; set; }
+        public string OnPremisesSecurityIdentifier { get; set; }
+        public bool? OnPremisesSyncEnabled { get; set; }
+        public string OnPremisesUserPrincipalName { get; set; }
+        public IEnumerable<string> OtherMails { get; set; }
+        public string PasswordPolicies { get; set; }
+        public IEnumerable<string> PastProjects { get; set; }
+        public string PostalCode { get; set; }
+        public string PreferredDataLocation { get; set; }
+        public string PreferredLanguage { get; set; }
+        public string PreferredName { get; set; }
+        public IEnumerable<string> ProxyAddresses { get; set; }
+        public IEnumerable<string> Responsibilities { get; set; }
+        public IEnumerable<string> Schools { get; set; }
+        public string SecurityIdentifier { get; set; }
+        public bool? ShowInAddressList { get; set; }
+        public DateTimeOffset? SignInSessionsValidFromDateTime { get; set; }
+        public IEnumerable<string> Skills { get; set; }
+        public string State { get; set; }
+        public string StreetAddress { get; set; }
+        public string Surname { get; set; }
+        public string UsageLocation { get; set; }
+        public string UserPrincipalName { get; set; }
+        public string UserType { get; set; }
         public DirectoryObject Manager { get; set; }
     }
 

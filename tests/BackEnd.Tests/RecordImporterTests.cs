@@ -13,18 +13,24 @@ using CyneZo;
 using MqCenCore;
 using MqUtilsNET;
 using RecordImporter;
+using GraphServer;
+using PowerSchoolServer;
 using Xunit;
 
 namespace BackEnd.Tests
 {
     /// <summary>
     /// The record importers (004) as the integration service (008) calls them, on an installation with a Users
-    /// project, against local stand-ins of Microsoft Graph and PowerSchool; and the converters they rest on.
+    /// project, against the stand-ins of Microsoft Graph and PowerSchool with their data (stubs/GraphServer,
+    /// stubs/PowerSchoolServer); and the converters they rest on.
     /// </summary>
-    public class RecordImporterTests
+    public class RecordImporterTests : IDisposable
     {
         private readonly ProductData _data = new ProductData();
         private readonly VNDataStore _users;
+        private readonly Graph _graph = new Graph(Graph.Read(TestData.RepoFile("stubs", "GraphServer", "Graph.json")));
+        private readonly PowerSchool _powerSchool = new PowerSchool(PowerSchool.Read(TestData.RepoFile("stubs", "PowerSchoolServer", "PowerSchool.json")));
+        private readonly string _graphUrl, _powerSchoolUrl;
 
         public RecordImporterTests()
         {
@@ -33,6 +39,23 @@ namespace BackEnd.Tests
             // The system's users data store (groups, locations): the Users project's database here
             _data.System.ExecuteNonQuery("INSERT INTO [tblDataStores] VALUES (0, " + (int)VNDataStore.DataStoreType.cenUsers + ", 'Users', '.', 0, '', '', 0)");
             _users.ExecuteNonQuery("INSERT INTO [tblGroup] VALUES (1, 'Users'), (2, 'Staff'), (3, 'Aides')");
+            _graph.Start(_graphUrl = FreeUrl());
+            _powerSchool.Start(_powerSchoolUrl = FreeUrl());
+        }
+
+        public void Dispose()
+        {
+            _graph.Stop();
+            _powerSchool.Stop();
+        }
+
+        private static string FreeUrl()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            return url;
         }
 
         private static MqCensusSessionCore OpenSession()
@@ -44,14 +67,19 @@ namespace BackEnd.Tests
         }
 
         /// <summary>A user import rule (a configuration item of the Settings project), due unless it ran lastRun</summary>
-        private int Rule(ImportRule.SourceSystemType source, string serviceURL, string uniqueFields, string mappedFields, string lastRun = "NULL")
+        private int Rule(ImportRule.SourceSystemType source, string serviceURL, string uniqueFields, string mappedFields, string lastRun = "NULL", string secret = "ps-s3cret")
         {
             VNDataStore settings = _data.Store("Settings");
             int id = (int)settings.ExecuteScalar("SELECT COUNT(*) FROM [ConfigurationItems]") + 1;
             settings.ExecuteNonQuery("INSERT INTO [ConfigurationItems] ([nID], [ItemType], [ItemID], [Interval], [LastRun], [EntityType], [SourceSystem], [Enabled], "
                 + "[ClientID], [SecretKey], [ServiceURL], [TenantID], [UniqueFields], [MappedFields], [ImportAuthType]) VALUES (" + id + ", 4, " + id + ", 24, " + lastRun + ", 1, "
-                + (int)source + ", 1, 'plugin', 's3cret', '" + serviceURL + "', 'school.org', '" + uniqueFields + "', '" + mappedFields + "', 3)");
+                + (int)source + ", 1, 'backend-plugin', '" + secret + "', '" + serviceURL + "', 'school.org', '" + uniqueFields + "', '" + mappedFields + "', 3)");
             return id;
+        }
+
+        private object RuleValue(int rule, string column)
+        {
+            return _data.Store("Settings").ExecuteScalar("SELECT [" + column + "] FROM [ConfigurationItems] WHERE [nID] = " + rule);
         }
 
         private string[] Users(string columns)
@@ -63,114 +91,61 @@ namespace BackEnd.Tests
         private string[] Members(string group)
         {
             return _users.ExecuteQuery("SELECT m.[tUserName] FROM [tblGroupMembers] m JOIN [tblGroup] g ON g.[nID] = m.[nGroupID] WHERE g.[tName] = '" + group + "' ORDER BY m.[tUserName]")
-                .Tables[0].Rows.Cast<DataRow>().Select(r => (string)r[0]).ToArray();
-        }
-
-        private static string GraphUser(string id, string given, string surname, string mail)
-        {
-            return "{\"@odata.type\":\"#microsoft.graph.user\",\"id\":\"" + id + "\",\"displayName\":\"" + given + " " + surname + "\",\"givenName\":\"" + given
-                + "\",\"surname\":\"" + surname + "\",\"mail\":" + (mail == null ? "null" : "\"" + mail + "\"") + ",\"userPrincipalName\":\"" + given.ToLower() + "@school.onmicrosoft.com\"}";
+                .Tables[0].Rows.Cast<DataRow>().Select(r => ((string)r[0]).Split('@')[0]).ToArray();
         }
 
         [Fact]
         public void AzureADImportAddsTheMembersOfTheMappedGroupsPageByPageWithTheirManager()
         {
-            int rule = Rule(ImportRule.SourceSystemType.MicrosoftAzure, "https://login.microsoftonline.com/{0}", "Id", "1=UserPrincipalName;3=GivenName;5=Surname;6=Mail;8=Manager;9=Id");
+            int rule = Rule(ImportRule.SourceSystemType.MicrosoftAzure, "https://login.microsoftonline.com/{0}", "Id", "1=UserPrincipalName;3=GivenName;5=Surname;6=Mail;7=OfficeLocation;8=Manager;9=Id");
             _data.Store("ImportSettings").ExecuteNonQuery("INSERT INTO [tblImp_MappingGroup] VALUES (" + rule + ", 'Staff', 2), (" + rule + ", 'Teachers'' Aides', 3)");
-            // Graph answers a request with a bearer token; the first page of a group's members links to the next
-            Dictionary<string, string> graph = new Dictionary<string, string>();
-            using (StandInServer server = new StandInServer(r => (r.Headers["Authorization"] ?? "").StartsWith("Bearer ")
-                && graph.TryGetValue(Uri.UnescapeDataString(r.Url.PathAndQuery).Split(new[] { "?$select" }, StringSplitOptions.None)[0], out string json) ? json : null))
-            {
-                graph["/v1.0/groups?$filter=displayName eq 'Staff'"] = "{\"value\":[{\"id\":\"g1\",\"displayName\":\"Staff\"}]}";
-                graph["/v1.0/groups?$filter=displayName eq 'Teachers'' Aides'"] = "{\"value\":[{\"id\":\"g2\",\"displayName\":\"Teachers' Aides\"}]}";
-                graph["/v1.0/groups/g1/members"] = "{\"value\":[" + GraphUser("u1", "Ann", "Lee", "ann@school.org") + "," + GraphUser("u2", "Bob", "Ray", null) + "],"
-                    + "\"@odata.nextLink\":\"" + server.Url + "v1.0/groups/g1/members?$skiptoken=2\"}";
-                graph["/v1.0/groups/g1/members?$skiptoken=2"] = "{\"value\":[" + GraphUser("u3", "Cy", "Poe", "cy@school.org") + "]}";
-                graph["/v1.0/groups/g2/members"] = "{\"value\":[" + GraphUser("u4", "Dee", "Fox", "dee@school.org") + "]}";
-                graph["/v1.0/users/u1/manager"] = "{\"@odata.type\":\"#microsoft.graph.user\",\"id\":\"u9\",\"displayName\":\"Boss Lady\"}";
-                Environment.SetEnvironmentVariable("GRAPH_BASE_URL", server.Url + "v1.0");
-                MqCensusSessionCore session = OpenSession();
-                new MSGraphImporter().GetUsers(session);
-                session.CloseSession();
-                Environment.SetEnvironmentVariable("GRAPH_BASE_URL", null);
-                Assert.Contains("GET /v1.0/groups/g1/members?$select=UserPrincipalName,GivenName,Surname,Mail,Manager,Id", server.Requests.Select(Uri.UnescapeDataString));
-            }
+            Environment.SetEnvironmentVariable("GRAPH_BASE_URL", _graphUrl + "v1.0");
+            MqCensusSessionCore session = OpenSession();
+            new MSGraphImporter().GetUsers(session);
+            session.CloseSession();
+            Environment.SetEnvironmentVariable("GRAPH_BASE_URL", null);
 
-            Assert.Equal(new[] { "ann@school.onmicrosoft.com|Ann Lee|ann@school.org|Boss Lady|u1", "bob@school.onmicrosoft.com|Bob Ray|bob@school.onmicrosoft.com||u2",
-                "cy@school.onmicrosoft.com|Cy Poe|cy@school.org||u3", "dee@school.onmicrosoft.com|Dee Fox|dee@school.org||u4" }, Users("UserName, Full_Name, Email_1, Supervisor, ExternalID"));
-            Assert.Equal(new[] { "ann@school.onmicrosoft.com", "bob@school.onmicrosoft.com", "cy@school.onmicrosoft.com" }, Members("Staff"));
-            Assert.Equal(new[] { "dee@school.onmicrosoft.com" }, Members("Aides"));
+            // Staff has 3 members, 2 a page
+            Assert.Contains("GET /v1.0/groups/9a7d0c20-0002-4b1f-8e2c-6c8f4b000001/members?$select=UserPrincipalName,GivenName,Surname,Mail,OfficeLocation,Manager,Id&$skiptoken=2", _graph.Requests);
+            Assert.Equal(new[] { "Ann Lee|ann.lee@springfield.k12.us|Room 214|Grace Hill", "Bob Ray|bob.ray@springfield.k12.us|Room 108|",
+                "Cy Poe|cy.poe@springfield.k12.us|Library|Grace Hill", "Dee Fox|dee.fox@springfield.k12.us|Room 214|Ann Lee" }, Users("Full_Name, Email_1, Location, Supervisor"));
+            Assert.Equal(new[] { "ann.lee", "bob.ray", "cy.poe" }, Members("Staff"));
+            Assert.Equal(new[] { "dee.fox" }, Members("Aides"));
             Assert.Equal(4, Members("Users").Length);
-            Assert.NotEqual(DBNull.Value, _data.Store("Settings").ExecuteScalar("SELECT [LastRun] FROM [ConfigurationItems] WHERE [nID] = " + rule));
-        }
-
-        private static string Page(HttpListenerRequest request, string list, string item, params string[] items)
-        {
-            int size = int.Parse(request.QueryString["pagesize"]);
-            string[] page = items.Skip((int.Parse(request.QueryString["page"]) - 1) * size).Take(size).ToArray();
-            return "{\"" + list + "\":{" + (page.Length == 0 ? "" : "\"" + item + "\":[" + string.Join(",", page) + "]") + "}}";
-        }
-
-        private static string PowerSchool(HttpListenerRequest r)
-        {
-            if (r.HttpMethod == "POST")
-                return r.Url.AbsolutePath == "/oauth/access_token" && r.Headers["Authorization"] == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("plugin:s3cret"))
-                    && new StreamReader(r.InputStream).ReadToEnd() == "grant_type=client_credentials" ? "{\"access_token\":\"ps-token\",\"token_type\":\"Bearer\",\"expires_in\":\"3600\"}" : null;
-            if (r.Headers["Authorization"] != "Bearer ps-token")
-                return null;
-            switch (r.Url.AbsolutePath)
-            {
-                case "/ws/v1/district/school":
-                    return Page(r, "schools", "school", "{\"id\":\"7\",\"name\":\"Lincoln High\",\"addresses\":{\"physical\":{\"street\":\"1 Main St\",\"city\":\"Springfield\"}}}",
-                        "{\"id\":\"8\",\"name\":\"Oak Elementary\"}");
-                case "/ws/v1/school/7/student":
-                    return Page(r, "students", "student",
-                        "{\"id\":\"s1\",\"student_username\":\"amy.b\",\"name\":{\"first_name\":\"Amy\",\"last_name\":\"Bell\"},\"contact_info\":{\"email\":\"amy@lincoln.edu\"},\"schedule_setup\":{\"home_room\":\"101\"}}",
-                        "{\"id\":\"s2\",\"student_username\":\"max.c\",\"name\":{\"first_name\":\"Max\",\"last_name\":\"Cole\"},\"schedule_setup\":{\"home_room\":\"102\"}}");
-                case "/ws/v1/school/7/staff":
-                    return Page(r, "staffs", "staff", "{\"id\":\"t1\",\"teacher_username\":\"ms.dunn\",\"name\":{\"first_name\":\"Eva\",\"last_name\":\"Dunn\"},\"emails\":{\"work_email\":\"dunn@lincoln.edu\"}}");
-                case "/ws/v1/school/8/student":
-                    return Page(r, "students", "student", "{\"id\":\"s3\",\"student_username\":\"zoe.k\",\"name\":{\"first_name\":\"Zoe\",\"last_name\":\"King\"},\"schedule_setup\":{\"home_room\":\"201\"}}");
-                case "/ws/v1/school/8/staff":
-                    return Page(r, "staffs", "staff");
-            }
-            return null;
+            Assert.NotEqual(DBNull.Value, RuleValue(rule, "LastRun"));
         }
 
         private const string PowerSchoolMapping = "1=student_username;1=teacher_username;3=name.first_name;5=name.last_name;6=contact_info.email;6=emails.work_email;7=schedule_setup.home_room;9=id";
 
         [Fact]
-        public void PowerSchoolImportAddsTheSchoolsPlacesAndTheirStudentsAndStaff()
+        public void PowerSchoolImportAddsTheSchoolsPlacesAndTheirStudentsAndStaffAfterARuleThatFails()
         {
-            using (StandInServer server = new StandInServer(PowerSchool))
-            {
-                Rule(ImportRule.SourceSystemType.PowerSchool, server.Url, "id", PowerSchoolMapping);
-                MqCensusSessionCore session = OpenSession();
-                new PowerSchoolConnector().ImportUsers(session);
-                session.CloseSession();
-            }
+            Rule(ImportRule.SourceSystemType.PowerSchool, _powerSchoolUrl, "id", PowerSchoolMapping, secret: "wrong");
+            int rule = Rule(ImportRule.SourceSystemType.PowerSchool, _powerSchoolUrl, "id", PowerSchoolMapping);
+            MqCensusSessionCore session = OpenSession();
+            new PowerSchoolConnector().ImportUsers(session);
+            session.CloseSession();
 
-            const string school = @"USA \ Springfield \ Lincoln High";
-            Assert.Equal(new[] { "USA", @"USA \ Springfield", school, school + @" \ 1", school + @" \ 1 \ 101", school + @" \ 1 \ 102" },
+            const string lincoln = @"USA \ Springfield \ Lincoln High", oak = @"USA \ Shelbyville \ Oak Elementary";
+            Assert.Equal(new[] { "USA", @"USA \ Springfield", lincoln, lincoln + @" \ 1", lincoln + @" \ 1 \ 101", lincoln + @" \ 1 \ 102", @"USA \ Shelbyville", oak, oak + @" \ 1", oak + @" \ 1 \ 101" },
                 _users.ExecuteQuery("SELECT [tName] FROM [tblLocation] ORDER BY [nID]").Tables[0].Rows.Cast<DataRow>().Select(r => (string)r[0]));
-            Assert.Equal(new[] { "amy.b|Amy Bell|amy@lincoln.edu|5|" + school + "|1|s1", "max.c|Max Cole|max.c|6|" + school + "|1|s2", "ms.dunn|Eva Dunn|dunn@lincoln.edu||" + school + "|2|t1" },
-                Users("UserName, Full_Name, Email_1, Location, School, Category, ExternalID").Take(3));
-            // A school without an address has no places, but its students are imported all the same
-            Assert.Equal(@"zoe.k|USA \ Oak Elementary|201", Users("UserName, School, Location").Last());
+            // Zoe is in room 101 of her own school; a school without an address has no places, but its students are imported all the same
+            Assert.Equal(new[] { "amy.bell|Amy Bell|amy.bell@lincoln.k12.us|5|" + lincoln + "|1|1001", "max.cole|Max Cole|max.cole|6|" + lincoln + "|1|1002",
+                "ms.dunn|Eva Dunn|eva.dunn@lincoln.k12.us||" + lincoln + "|2|2001", "zoe.king|Zoe King|zoe.king@oak.k12.us|10|" + oak + "|1|1004",
+                "mr.patel|Raj Patel|raj.patel@oak.k12.us||" + oak + "|2|2002", @"leo.park|Leo Park|leo.park|201|USA \ Maple Online Academy|1|1005" },
+                Users("UserName, Full_Name, Email_1, Location, School, Category, ExternalID"));
+            Assert.Equal(6, RuleValue(rule, "TotalAdded"));
         }
 
         [Fact]
         public void ARuleThatIsNotDueImportsNothing()
         {
-            using (StandInServer server = new StandInServer(PowerSchool))
-            {
-                Rule(ImportRule.SourceSystemType.PowerSchool, server.Url, "id", PowerSchoolMapping, "'" + DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss") + "'");
-                MqCensusSessionCore session = OpenSession();
-                new PowerSchoolConnector().ImportUsers(session);
-                session.CloseSession();
-                Assert.Empty(server.Requests);
-            }
+            Rule(ImportRule.SourceSystemType.PowerSchool, _powerSchoolUrl, "id", PowerSchoolMapping, "'" + DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss") + "'");
+            MqCensusSessionCore session = OpenSession();
+            new PowerSchoolConnector().ImportUsers(session);
+            session.CloseSession();
+
+            Assert.Empty(_powerSchool.Requests);
             Assert.Empty(Users("nID"));
         }
 

@@ -8,12 +8,12 @@ namespace RecordImporter
 {
     /// <summary>
     /// PowerSchoolDataConverter: the counterpart of MSGraphDataConverter for a page of PowerSchool students or staff:
-    /// a location name becomes the location's ID and an empty Email_1 takes the user name, through the mapped
-    /// fields whose columns the page has (students and staff have different ones).
+    /// a room (home_room) becomes the ID of that room of the page's school and an empty Email_1 takes the user name,
+    /// through the mapped fields whose columns the page has (students and staff have different ones).
     /// </summary>
     class PowerSchoolDataConverter
     {
-        public void ConvertAll(DataTable records, MqCensusSessionCore session, ImportRule rule)
+        public void ConvertAll(DataTable records, MqCensusSessionCore session, ImportRule rule, string school)
         {
             try
             {
@@ -29,7 +29,8 @@ namespace RecordImporter
                             if (locName != "")
                             {
                                 VNLocationCollection locs = new VNLocationCollection(session, session.Projects.GetUsersProject());
-                                VNLocation loc = locs.FirstWithAnyKey(locName);
+                                // The room of the school, as PowerSchoolImporter.AddLocation(school, room) names it: school \ floor (its first character) \ room
+                                VNLocation loc = locs.FirstWithAnyKey(school + @" \ " + locName.Substring(0, 1) + @" \ " + locName);
                                 if (loc != null)
                                 {
                                     locName = loc.ID.ToString();

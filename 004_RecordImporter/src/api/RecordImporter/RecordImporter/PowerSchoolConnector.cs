@@ -29,14 +29,22 @@ namespace RecordImporter
                     MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers. Executing # rules: " + importRules.Count, MqEventLog.EventLogLevel.DeveloperDebug);
                     foreach (var importRule in importRules)
                     {
-                        var userImportRule = new UserImportRule(session, importRule);
-                        string authToken = PowerSchoolAuthentication.GetAccessToken(importRule.ServiceURL, importRule.ClientID, importRule.SecretKey).Result;
-                        if (new PowerSchoolImporter(userImportRule, session, authToken).Import().Wait(MAX_WAITING_IMPORT_USERS_FROM_SCHOOLS))
-                            MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers: Finished importing rule " + importRule.ID, MqEventLog.EventLogLevel.DeveloperDebug);
-                        else
-                            MqEventLog.LogWarning("PowerSchoolConnector.ImportUsers: Timeout exceeded importing rule " + importRule.ID);
+                        // A rule that fails (e.g. its sign-in is refused) is logged; the others run all the same
+                        try
+                        {
+                            var userImportRule = new UserImportRule(session, importRule);
+                            string authToken = PowerSchoolAuthentication.GetAccessToken(importRule.ServiceURL, importRule.ClientID, importRule.SecretKey).Result;
+                            if (new PowerSchoolImporter(userImportRule, session, authToken).Import().Wait(MAX_WAITING_IMPORT_USERS_FROM_SCHOOLS))
+                                MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers: Finished importing rule " + importRule.ID, MqEventLog.EventLogLevel.DeveloperDebug);
+                            else
+                                MqEventLog.LogWarning("PowerSchoolConnector.ImportUsers: Timeout exceeded importing rule " + importRule.ID);
+                        }
+                        catch (Exception e)
+                        {
+                            MqEventLog.LogError("PowerSchoolConnector.ImportUsers, rule " + importRule.ID + ": " + e);
+                        }
+                        mqRuleExecutionSessionCore.SaveImportRules(ImportRulesDTO.ConvertToDto(importRules));
                     }
-                    mqRuleExecutionSessionCore.SaveImportRules(ImportRulesDTO.ConvertToDto(importRules));
                 }
                 else
                 {

@@ -206,7 +206,7 @@ namespace RecordImporter
                                 _importRule.ImpRuleDefinition.AddDefaultValue(MqCenCore.UserAccount.DtsFields.Category, ((int)UserAccount.AccountType.Student).ToString());
 
                                 var dataConverter = new PowerSchoolDataConverter();
-                                dataConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition);
+                                dataConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, GetSchoolFullName(school));
 
                                 _importRule.Import(dataTable);
                             }
@@ -266,7 +266,7 @@ namespace RecordImporter
                                 _importRule.ImpRuleDefinition.AddDefaultValue(MqCenCore.UserAccount.DtsFields.Category, ((int)UserAccount.AccountType.Staff).ToString());
 
                                 var dataConverter = new PowerSchoolDataConverter();
-                                dataConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition);
+                                dataConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, GetSchoolFullName(school));
 
                                 _importRule.Import(dataTable);
                             }
