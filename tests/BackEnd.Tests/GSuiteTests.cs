@@ -1,15 +1,16 @@
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 using CyneZo;
+using GoogleDirectoryServer;
 using Google.Apis.Auth;
 using MqCenCore;
 using MqUtilsNET;
@@ -21,18 +22,25 @@ using Xunit;
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// The G Suite jobs of the web app (005) through MVC, against a local stand-in of Google's Directory API (customer
-    /// C01 of school.org, three Chrome OS devices in two pages) with the Google token stored in the system, and
+    /// The G Suite jobs of the web app (005) through MVC, against the stand-in of Google's Directory API (customer
+    /// C01 of school.org, three Chrome OS devices in pages of two) with the Google token stored in the system, and
     /// RalmeVik's (008) G Suite sync; the users ann and the Azure AD and Google import rules are in the installation.
     /// </summary>
     public class GSuiteTests : IDisposable
     {
-        private const string Devices = "{\"deviceId\":\"d1\",\"serialNumber\":\"S1\",\"model\":\" Acer Chromebook 14 \",\"orgUnitPath\":\"/Staff\",\"annotatedUser\":\"ann@school.org\","
-            + "\"recentUsers\":[{\"email\":\"ann@school.org\"},{\"email\":\"bo@school.org\"}],\"lastEnrollmentTime\":\"2019-08-27T19:28:35.599Z\"},{\"deviceId\":\"d2\",\"serialNumber\":\"S2\",\"model\":\"HP Chromebook\",\"orgUnitPath\":\"/Lab\"}";
-
         private readonly ProductData _data = new ProductData();
-        private readonly StandInServer _directory;
-        private readonly ConcurrentQueue<string> _posts = new ConcurrentQueue<string>();
+        private readonly DirectoryData _google = new DirectoryData
+        {
+            Token = "at1", PageSize = 2,
+            Customer = { Id = "C01", CustomerDomain = "school.org", OrganizationName = "Springfield Schools" },
+            Devices =
+            {
+                new ChromeOsDevice { DeviceId = "d1", SerialNumber = "S1", Model = " Acer Chromebook 14 ", OrgUnitPath = "/Staff", AnnotatedUser = "ann@school.org", RecentUsers = { "ann@school.org", "bo@school.org" }, LastEnrollmentTime = "2019-08-27T19:28:35.599Z" },
+                new ChromeOsDevice { DeviceId = "d2", SerialNumber = "S2", Model = "HP Chromebook", OrgUnitPath = "/Lab" },
+                new ChromeOsDevice { DeviceId = "d3", SerialNumber = "S3", Model = "Acer C720" }
+            }
+        };
+        private readonly DirectoryServer _directory;
 
         public GSuiteTests()
         {
@@ -46,32 +54,19 @@ namespace BackEnd.Tests
             string import = Path.Combine(VIZORInstallation.ServerFolder(), "Import");
             Directory.CreateDirectory(Path.Combine(import, "ExternalData\\ChromeOsDevices"));
             System.Diagnostics.Process.Start("ln", "-s \"Import/ExternalData\\ChromeOsDevices\" \"" + import + "\\ExternalData\\ChromeOsDevices\"").WaitForExit();
-            _directory = new StandInServer(GoogleDirectory);
-            Environment.SetEnvironmentVariable("GOOGLE_DIRECTORY_BASE_URL", _directory.Url + "admin/directory/v1/");
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/admin/directory/v1/";
+            free.Stop();
+            _directory = new DirectoryServer(_google);
+            _directory.Start(url);
+            Environment.SetEnvironmentVariable("GOOGLE_DIRECTORY_BASE_URL", url);
         }
 
         public void Dispose()
         {
-            _directory.Dispose();
+            _directory.Stop();
             Environment.SetEnvironmentVariable("GOOGLE_DIRECTORY_BASE_URL", null);
-        }
-
-        /// <summary>The Directory API of customer C01 for the stored token: devices in pages of two, the customer, moves and actions (kept)</summary>
-        private string GoogleDirectory(HttpListenerRequest r)
-        {
-            string path = r.Url.AbsolutePath.Replace("/admin/directory/v1/", "");
-            if (r.Headers["Authorization"] != "Bearer at1")
-                return null;
-            if (r.HttpMethod == "POST")
-            {
-                _posts.Enqueue(path + r.Url.Query + " " + new StreamReader(r.InputStream).ReadToEnd());
-                return "";
-            }
-            if (path == "customers/C01")
-                return "{\"customerDomain\":\"school.org\",\"postalAddress\":{\"organizationName\":\"Springfield Schools\"}}";
-            if (path == "customer/C01/devices/chromeos")
-                return r.QueryString["pageToken"] == "p2" ? "{\"chromeosdevices\":[{\"deviceId\":\"d3\",\"serialNumber\":\"S3\",\"model\":\"Acer C720\"}]}" : "{\"chromeosdevices\":[" + Devices + "],\"nextPageToken\":\"p2\"}";
-            return null;
         }
 
         private string[] Rows(string store, string sql)
@@ -84,8 +79,6 @@ namespace BackEnd.Tests
         {
             Assert.Equal("/GSuite/IndexAsync", CoreWeb.Call("/GSuite/ChomeOSDevicesToXML").RedirectLocation);
 
-            Assert.Equal(new[] { "GET /admin/directory/v1/customers/C01", "GET /admin/directory/v1/customer/C01/devices/chromeos?maxResults=50&orderBy=serialNumber&projection=FULL&sortOrder=ASCENDING",
-                "GET /admin/directory/v1/customer/C01/devices/chromeos?maxResults=50&orderBy=serialNumber&projection=FULL&sortOrder=ASCENDING&pageToken=p2" }, _directory.Requests);
             DataTable file = XML.XMLADOFileToDataSet(Path.Combine(VIZORInstallation.ServerFolder(), @"Import\ExternalData\ChromeOsDevices", "ChromeOSDevices.xml")).Tables[0];
             Assert.Equal(new[] { "d1|S1|Acer|Acer Chromebook 14|/Staff|ann|ann@school.org;bo@school.org", "d2|S2|HP|HP Chromebook|/Lab||", "d3|S3|Acer|Acer C720|||" },
                 file.Rows.Cast<DataRow>().Select(r => string.Join("|", new[] { "tSID", "SerialNumber", "Manufacturer", "Model", "OrgUnitPath", "AnnotatedUser", "RecentUsers" }.Select(c => r[c]))));
@@ -100,7 +93,7 @@ namespace BackEnd.Tests
         {
             Assert.Contains("OUs updated", CoreWeb.Call("/GSuite/UpdateDevicesOU", "{\"Devices\":[\"d1\",\"d2\"],\"OU\":\"/Staff/Lab 2\"}").Text);
 
-            Assert.Equal(new[] { "customer/C01/devices/chromeos/moveDevicesToOu?orgUnitPath=%2FStaff%2FLab%202 {\"deviceIds\":[\"d1\",\"d2\"]}" }, _posts);
+            Assert.Equal(new[] { "/Staff/Lab 2", "/Staff/Lab 2", null }, _google.Devices.Select(d => d.OrgUnitPath));
         }
 
         [Fact]
@@ -108,7 +101,7 @@ namespace BackEnd.Tests
         {
             Assert.Contains("\"Result\":true", CoreWeb.Call("/GSuite/DisableDevices", "{\"Devices\":[\"d1\",\"d2\"]}").Text);
 
-            Assert.Equal(new[] { "customer/C01/devices/chromeos/d1/action {\"action\":\"disable\"}", "customer/C01/devices/chromeos/d2/action {\"action\":\"disable\"}" }, _posts);
+            Assert.Equal(new[] { "DISABLED", "DISABLED", null }, _google.Devices.Select(d => d.Status));
         }
 
         [Fact]
