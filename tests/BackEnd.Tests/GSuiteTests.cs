@@ -97,9 +97,10 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void EachOfTwoDevicesIsDisabled()
+        public void EachOfTwoDevicesIsDisabledAndAnUnknownOneIsNot()
         {
             Assert.Contains("\"Result\":true", CoreWeb.Call("/GSuite/DisableDevices", "{\"Devices\":[\"d1\",\"d2\"]}").Text);
+            Assert.Contains("\"Result\":false", CoreWeb.Call("/GSuite/DisableDevices", "{\"Devices\":[\"d9\"]}").Text);
 
             Assert.Equal(new[] { "DISABLED", "DISABLED", null }, _google.Devices.Select(d => d.Status));
         }

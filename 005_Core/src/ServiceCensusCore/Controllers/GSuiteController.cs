@@ -160,6 +160,7 @@ namespace ServiceCensusCore.Controllers
             if (response.Result)
             {
                 MqEventLog.LogInformation("Directory Service opened, setting devices:" + request.Devices + " to OU:" + request.OU, MqEventLog.EventLogLevel.elAuditOK);
+                response.Result = false;
 
                 if (client.UpdateDevicesOU(request.Devices, request.OU) == true)
                 {
@@ -195,6 +196,7 @@ namespace ServiceCensusCore.Controllers
             if (response.Result)
             {
                 MqEventLog.LogInformation("Directory Service opened, disabling devices:" + request.Devices, MqEventLog.EventLogLevel.elAuditOK);
+                response.Result = false;
 
                 if (request.Devices.FindAll(d => !client.DisableDevice(d)).Count == 0)
                 {
