@@ -8,30 +8,21 @@
 //   GET <prefix>v1.0/users/<id>/manager                        the user's manager (404 when it has none)
 // A request without a bearer token is refused (401), as Graph does; the token is Azure AD's, which it can't check.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace GraphServer
 {
-    public class Graph
+    public class Graph : JsonServer
     {
-        private readonly JObject _data;
-        private readonly HttpListener _listener = new HttpListener();
-
-        public Graph(JObject data)
+        public Graph(JObject data) : base(data)
         {
-            _data = data;
         }
-
-        /// <summary>The requests it got: method, path and query</summary>
-        public List<string> Requests { get; } = new List<string>();
 
         public static void Main(string[] args)
         {
@@ -42,61 +33,7 @@ namespace GraphServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        /// <summary>The data of a file, its values (dates too) as they are written</summary>
-        public static JObject Read(string file)
-        {
-            return JsonConvert.DeserializeObject<JObject>(File.ReadAllText(file), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-        }
-
-        public void Start(string prefix)
-        {
-            _listener.Prefixes.Add(prefix);
-            _listener.Start();
-            new Thread(Listen) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            _listener.Close();
-        }
-
-        private void Listen()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = _listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                HttpListenerRequest request = context.Request;
-                string line = request.HttpMethod + " " + Uri.UnescapeDataString(request.Url.PathAndQuery);
-                JObject answer;
-                try
-                {
-                    lock (_data)
-                    {
-                        Requests.Add(line);
-                        answer = Answer(request, context.Response);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    answer = Error(context.Response, 500, "generalException", ex.Message);
-                }
-                Console.WriteLine(line + " -> " + context.Response.StatusCode);
-                byte[] body = Encoding.UTF8.GetBytes(answer.ToString());
-                context.Response.ContentType = "application/json; charset=utf-8";
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }
-        }
-
-        private JObject Answer(HttpListenerRequest request, HttpListenerResponse response)
+        protected override JObject Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
             string[] path = request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
             if (!(request.Headers["Authorization"] ?? "").StartsWith("Bearer ") || request.Headers["Authorization"].Length <= 7)
@@ -149,6 +86,11 @@ namespace GraphServer
                 if (property.Name != "manager" && (names == null || names.Contains(property.Name, StringComparer.OrdinalIgnoreCase)))
                     answer.Add(property.Name, property.Value);
             return answer;
+        }
+
+        protected override JObject Failure(HttpListenerResponse response, string message)
+        {
+            return Error(response, 500, "generalException", message);
         }
 
         private static JObject Error(HttpListenerResponse response, int status, string code, string message)

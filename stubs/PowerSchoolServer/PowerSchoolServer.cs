@@ -14,24 +14,18 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace PowerSchoolServer
 {
-    public class PowerSchool
+    public class PowerSchool : JsonServer
     {
-        private readonly JObject _data;
         private readonly HashSet<string> _tokens = new HashSet<string>();
-        private readonly HttpListener _listener = new HttpListener();
 
-        public PowerSchool(JObject data)
+        public PowerSchool(JObject data) : base(data)
         {
-            _data = data;
         }
-
-        /// <summary>The requests it got: method, path and query</summary>
-        public List<string> Requests { get; } = new List<string>();
 
         public static void Main(string[] args)
         {
@@ -42,61 +36,7 @@ namespace PowerSchoolServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        /// <summary>The data of a file, its values (dates too) as they are written</summary>
-        public static JObject Read(string file)
-        {
-            return JsonConvert.DeserializeObject<JObject>(File.ReadAllText(file), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-        }
-
-        public void Start(string prefix)
-        {
-            _listener.Prefixes.Add(prefix);
-            _listener.Start();
-            new Thread(Listen) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            _listener.Close();
-        }
-
-        private void Listen()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = _listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                HttpListenerRequest request = context.Request;
-                string line = request.HttpMethod + " " + Uri.UnescapeDataString(request.Url.PathAndQuery);
-                JObject answer;
-                try
-                {
-                    lock (_data)
-                    {
-                        Requests.Add(line);
-                        answer = Answer(request, context.Response);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    answer = Error(context.Response, 500, ex.Message);
-                }
-                Console.WriteLine(line + " -> " + context.Response.StatusCode);
-                byte[] body = Encoding.UTF8.GetBytes(answer.ToString());
-                context.Response.ContentType = "application/json; charset=utf-8";
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }
-        }
-
-        private JObject Answer(HttpListenerRequest request, HttpListenerResponse response)
+        protected override JObject Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
             string[] path = request.Url.AbsolutePath.Trim('/').Split('/');
             if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/oauth/access_token")
@@ -133,6 +73,11 @@ namespace PowerSchoolServer
             if (items.Length > 0)
                 answer[item] = new JArray(items);
             return new JObject(new JProperty(list, answer));
+        }
+
+        protected override JObject Failure(HttpListenerResponse response, string message)
+        {
+            return Error(response, 500, message);
         }
 
         private static JObject Error(HttpListenerResponse response, int status, string message)
