@@ -3,7 +3,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using CyneZo;
@@ -33,12 +32,9 @@ namespace BackEnd.Tests
             source.ExecuteNonQuery("CREATE TABLE [Computers] ([tSID] NVARCHAR(20), [tName] NVARCHAR(50))");
             source.ExecuteNonQuery("INSERT INTO [Computers] VALUES ('1', 'PC1'), ('2', 'PC2'), ('3', 'PC3')");
 
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            string url = TestData.FreeUrl();
             HttpListener receiver = new HttpListener();
-            receiver.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            receiver.Prefixes.Add(url);
             receiver.Start();
             ConcurrentQueue<string> uploads = new ConcurrentQueue<string>();
             Task.Run(() =>
@@ -51,7 +47,7 @@ namespace BackEnd.Tests
                 }
             });
 
-            AdoXml("MqExportSettings.xml", "nID=\"1\" tValue=\"http://127.0.0.1:" + port + "/upload\"", "nID=\"2\" tValue=\"North\"");
+            AdoXml("MqExportSettings.xml", "nID=\"1\" tValue=\"" + url + "upload\"", "nID=\"2\" tValue=\"North\"");
             AdoXml("MqExportDS.xml", "tName=\"Source\" tLocation=\"" + server + "\"");
             DataTable rules = new DataTable("Rule");
             foreach (string column in new[] { "tSQLSelect", "tSQLFrom", "tTargetPath", "tImportRuleFolder" })

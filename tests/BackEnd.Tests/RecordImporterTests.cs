@@ -5,7 +5,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -39,23 +38,14 @@ namespace BackEnd.Tests
             // The system's users data store (groups, locations): the Users project's database here
             _data.System.ExecuteNonQuery("INSERT INTO [tblDataStores] VALUES (0, " + (int)VNDataStore.DataStoreType.cenUsers + ", 'Users', '.', 0, '', '', 0)");
             _users.ExecuteNonQuery("INSERT INTO [tblGroup] VALUES (1, 'Users'), (2, 'Staff'), (3, 'Aides')");
-            _graph.Start(_graphUrl = FreeUrl());
-            _powerSchool.Start(_powerSchoolUrl = FreeUrl());
+            _graph.Start(_graphUrl = TestData.FreeUrl());
+            _powerSchool.Start(_powerSchoolUrl = TestData.FreeUrl());
         }
 
         public void Dispose()
         {
             _graph.Stop();
             _powerSchool.Stop();
-        }
-
-        private static string FreeUrl()
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
-            return url;
         }
 
         private static MqCensusSessionCore OpenSession()
@@ -232,10 +222,7 @@ namespace BackEnd.Tests
 
         public StandInServer(Func<HttpListenerRequest, string> answer)
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
+            Url = TestData.FreeUrl();
             _listener.Prefixes.Add(Url);
             _listener.Start();
             Task.Run(() =>

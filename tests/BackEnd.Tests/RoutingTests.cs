@@ -1,8 +1,6 @@
 using System;
 using System.Data;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using CyneZo;
 using MqCenCore;
 using ProxyElbetix.Entities;
@@ -37,10 +35,7 @@ namespace BackEnd.Tests
         public RoutingTests()
         {
             _data.Cuentas[0].Movimientos.AddRange(new[] { Move("2025-01-05"), Move("2025-01-09"), Move("2025-02-01"), Move(DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd")) });
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            ServiceResource.BaseURL = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
+            ServiceResource.BaseURL = TestData.FreeUrl();
             ServiceResource.User = "routing";
             ServiceResource.Password = "elbetix";
             SessionResources.Token = null;

@@ -1,6 +1,8 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using CyneZo;
 using MqDBTools404;
@@ -25,6 +27,16 @@ namespace BackEnd.Tests
             while (!File.Exists(Path.Combine(dir, "BackEnd.slnx")))
                 dir = Path.GetDirectoryName(dir);
             return Path.Combine(dir, Path.Combine(parts));
+        }
+
+        /// <summary>The address of a port of this machine that no one listens on: http://127.0.0.1:PORT/</summary>
+        public static string FreeUrl()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            return url;
         }
 
         /// <summary>A row of a data-store list (MqExportDS.xml, the system database's data stores)</summary>
