@@ -11,6 +11,7 @@ using System.Text;
 using Google.Apis.Admin.Directory.directory_v1.Data;
 using Google.Apis.Http;
 using Google.Apis.Services;
+using Google.Apis.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -283,11 +284,11 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
         [JsonProperty("lastEnrollmentTime")]
         public string LastEnrollmentTimeRaw { get; set; }
         [JsonIgnore]
-        public DateTime? LastEnrollmentTime { get; set; }
+        public DateTime? LastEnrollmentTime { get { return Utilities.GetDateTimeFromString(LastEnrollmentTimeRaw); } set { LastEnrollmentTimeRaw = Utilities.GetStringFromDateTime(value); } }
         [JsonProperty("lastSync")]
         public string LastSyncRaw { get; set; }
         [JsonIgnore]
-        public DateTime? LastSync { get; set; }
+        public DateTime? LastSync { get { return Utilities.GetDateTimeFromString(LastSyncRaw); } set { LastSyncRaw = Utilities.GetStringFromDateTime(value); } }
         public string MacAddress { get; set; }
         public string Meid { get; set; }
         public string Model { get; set; }
@@ -302,7 +303,7 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
         [JsonProperty("supportEndDate")]
         public string SupportEndDateRaw { get; set; }
         [JsonIgnore]
-        public DateTime? SupportEndDate { get; set; }
+        public DateTime? SupportEndDate { get { return Utilities.GetDateTimeFromString(SupportEndDateRaw); } set { SupportEndDateRaw = Utilities.GetStringFromDateTime(value); } }
         public bool? WillAutoRenew { get; set; }
     }
 

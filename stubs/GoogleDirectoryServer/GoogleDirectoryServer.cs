@@ -22,7 +22,7 @@ namespace GoogleDirectoryServer
     /// <summary>A Chrome OS device; Status ACTIVE, DISABLED or DEPROVISIONED; RecentUsers the e-mails of its last users</summary>
     public class ChromeOsDevice
     {
-        public string DeviceId, SerialNumber, Model, OrgUnitPath, Status, AnnotatedUser, AnnotatedAssetId, AnnotatedLocation, LastEnrollmentTime;
+        public string DeviceId, SerialNumber, Model, OrgUnitPath, Status, AnnotatedUser, AnnotatedAssetId, AnnotatedLocation, LastEnrollmentTime, LastSync, SupportEndDate;
         public List<string> RecentUsers = new List<string>();
     }
 

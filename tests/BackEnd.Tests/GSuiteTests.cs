@@ -76,6 +76,7 @@ namespace BackEnd.Tests
             DataTable file = XML.XMLADOFileToDataSet(Path.Combine(VIZORInstallation.ServerFolder(), @"Import\ExternalData\ChromeOsDevices", "ChromeOSDevices.xml")).Tables[0];
             Assert.Equal(new[] { "d1|S1|Acer|Acer Chromebook 14|/Staff|ann|ann@school.org;bo@school.org", "d2|S2|HP|HP Chromebook|/Lab||", "d3|S3|Acer|Acer C720|||" },
                 file.Rows.Cast<DataRow>().Select(r => string.Join("|", new[] { "tSID", "SerialNumber", "Manufacturer", "Model", "OrgUnitPath", "AnnotatedUser", "RecentUsers" }.Select(c => r[c]))));
+            Assert.Equal(DateTime.Parse("2019-08-27T19:28:35.599Z").ToShortDateString(), file.Rows[0]["LastEnrollmentTime"]);
             Assert.Equal(new[] { "1|Acer", "2|HP" }, Rows("Inventory", "SELECT nID, tName FROM Manufacturers ORDER BY nID"));
             Assert.Equal(new[] { "Acer Chromebook 14|1", "HP Chromebook|2", "Acer C720|1" }, Rows("Inventory", "SELECT tName, nDependentFieldID FROM Models ORDER BY nID"));
             Assert.Equal(new[] { "/Staff", "/Lab" }, Rows("Inventory", "SELECT tName FROM OrganisationalUnits ORDER BY nID"));
