@@ -7,13 +7,14 @@ namespace MqCenCore
 {
     /// <summary>
     /// VIZORInstallation: the folders of the product's installation, under PelsaVik in the common program files
-    /// (on Mono, where that folder is empty, PelsaVik in the working folder).
+    /// (on Mono, where that folder is empty, PelsaVik in the working folder, as a full path: Mono starts no program whose
+    /// relative path holds a backslash, as DataExport\SCCM).
     /// </summary>
     public static partial class VIZORInstallation
     {
         private static string InstallationFolder()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), "PelsaVik");
+            return Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), "PelsaVik"));
         }
 
         public static string ServerFolder()

@@ -78,6 +78,21 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void SolarWindsWaitsForItsExporterAndImportsTheFileItLeaves()
+        {
+            string folder = Connector(Setting.SolarWindsIntegration, ImportManagerTool.ImportRuleID.SolarWindsWindowsComputerSysInfo, "SolarWinds", 2, 1, null);
+            string exporter = Path.Combine(VIZORInstallation.ToolsFolder(), "DataExport", "Solarwinds");
+            Directory.CreateDirectory(exporter);
+            File.Move(Path.Combine(folder, "SolarWinds_1-100.range.xml"), Path.Combine(exporter, "export.xml"));
+            File.WriteAllText(Path.Combine(exporter, "MqDataExporter.exe"), "#!/bin/sh\nsleep 1; mv \"" + exporter + "/export.xml\" \"" + folder + "/SolarWinds_1-100.range.xml\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + exporter + "/MqDataExporter.exe\"").WaitForExit();
+
+            new ServiceTasksExecuter().ExecuteAll();
+
+            Assert.Equal("PC-SolarWinds,Mac-SolarWinds", Assets());
+        }
+
+        [Fact]
         public void AnIntegrationWithNoIntervalDoesNotRun()
         {
             string folder = Connector(Setting.SCCMIntegration, ImportManagerTool.ImportRuleID.SCCM_WinComputerSysInfo, "SCCM", 0, 1, null);
