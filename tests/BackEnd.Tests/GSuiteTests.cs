@@ -103,18 +103,27 @@ namespace BackEnd.Tests
         [Fact]
         public void AUserThatGoogleOrAzureADSignedInGetsALogonTokenOfTheirAccount()
         {
-            // Google's certificates, as the library keeps them once fetched, sign the ID token
+            // Google's certificates, as the library keeps them once fetched, sign the ID token, for the Google rule's client
+            // when the web app started with the Google sign-in (SYS_GOOGLE_AUTHID 1)
+            _data.ConfigurationItem(ConfigurationItemManager.ConfigurationItemType.Setting, (int)ConfigurationItemManager.Setting.SYS_GOOGLE_AUTHID, "1");
+            new Startup().Configuration(new AppBuilder());
             RSA google = RSA.Create();
             Type verification = typeof(GoogleJsonWebSignature).Assembly.GetType("Google.Apis.Auth.SignedTokenVerification");
             object cache = verification.GetField("s_certificateCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             ((IDictionary)cache.GetType().BaseType.GetField("_cache", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cache))["https://www.googleapis.com/oauth2/v3/certs"] = Activator.CreateInstance(
                 verification.GetNestedType("CertificateCacheBase", BindingFlags.NonPublic).GetNestedType("CachedCertificates", BindingFlags.NonPublic), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { new AsymmetricAlgorithm[] { google }, DateTimeOffset.UtcNow }, null);
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            string jwt = Base64Url("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "." + Base64Url("{\"iss\":\"https://accounts.google.com\",\"sub\":\"g1\",\"email\":\"ann@school.org\",\"aud\":\"gclient\",\"iat\":" + now + ",\"exp\":" + (now + 600) + "}");
-            jwt += "." + Base64Url(google.SignData(Encoding.ASCII.GetBytes(jwt), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            string IdToken(string audience)
+            {
+                string token = Base64Url("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "." + Base64Url("{\"iss\":\"https://accounts.google.com\",\"sub\":\"g1\",\"email\":\"ann@school.org\",\"aud\":\"" + audience + "\",\"iat\":" + now + ",\"exp\":" + (now + 600) + "}");
+                return token + "." + Base64Url(google.SignData(Encoding.ASCII.GetBytes(token), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            }
+            string jwt = IdToken("gclient");
 
             string google1 = CoreWeb.Call("/GSuite/LogOn?id_token=" + jwt).RedirectLocation;
             Assert.Equal("/connect/logon.asp", CoreWeb.Call("/GSuite/LogOn?id_token=" + jwt.Substring(0, jwt.Length - 4) + "AAAA").RedirectLocation);
+            // An ID token that Google issued to another app
+            Assert.Equal("/connect/logon.asp", CoreWeb.Call("/GSuite/LogOn?id_token=" + IdToken("another-client")).RedirectLocation);
 
             _data.ConfigurationItem(ConfigurationItemManager.ConfigurationItemType.Setting, (int)ConfigurationItemManager.Setting.AzureAuth, "1");
             AppBuilder app = new AppBuilder();

@@ -46,9 +46,18 @@ namespace BackEnd.Tests
             return _inventory.ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>().Select(r => r[0]).ToArray();
         }
 
-        private static string Post(string url, string json)
+        private AppBuilder _app;
+        private HttpCookie _signedIn;
+
+        /// <summary>A POST of ana's, signed in with Azure AD</summary>
+        private string Post(string url, string json)
         {
-            return CoreWeb.Call(url, json).Text;
+            if (_app == null)
+            {
+                _app = AzureADSignIn();
+                _signedIn = CoreWeb.SignIn(_app, "/MSAuth/GetUser", "ana").Cookies[0];
+            }
+            return CoreWeb.Call(url, json, _app, cookies: _signedIn).Text;
         }
 
         [Fact]
@@ -136,6 +145,9 @@ namespace BackEnd.Tests
         [Fact]
         public void UpdateFieldsWritesTheValuesIntoTheRecordAndAnswersJSON()
         {
+            // Without a sign-in: 401, and nothing written
+            Assert.Equal(401, CoreWeb.Call("/Resources/UpdateFields", "{\"UserName\":\"ana\",\"ProjectName\":\"Inventory\",\"RecordId\":2,\"fieldValues\":\"3=S2-B\"}").StatusCode);
+            Assert.Equal("S2", _inventory.ExecuteScalar("SELECT [SerialNumber] FROM [Assets] WHERE [nID] = 2"));
             Assert.Equal("{\"Result\":true,\"ErrorCodes\":null}", Post("/Resources/UpdateFields", "{\"UserName\":\"ana\",\"ProjectName\":\"Inventory\",\"RecordId\":2,\"fieldValues\":\"3=S2-B;4=Dell%20Inc\"}"));
             Assert.Equal(new object[] { "S2-B", "Dell Inc" }, _inventory.ExecuteQuery("SELECT [SerialNumber], [Manufacturer] FROM [Assets] WHERE [nID] = 2").Tables[0].Rows[0].ItemArray);
             Assert.Contains("There is no project Nowhere", Post("/Resources/UpdateFields", "{\"UserName\":\"ana\",\"ProjectName\":\"Nowhere\",\"RecordId\":2,\"fieldValues\":\"3=S\"}"));
@@ -152,6 +164,9 @@ namespace BackEnd.Tests
         [Fact]
         public void DeleteBatchDeletesTheRecordsOfTheProjectAndNoneOfAnUnknownOne()
         {
+            // Without a sign-in: 401, and nothing deleted
+            Assert.Equal(401, CoreWeb.Call("/ServiceCore/DeleteBatch", "{\"UserID\":1,\"Project\":1,\"RecordIDs\":[1,3]}").StatusCode);
+            Assert.Equal(new object[] { 1, 2, 3 }, Column("SELECT [nID] FROM [Assets]"));
             Post("/ServiceCore/DeleteBatch", "{\"UserID\":1,\"Project\":1,\"RecordIDs\":[1,3]}");
             Assert.Equal(new object[] { 2 }, Column("SELECT [nID] FROM [Assets]"));
             Assert.Contains("\"Result\":false", Post("/ServiceCore/DeleteBatch", "{\"UserID\":1,\"Project\":99,\"RecordIDs\":[2]}"));

@@ -388,7 +388,7 @@ namespace GSuiteAPI
             bool isValid = false;
             try
             {
-                var tSource = Google.Apis.Auth.GoogleJsonWebSignature.ValidateAsync(token, null, false);
+                var tSource = Google.Apis.Auth.GoogleJsonWebSignature.ValidateAsync(token, new Google.Apis.Auth.GoogleJsonWebSignature.ValidationSettings { Audience = new[] { GlobalVariables.Get(GLOBAL_GOOGLE_CLIENTID) } });
 
                 if (tSource.Wait(10000))
                 {

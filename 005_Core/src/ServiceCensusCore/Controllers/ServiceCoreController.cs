@@ -18,7 +18,7 @@ namespace ServiceCensusCore.Controllers
         const int MAX_RECORDS_LIST = 500;
 
         [Route("Resources/FindRecordsByLocation")]
-        [HttpPost]
+        [HttpPost, Authorize]
         public ActionResult FindRecordsByLocation(Entities.Request.FindIdRequest request)
         {
 
@@ -84,7 +84,7 @@ namespace ServiceCensusCore.Controllers
         }
 
         [Route("Resources/UpdateFields")]
-        [HttpPost]
+        [HttpPost, Authorize]
         public Entities.Common.OperationResult UpdateFields(Entities.RecordFieldsRequest request)
         {
 
@@ -122,7 +122,7 @@ namespace ServiceCensusCore.Controllers
         }
 
         [Route("Resources/GetConfigurationSettings")]
-        [HttpPost]
+        [HttpPost, Authorize]
         public Entities.Common.OperationResult<string> GetConfigurationSettings(Entities.RecordFieldsRequest request)
         {
 
@@ -153,7 +153,7 @@ namespace ServiceCensusCore.Controllers
             return result;
         }
 
-        [HttpPost]
+        [HttpPost, Authorize]
         public Entities.Common.OperationResult<string> DeleteBatch(DtsRecordBatchRequest request)
         {
             Entities.Common.OperationResult<string> result = new Entities.Common.OperationResult<string>();
@@ -176,7 +176,7 @@ namespace ServiceCensusCore.Controllers
             return result;
         }
 
-        [HttpPost]
+        [HttpPost, Authorize]
         public Entities.Common.OperationResult<string> UserConfirmation(DtsRecordBatchRequest request)
         {
             Entities.Common.OperationResult<string> result = new Entities.Common.OperationResult<string>();
