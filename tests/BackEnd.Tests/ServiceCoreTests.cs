@@ -4,12 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Web;
 using CyneZo;
+using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Microsoft.Owin.Security.OAuth;
 using MqCenCore;
 using MqUtilsNET;
 using Owin;
 using ServiceCensusCore;
 using ServiceCensusCore.Controllers;
+using ServiceCensusCore.Models;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -228,6 +230,15 @@ namespace BackEnd.Tests
             Assert.Equal("ana@school.org", CoreWeb.Call("/MSAuth/GetUser", app: app, cookies: cookie).Text);
             Assert.True(CoreWeb.Call("/MSAuth/LogOut", app: app, cookies: cookie).Cookies[cookie.Name].Expires < DateTime.Now);
             Assert.Equal(302, CoreWeb.Call("/MSAuth/GetUser", app: app, cookies: cookie).StatusCode);
+        }
+
+        [Fact]
+        public void ClearingTheAzureADTokenCacheOfAUserKeepsTheTokensOfTheOthers()
+        {
+            foreach (string user in new[] { "ana", "bo" })
+                new AuthenticationContext("https://login.microsoftonline.com/T1", new ADALTokenCache(user)).AcquireTokenAsync("https://graph.microsoft.com", new ClientCredential("aclient", "secret")).Wait();
+            new ADALTokenCache("ana").Clear();
+            Assert.Equal(new[] { "bo" }, ApplicationDbContext.UserTokenCacheList.Select(c => c.webUserUniqueId));
         }
 
         [Fact]

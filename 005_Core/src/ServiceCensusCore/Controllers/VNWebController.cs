@@ -138,9 +138,12 @@ namespace ServiceCensusCore.Controllers
                 string strStoredFieldSQL = "";
 
                 //Review the SQLWeb stored in memory:
-                if (GlobalState.WebFieldSQLs.Exists(x => x.ViewID == view.ID))
+                lock (GlobalState.WebFieldSQLs)
                 {
-                    strStoredFieldSQL = GlobalState.WebFieldSQLs.Find(x => x.ViewID == view.ID).SQL;
+                    if (GlobalState.WebFieldSQLs.Exists(x => x.ViewID == view.ID))
+                    {
+                        strStoredFieldSQL = GlobalState.WebFieldSQLs.Find(x => x.ViewID == view.ID).SQL;
+                    }
                 }
 
 
@@ -155,7 +158,10 @@ namespace ServiceCensusCore.Controllers
                         WebFieldSQL wfsql = new WebFieldSQL();
                         wfsql.ViewID = view.ID;
                         wfsql.SQL = strStoredFieldSQL;
-                        GlobalState.WebFieldSQLs.Add(wfsql);
+                        lock (GlobalState.WebFieldSQLs)
+                        {
+                            GlobalState.WebFieldSQLs.Add(wfsql);
+                        }
                     }
                 }
 
@@ -185,7 +191,7 @@ namespace ServiceCensusCore.Controllers
     public static class GlobalState
     {
 
-        private static List<WebFieldSQL> _sqls;
+        private static List<WebFieldSQL> _sqls = new List<WebFieldSQL>();
 
         public static List<WebFieldSQL> WebFieldSQLs
         {

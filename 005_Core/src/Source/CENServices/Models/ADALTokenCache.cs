@@ -12,12 +12,19 @@ namespace ServiceCensusCore.Models
     {
         private string User;
         private UserTokenCache Cache;
+        private static readonly object CacheListLock = new object();
 
         // constructor
         public ADALTokenCache()
         {
             // Initialise the list
-            ApplicationDbContext.UserTokenCacheList = new List<UserTokenCache>();
+            lock (CacheListLock)
+            {
+                if (ApplicationDbContext.UserTokenCacheList == null)
+                {
+                    ApplicationDbContext.UserTokenCacheList = new List<UserTokenCache>();
+                }
+            }
         }
         public ADALTokenCache(string user)
         {
@@ -26,14 +33,17 @@ namespace ServiceCensusCore.Models
             BeforeAccess = BeforeAccessNotification;
             BeforeWrite = BeforeWriteNotification;
 
-            // Initialise the list
-            if (ApplicationDbContext.UserTokenCacheList == null)
+            lock (CacheListLock)
             {
-                ApplicationDbContext.UserTokenCacheList = new List<UserTokenCache>();
-            }
+                // Initialise the list
+                if (ApplicationDbContext.UserTokenCacheList == null)
+                {
+                    ApplicationDbContext.UserTokenCacheList = new List<UserTokenCache>();
+                }
 
-            // look up the entry in the DB
-            Cache = ApplicationDbContext.UserTokenCacheList.FirstOrDefault(c => c.webUserUniqueId == User);
+                // look up the entry in the DB
+                Cache = ApplicationDbContext.UserTokenCacheList.FirstOrDefault(c => c.webUserUniqueId == User);
+            }
             // place the entry in memory
             this.Deserialize((Cache == null) ? null : Cache.cacheBits);
         }
@@ -42,31 +52,37 @@ namespace ServiceCensusCore.Models
         public override void Clear()
         {
             base.Clear();
-            ApplicationDbContext.UserTokenCacheList.Clear();
+            lock (CacheListLock)
+            {
+                ApplicationDbContext.UserTokenCacheList.RemoveAll(c => c.webUserUniqueId == User);
+            }
         }
 
         // Notification raised before ADAL accesses the cache.
         // This is your chance to update the in-memory copy from the DB, if the in-memory version is stale
         void BeforeAccessNotification(TokenCacheNotificationArgs args)
         {
-            if (Cache == null)
+            lock (CacheListLock)
             {
-                // first time access
-                Cache = ApplicationDbContext.UserTokenCacheList.FirstOrDefault(c => c.webUserUniqueId == User);
-            }
-            else
-            {   // retrieve last write from the DB
-                var status = ApplicationDbContext.UserTokenCacheList
-                .Where(c => c.webUserUniqueId == User)
-                .Select(e => new
+                if (Cache == null)
                 {
-                    LastWrite = e.LastWrite
-                });
-                var latest = status.FirstOrDefault();
-                // if the in-memory copy is older than the persistent copy
-                if (latest != null && latest.LastWrite > Cache.LastWrite)
-                {   // read from from storage
+                    // first time access
                     Cache = ApplicationDbContext.UserTokenCacheList.FirstOrDefault(c => c.webUserUniqueId == User);
+                }
+                else
+                {   // retrieve last write from the DB
+                    var status = ApplicationDbContext.UserTokenCacheList
+                    .Where(c => c.webUserUniqueId == User)
+                    .Select(e => new
+                    {
+                        LastWrite = e.LastWrite
+                    });
+                    var latest = status.FirstOrDefault();
+                    // if the in-memory copy is older than the persistent copy
+                    if (latest != null && latest.LastWrite > Cache.LastWrite)
+                    {   // read from from storage
+                        Cache = ApplicationDbContext.UserTokenCacheList.FirstOrDefault(c => c.webUserUniqueId == User);
+                    }
                 }
             }
             // place the entry in memory
@@ -85,15 +101,18 @@ namespace ServiceCensusCore.Models
                     LastWrite = DateTime.Now
                 };
 
-                if (Cache.UserTokenCacheId == 0)
+                lock (CacheListLock)
                 {
-                    ApplicationDbContext.UserTokenCacheList.RemoveAll(c => c.webUserUniqueId == User);
-                    ApplicationDbContext.UserTokenCacheList.Add(Cache);
-                }
-                else
-                {
-                    ApplicationDbContext.UserTokenCacheList.Remove(Cache);
-                    ApplicationDbContext.UserTokenCacheList.Add(Cache);
+                    if (Cache.UserTokenCacheId == 0)
+                    {
+                        ApplicationDbContext.UserTokenCacheList.RemoveAll(c => c.webUserUniqueId == User);
+                        ApplicationDbContext.UserTokenCacheList.Add(Cache);
+                    }
+                    else
+                    {
+                        ApplicationDbContext.UserTokenCacheList.Remove(Cache);
+                        ApplicationDbContext.UserTokenCacheList.Add(Cache);
+                    }
                 }
 
                 HasStateChanged = false;
