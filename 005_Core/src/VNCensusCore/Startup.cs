@@ -14,10 +14,10 @@ namespace ServiceCensusCore
     {
         public void Configuration(IAppBuilder app)
         {
-            
+            MqCensusSessionCore session = null;
             try
             {
-                MqCensusSessionCore session = new MqCensusSessionCore();
+                session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
                 bool ok = session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER");
@@ -56,6 +56,7 @@ namespace ServiceCensusCore
             catch (Exception exc)
             {
                 MqEventLog.LogError(exc);
+                session?.CloseSession();
             }
 
 

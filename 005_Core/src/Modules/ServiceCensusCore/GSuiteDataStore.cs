@@ -135,9 +135,10 @@ namespace GSuiteAPI
         private string GetTokenFromDB()
         {
             string retVal = "";
+            MqCenCore.MqCensusSessionCore dbSession = null;
 
             try {
-                var dbSession = ServiceCensusCore.CenSessionFactory.CreateNew();
+                dbSession = ServiceCensusCore.CenSessionFactory.CreateNew();
                 // get token 
                 var cfgItem = MqCenCore.ImportRuleCollection.GetFirst<MqCenCore.ImportRule>(MqCenCore.ImportRule.ImportEntityType.ConfigItem, MqCenCore.ImportRule.SourceSystemType.GoogleTokenConfig, dbSession);
                 if (cfgItem != null)
@@ -148,6 +149,7 @@ namespace GSuiteAPI
                 dbSession.CloseSession();
             } catch (Exception ex) {
                 MqUtilsNET.MqEventLog.LogError(ex);
+                dbSession?.CloseSession();
             }
             return retVal;
         }
@@ -155,9 +157,10 @@ namespace GSuiteAPI
         private bool SaveTokenInDB(string token)
         {
             bool retVal = false;
+            MqCenCore.MqCensusSessionCore dbSession = null;
 
             try {
-                var dbSession = ServiceCensusCore.CenSessionFactory.CreateNew();
+                dbSession = ServiceCensusCore.CenSessionFactory.CreateNew();
                 var cfgItem = MqCenCore.ImportRuleCollection.GetFirst<MqCenCore.ImportRule>(MqCenCore.ImportRule.ImportEntityType.ConfigItem, MqCenCore.ImportRule.SourceSystemType.GoogleTokenConfig, dbSession);
                 if (cfgItem != null)
                 {
@@ -169,6 +172,7 @@ namespace GSuiteAPI
                 dbSession.CloseSession();
             } catch (Exception ex) {
                 MqUtilsNET.MqEventLog.LogError(ex);
+                dbSession?.CloseSession();
             }
             return retVal;
         }

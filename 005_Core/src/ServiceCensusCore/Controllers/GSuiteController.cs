@@ -53,11 +53,12 @@ namespace ServiceCensusCore.Controllers
                 Redirect = false,
                 Message = "Problems synchronizing devices. See event log for more information."
             }, JsonRequestBehavior.AllowGet);
+            MqCensusSessionCore session = null;
 
             try
             {
                 MqEventLog.LogInformation("GSuite.ChomeOSDevicesToXML, Starting synchronization with GSuite.", MqEventLog.EventLogLevel.elAuditOK);
-                MqCensusSessionCore session = CenSessionFactory.CreateNew();
+                session = CenSessionFactory.CreateNew();
                 RequestResponseEntities.StandardResponse response = new RequestResponseEntities.StandardResponse()
                 {
                     Result = false,
@@ -89,7 +90,7 @@ namespace ServiceCensusCore.Controllers
             catch (System.Exception e)
             {
                 MqEventLog.LogError(e);
-
+                session?.CloseSession();
             }
 
             return redirectReferrer;
@@ -155,21 +156,27 @@ namespace ServiceCensusCore.Controllers
             MqCensusSessionCore session = CenSessionFactory.CreateNew();
             GSuiteAPI.GSuiteClient client = new GSuiteAPI.GSuiteClient();
 
-            response = await client.OpenDirectoryService(session, this);
-
-            if (response.Result)
+            try
             {
-                MqEventLog.LogInformation("Directory Service opened, setting devices:" + request.Devices + " to OU:" + request.OU, MqEventLog.EventLogLevel.elAuditOK);
-                response.Result = false;
+                response = await client.OpenDirectoryService(session, this);
 
-                if (client.UpdateDevicesOU(request.Devices, request.OU) == true)
+                if (response.Result)
                 {
-                    response.Result = true;
-                    response.Redirect = "";
-                    response.Message = "OUs updated";
+                    MqEventLog.LogInformation("Directory Service opened, setting devices:" + request.Devices + " to OU:" + request.OU, MqEventLog.EventLogLevel.elAuditOK);
+                    response.Result = false;
+
+                    if (client.UpdateDevicesOU(request.Devices, request.OU) == true)
+                    {
+                        response.Result = true;
+                        response.Redirect = "";
+                        response.Message = "OUs updated";
+                    }
                 }
             }
-            session.CloseSession();
+            finally
+            {
+                session.CloseSession();
+            }
             return response;
         }
 
@@ -191,21 +198,27 @@ namespace ServiceCensusCore.Controllers
             MqCensusSessionCore session = CenSessionFactory.CreateNew();
             GSuiteAPI.GSuiteClient client = new GSuiteAPI.GSuiteClient();
 
-            response = await client.OpenDirectoryService(session, this);
-
-            if (response.Result)
+            try
             {
-                MqEventLog.LogInformation("Directory Service opened, disabling devices:" + request.Devices, MqEventLog.EventLogLevel.elAuditOK);
-                response.Result = false;
+                response = await client.OpenDirectoryService(session, this);
 
-                if (request.Devices.FindAll(d => !client.DisableDevice(d)).Count == 0)
+                if (response.Result)
                 {
-                    response.Result = true;
-                    response.Redirect = "";
-                    response.Message = "OUs updated";
+                    MqEventLog.LogInformation("Directory Service opened, disabling devices:" + request.Devices, MqEventLog.EventLogLevel.elAuditOK);
+                    response.Result = false;
+
+                    if (request.Devices.FindAll(d => !client.DisableDevice(d)).Count == 0)
+                    {
+                        response.Result = true;
+                        response.Redirect = "";
+                        response.Message = "OUs updated";
+                    }
                 }
             }
-            session.CloseSession();
+            finally
+            {
+                session.CloseSession();
+            }
             return response;
         }
 

@@ -24,11 +24,12 @@ namespace ServiceCensusCore.Controllers
 
             Entities.Common.OperationResult<Entities.Response.FindIdResponse> result = new Entities.Common.OperationResult<Entities.Response.FindIdResponse>();
             Dictionary<string, string> processedRecordIDs = new Dictionary<string, string>();
+            MqCensusSessionCore session = null;
             try
             {
                 if (request.Validate().IsOk)
                 {
-                    MqCensusSessionCore session = new MqCensusSessionCore();
+                    session = new MqCensusSessionCore();
 
                     VNLogonInfoFile vnLif = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
@@ -72,6 +73,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                session?.CloseSession();
                 result.Result = false;
                 result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.ExceptionId, ex.Message);
             }
@@ -89,11 +91,12 @@ namespace ServiceCensusCore.Controllers
         {
 
             Entities.Common.OperationResult result = new Entities.Common.OperationResult();
+            MqCensusSessionCore session = null;
             try
             {
                 if (request.Validate().IsOk)
                 {
-                    MqCensusSessionCore session = new MqCensusSessionCore();
+                    session = new MqCensusSessionCore();
 
                     VNLogonInfoFile vnLif = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
@@ -115,6 +118,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                session?.CloseSession();
                 result.Result = false;
                 result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.ExceptionId, ex.Message);
             }
@@ -127,11 +131,12 @@ namespace ServiceCensusCore.Controllers
         {
 
             Entities.Common.OperationResult<string> result = new Entities.Common.OperationResult<string>();
+            MqCensusSessionCore session = null;
             try
             {
                 if (request.Validate().IsOk)
                 {
-                    MqCensusSessionCore session = CenSessionFactory.CreateNew(); ;
+                    session = CenSessionFactory.CreateNew(); ;
                     VNProject proj = session.OpenProject(request.ProjectName);
                     FieldValueCollection fvc = new FieldValueCollection(proj);
                     DtsRecord rec = proj.Records.GetRecord(request.RecordId);
@@ -146,6 +151,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                session?.CloseSession();
                 result.Result = false;
                 result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.ExceptionId, ex.Message);
             }
@@ -157,10 +163,11 @@ namespace ServiceCensusCore.Controllers
         public Entities.Common.OperationResult<string> DeleteBatch(DtsRecordBatchRequest request)
         {
             Entities.Common.OperationResult<string> result = new Entities.Common.OperationResult<string>();
+            MqCensusSessionCore session = null;
             try
             {
                 MqEventLog.LogInformation("ServiceCoreController.DeleteBatch, Deleting records from Project:" + request.Project + "\n Deleted by user:" + request.UserID + "\nRecords to delete:" + request.RecordIDs, MqEventLog.EventLogLevel.elAuditOK);
-                MqCensusSessionCore session = CenSessionFactory.CreateNew(); ;
+                session = CenSessionFactory.CreateNew(); ;
                 VNProject proj = session.OpenProject(request.Project);
                 proj.Records.Delete(request.RecordIDs);
 
@@ -169,6 +176,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                session?.CloseSession();
                 result.Result = false;
                 result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.ExceptionId, ex.Message);
             }
@@ -181,10 +189,11 @@ namespace ServiceCensusCore.Controllers
         {
             Entities.Common.OperationResult<string> result = new Entities.Common.OperationResult<string>();
 
+            MqCensusSessionCore session = null;
             try
             {
                 MqEventLog.LogInformation("ServiceCoreController.UserConfirmation, Confirming records of Project:" + request.Project + " by user:" + request.UserID + "\nRecords to confirm:" + request.RecordIDs, MqEventLog.EventLogLevel.elAuditOK);
-                MqCensusSessionCore session = CenSessionFactory.CreateNew(); ;
+                session = CenSessionFactory.CreateNew(); ;
                 VNProject proj = session.OpenProject(request.Project);
 
                 if (proj.TemplateID == VNProject.ProjTemplate.ptInventory)
@@ -201,6 +210,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                session?.CloseSession();
                 result.Result = false;
                 result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.ExceptionId, ex.Message);
             }
@@ -213,10 +223,11 @@ namespace ServiceCensusCore.Controllers
         {
             string result = "";
 
+            MqCensusSessionCore session = null;
             try
             {
                 MqEventLog.LogInformation("ServiceCoreController.GetList, Getting list for Project:" + project + "\nRequest:" + request.ToString(), MqEventLog.EventLogLevel.elAuditOK);
-                MqCensusSessionCore session = CenSessionFactory.CreateNew();
+                session = CenSessionFactory.CreateNew();
                 VNProject proj = session.OpenProject(project);
                 if (proj.Queries.Exists(request.QueryID))
                 {
@@ -239,6 +250,8 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                session?.CloseSession();
+                Response.StatusCode = 500;
                 result = ex.Message;
             }
 

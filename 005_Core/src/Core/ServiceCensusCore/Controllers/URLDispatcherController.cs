@@ -23,6 +23,7 @@ namespace ServiceCensusCore.Controllers
         {
             string s4SQLURL = "";
             string sRetURL = "";
+            MqCensusSessionCore sessionCore = null;
 
             try
             {
@@ -34,7 +35,7 @@ namespace ServiceCensusCore.Controllers
                     string token = Token.Get(Request);
                     if (token != "")
                     {
-                        MqCensusSessionCore sessionCore = new MqCensusSessionCore();
+                        sessionCore = new MqCensusSessionCore();
                         VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                         if (sessionCore.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_TICKET_PLACEHOLDER"))
                         {
@@ -109,6 +110,10 @@ namespace ServiceCensusCore.Controllers
             catch (Exception exc)
             {
                 MqEventLog.LogError(exc);
+            }
+            finally
+            {
+                sessionCore?.CloseSession();
             }
 
             if (s4SQLURL == "")
