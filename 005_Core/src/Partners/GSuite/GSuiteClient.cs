@@ -101,6 +101,7 @@ namespace GSuiteAPI
                             devices = new List<ChromeOsDevice>();
                             while (response != null)
                             {
+                                if (response.Chromeosdevices == null) response.Chromeosdevices = new List<ChromeOsDevice>();
                                 devices.AddRange(response.Chromeosdevices);
                                 total += response.Chromeosdevices.Count;
                                 MqEventLog.LogInformation(@"GSuiteClient.GetChromeOsDevices, Getting " + response.Chromeosdevices.Count + " in one query page " + pageNo + ". from a running total of " + total + " devices, for customer ID:" + _customerID, MqEventLog.EventLogLevel.ApiTrace);
@@ -117,7 +118,7 @@ namespace GSuiteAPI
                             }
                         }
                     }
-                    MqEventLog.LogInformation(@"GSuiteClient.GetChromeOsDevices, Got list for customer ID:" + _customerID + ", total items: " + devices.Count, MqEventLog.EventLogLevel.ApiTrace);
+                    MqEventLog.LogInformation(@"GSuiteClient.GetChromeOsDevices, Got list for customer ID:" + _customerID + ", total items: " + devices?.Count, MqEventLog.EventLogLevel.ApiTrace);
                 }
                 else
                 {
@@ -127,6 +128,7 @@ namespace GSuiteAPI
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
             return devices;
         }
@@ -412,7 +414,7 @@ namespace GSuiteAPI
         {
             bool action = false;
 
-            MqEventLog.LogInformation(@"Directory Service opened, setting devices:"+ devices[0]+ " to OU:"+newOU+ "\nCount:"+ devices.Count, MqEventLog.EventLogLevel.ApiTrace);
+            MqEventLog.LogInformation(@"Directory Service opened, setting devices:"+ devices.FirstOrDefault()+ " to OU:"+newOU+ "\nCount:"+ devices.Count, MqEventLog.EventLogLevel.ApiTrace);
             try
             {
                 ChromeOsMoveDevicesToOu updateRequest = new ChromeOsMoveDevicesToOu();
