@@ -414,7 +414,7 @@ namespace GSuiteAPI
         {
             bool action = false;
 
-            MqEventLog.LogInformation(@"Directory Service opened, setting devices:"+ devices.FirstOrDefault()+ " to OU:"+newOU+ "\nCount:"+ devices.Count, MqEventLog.EventLogLevel.ApiTrace);
+            MqEventLog.LogInformation(@"Directory Service opened, setting devices:"+ devices?.FirstOrDefault()+ " to OU:"+newOU+ "\nCount:"+ devices?.Count, MqEventLog.EventLogLevel.ApiTrace);
             try
             {
                 ChromeOsMoveDevicesToOu updateRequest = new ChromeOsMoveDevicesToOu();
