@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CyneZo;
 using MqUtilsNET;
 using Xunit;
@@ -44,6 +46,19 @@ namespace BackEnd.Tests
             Assert.Equal("Green", ds.GetRow(new SQLStatement(SQLStatement.StatementType.Select) { Select = "tName", From = "[Colors]", Where = "nID = 2" }).Get("tName"));
             Assert.Null(ds.GetRow(new SQLStatement(SQLStatement.StatementType.Select) { Select = "tName", From = "[Colors]", Where = "nID = 9" }));
             Assert.Equal(0, ds.ExecuteQuery("SELECT * FROM [NoSuchTable]").Tables.Count);
+            Assert.Null(ds.ExecuteScalarList("SELECT nID FROM [NoSuchTable]", ",", ""));
+            SQLStatementBuilder missing = new SQLStatementBuilder();
+            missing.Select("nID", "NoSuchTable");
+            Assert.Null(ds.Execute_GetIDs(missing));
+
+            SQLStatementBuilder named = new SQLStatementBuilder();
+            named.Select("nID", "Colors");
+            named.AddINCondition("tName", new List<string> { "Red", "Blue", "Robin's Egg" });
+            named.AddINCondition("nID", new List<string> { "1", "3" });
+            Assert.Equal(new[] { 1, 3 }, ds.Execute_GetIDs(named));
+
+            SQLStatement grouped = new SQLStatement(SQLStatement.StatementType.Select) { Select = "COUNT(*)", From = "[Colors]", GroupBy = "fActive", Union = "SELECT 0" };
+            Assert.Equal(new[] { 0, 1, 2 }, ds.Execute_GetIDs(grouped).OrderBy(id => id));
         }
 
         [Fact]
@@ -64,7 +79,16 @@ namespace BackEnd.Tests
 
             SQLStatementBuilder update = new SQLStatementBuilder();
             update.Start_Update("Colors");
-            update.AddUpdateSet("dAdded", new DateTime(2024, 5, 6, 7, 8, 9));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");     // time separator '.'
+            try
+            {
+                update.AddUpdateSet("dAdded", new DateTime(2024, 5, 6, 7, 8, 9));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             update.AddUpdateSet("tName");
             update.AddEqualCondition("nID", 3);
             ds.ExecuteNonQuery(update);
@@ -116,6 +140,7 @@ namespace BackEnd.Tests
             Assert.Equal(8, fields.GetFirstField("Owner").ID);
             Assert.Equal(3, fields.GetFirstField("Owner", TableRelationshipType.RelationshipType1_1Table, new[] { 3, 8 }).ID);
             Assert.Null(fields.GetField("pnnothing", false));
+            Assert.Equal(0, fields.GetField(5).ChoiceValues.GetID("Red"));     // its choice table is not defined
         }
 
         [Fact]

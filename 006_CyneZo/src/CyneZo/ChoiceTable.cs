@@ -215,12 +215,16 @@ namespace CyneZo
         }
 
         /// <summary>
-        /// Returns the ID of the specified choice name.
+        /// Returns the ID of the specified choice name, or 0 when there is none.
         /// </summary>
         public int GetID(string sChoiceName)
         {
             MqEventLog.LogWarning("Is null m_oMqLookupValueCol:" + (m_oMqLookupValueCol == null).ToString());
             int startValue = 0;
+            if (m_oMqLookupValueCol == null)
+            {
+                return 0;
+            }
             return m_oMqLookupValueCol.GetFirstIDFromName(ref sChoiceName, ref startValue);
         }
 

@@ -492,7 +492,7 @@ namespace CyneZo
             set
             {
                 _select = value;
-                if (!_select.Trim().StartsWith("SELECT ".Trim()))
+                if (!_select.Trim().StartsWith("SELECT ".Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     _select = "SELECT " + _select;
                 }
@@ -512,7 +512,7 @@ namespace CyneZo
             set
             {
                 _from = value;
-                if (!_from.Trim().StartsWith(" FROM ".Trim()))
+                if (!_from.Trim().StartsWith(" FROM ".Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     _from = " FROM " + _from;
                 }
@@ -562,7 +562,7 @@ namespace CyneZo
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _orderBy = value;
-                    if (!_orderBy.Trim().StartsWith(" ORDER BY ".Trim()))
+                    if (!_orderBy.Trim().StartsWith(" ORDER BY ".Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         _orderBy = " ORDER BY " + _orderBy;
                     }
@@ -588,7 +588,7 @@ namespace CyneZo
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _groupBy = value;
-                    if (!_groupBy.Trim().StartsWith(" GROUP BY ".Trim()))
+                    if (!_groupBy.Trim().StartsWith(" GROUP BY ".Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         _groupBy = " GROUP BY " + _groupBy;
                     }
@@ -612,7 +612,7 @@ namespace CyneZo
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _union = value;
-                    if (!_union.Trim().StartsWith(" UNION ".Trim()))
+                    if (!_union.Trim().StartsWith(" UNION ".Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         _union = " UNION " + _union;
                     }
@@ -651,8 +651,8 @@ namespace CyneZo
                 _strSQLStatement += "\n" + this.From;
 
                 _strSQLStatement += "\n" + this.Where;
-                _strSQLStatement += "\n" + this.Union;
                 _strSQLStatement += "\n" + this.GroupBy;
+                _strSQLStatement += "\n" + this.Union;
                 _strSQLStatement += "\n" + this.OrderBy;
 
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using MqUtilsNET;
@@ -79,6 +80,10 @@ namespace CyneZo
 				for (var i = 0; i < values.Count; i++)
 				{
 					var value = values[i];
+					if (!decimal.TryParse(value, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _))
+					{
+						value = value.Replace("'", "''").SurroundSingleQuote();
+					}
 					if (i == values.Count - 1)
 					{
 						inCondition = inCondition + value;
@@ -420,7 +425,7 @@ namespace CyneZo
         private string FormatDate(DateTime value)
         {
             var dateFormat = "yyyy-MM-dd HH:mm:ss";
-            var sVal = value.ToString(dateFormat);
+            var sVal = value.ToString(dateFormat, CultureInfo.InvariantCulture);
             return "{ts '%1' }".Replace("%1", sVal);
         }
 

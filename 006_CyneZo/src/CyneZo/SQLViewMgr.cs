@@ -65,10 +65,18 @@ namespace CyneZo
 
         }
 
-        public void ReCreate(string viewName, string sqlOfView)
+        /// <summary>
+        /// Drops the view [viewName] and creates it again; returns false when the old view could not be dropped or the new one is not there.
+        /// </summary>
+        public bool ReCreate(string viewName, string sqlOfView)
         {
             Delete(viewName);
+            if (ExistsInDB(viewName))
+            {
+                return false;
+            }
             Create(viewName, sqlOfView);
+            return ExistsInDB(viewName);
         }
 
         private static string EscapeName(string viewName)

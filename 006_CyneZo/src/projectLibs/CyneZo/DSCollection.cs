@@ -180,6 +180,10 @@ namespace CyneZo
     public string ExecuteScalarList(string sSQL, string sValDelimiter, string sValWrapChar)
     {
       DataSet rsValues = this.ExecuteQuery(sSQL);
+      if (rsValues.Tables.Count == 0)
+      {
+        return null;
+      }
       string sList = VNDataSet.ToCSV(rsValues.Tables[0], false, sValDelimiter, "", sValWrapChar);
       return sList.EndsWith(sValDelimiter) ? sList.Substring(0, sList.Length - sValDelimiter.Length) : sList;
     }
@@ -196,7 +200,7 @@ namespace CyneZo
     {
       DataSet rsData = ExecuteQuery(sql);
       int[] vIDs = null;
-      if(rsData.Tables[0].Rows.Count>0)
+      if(rsData.Tables.Count>0 && rsData.Tables[0].Rows.Count>0)
       {
         vIDs = new int[rsData.Tables[0].Rows.Count];
 
@@ -610,6 +614,10 @@ namespace CyneZo
             , uniqueField
             , excludeColumns
             , out comparisonResults);
+        }
+        else
+        {
+          comparisonResults.IDsNotFound = rowIDsToCompare;
         }
       }
     }
