@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Linq;
 using CyneZo;
@@ -91,14 +92,20 @@ namespace MqCenCore
         /// <summary>The first location (by ID) whose full name or short name is the key; null when there is none</summary>
         public VNLocation FirstWithAnyKey(string key)
         {
-            DataTable found = Store(_session).ExecuteQuery("SELECT [nID], [tShortName], [nLevel] FROM [tblLocation] WHERE [tName] = " + Quote(key)
+            DataTable found = Store(_session).ExecuteQuery("SELECT [nID], [tName], [tShortName], [nLevel] FROM [tblLocation] WHERE [tName] = " + Quote(key)
                 + " OR [tShortName] = " + Quote(key) + " ORDER BY [nID]").Tables[0];
             if (found.Rows.Count == 0)
                 return null;
+            // The names of its levels above its own, from its full name
+            string[] names = MqCenUtils.IfNull(found.Rows[0]["tName"]).Split(new[] { @" \ " }, StringSplitOptions.None);
             return new VNLocation(_session, MqCenUtils.IfNullL(found.Rows[0]["nID"]))
             {
                 ShortName = MqCenUtils.IfNull(found.Rows[0]["tShortName"]),
-                Level = (Role.Level)MqCenUtils.IfNullL(found.Rows[0]["nLevel"])
+                Level = (Role.Level)MqCenUtils.IfNullL(found.Rows[0]["nLevel"]),
+                Country = names.Length > 1 ? names[0] : null,
+                City = names.Length > 2 ? names[1] : null,
+                Building = names.Length > 3 ? names[2] : null,
+                Floor = names.Length > 4 ? names[3] : null
             };
         }
     }

@@ -162,6 +162,19 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "ann.lee", "bob.ray" }, Members("Users"));
         }
 
+        [Fact]
+        public void ALocationFoundByItsShortNameKnowsTheLevelsAboveItAndIsNotAddedAgain()
+        {
+            _users.ExecuteNonQuery(@"INSERT INTO [tblLocation] VALUES (1, 'USA', 'USA', 1), (2, 'USA \ Springfield', 'Springfield', 2), (3, 'USA \ Springfield \ Lincoln High', 'Lincoln High', 3)");
+            MqCensusSessionCore session = OpenSession();
+            VNLocation school = new VNLocationCollection(session, null).FirstWithAnyKey("Lincoln High");
+
+            Assert.Equal(@"USA \ Springfield", school.GetLocationName((int)Role.Level.SiteCity));
+            Assert.Equal(3, school.Add());
+            session.CloseSession();
+            Assert.Equal(3, _users.ExecuteScalar("SELECT COUNT(*) FROM [tblLocation]"));
+        }
+
         public class Geo { public string City { get; set; } }
         public class Address { public string Street { get; set; } public Geo Location { get; set; } }
         public class Person { public string Name { get; set; } public Address Home { get; set; } }
