@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using CyneZo;
 using MqCenCore;
@@ -105,7 +106,7 @@ namespace MqRulesNET
 
         private static string Date(DateTime date)
         {
-            return "'" + date.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+            return "'" + date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
         }
 
         private string RecentlySeen(string where)

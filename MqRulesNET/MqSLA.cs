@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using CyneZo;
 using MqCenCore;
@@ -93,7 +94,7 @@ namespace MqRulesNET
                 {
                     if (_engine != null && !_engine.Running)
                         return;
-                    string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                    string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     SQLStatementBuilder action = new SQLStatementBuilder();
                     action.Start_Insert("tblActions");
                     action.AddInsertField("nID", new DBTable(store, "tblActions").GetMax("nID", "") + 1);

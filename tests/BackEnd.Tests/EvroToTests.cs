@@ -1,9 +1,11 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using CyneZo;
 using EvroTo;
 using MqCenCore;
+using MqRulesNET;
 using MqUtilsNET;
 using Xunit;
 
@@ -83,6 +85,31 @@ namespace BackEnd.Tests
                 Assert.Equal(0, MqCenUtils.IfNullL(withoutFeature.ExecuteScalar("SELECT COUNT(*) FROM [tblActions]")) + MqCenUtils.IfNullL(withoutFeature.ExecuteScalar("SELECT COUNT(*) FROM [tblSLAEscalations]")));
                 Assert.Equal(0, service.Stops);
             }
+        }
+
+        [Fact]
+        public void AnEscalationUnderAnotherCalendarIsDueNow()
+        {
+            VNDataStore desk = AssetsUnderSLA(11, "Desk");
+            MqCensusSessionCore session = new MqCensusSessionCore();
+            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            Assert.True(session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
+            VNProject project = session.OpenProject(11);
+            MqSLACol slas = new MqSLACol(session, project);
+            slas.Load();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+                slas.Get(1).DoEscalation(session, project);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                session.CloseSession();
+            }
+
+            Assert.Equal(DateTime.Now.Year, MqCenUtils.IfNullDate(desk.ExecuteScalar("SELECT [dDue] FROM [tblActions]")).Year);
         }
     }
 }

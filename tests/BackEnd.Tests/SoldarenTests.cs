@@ -1,8 +1,11 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CyneZo;
 using MqCenCore;
+using MqRulesNET;
 using MqUtilsNET;
 using SoldaRen;
 using Xunit;
@@ -60,6 +63,29 @@ namespace BackEnd.Tests
             {
                 Assert.Contains("Running E-mail Integration process against e-mail [" + address + "], which is part of project [Mail]", log);
                 Assert.Contains("MqMessageReader.GetMessages, The mailbox of " + address + " could not be read: GetUidls: the component is not unlocked", log);
+            }
+        }
+
+        [Fact]
+        public void AMailSeenUnderAnotherCalendarOrTimeSeparatorKeepsItsDate()
+        {
+            MqCensusSessionCore session = new MqCensusSessionCore();
+            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            Assert.True(session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
+            IMqMailIntegration support = new MqMailIntegrationManager(session, session.OpenProject(10)).GetMailIntegrations().GetItem(1);
+            DateTime received = new DateTime(2025, 1, 2, 10, 30, 0);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+                support.LogEmailAsRecentlySeen(received, "a1", true);
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
+                Assert.Equal(received, support.GetOldestRecentlySeenEmailDate(received.AddDays(-1)));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                session.CloseSession();
             }
         }
 
