@@ -76,7 +76,8 @@ namespace ProxyElbetix.Entities
 
         public ValidationResult ValidateRequest()
         {
-            return new ValidationResult().Require(numeroDeCuenta, "numeroDeCuenta");
+            // Without a first date, PrepareRequest counts it back from the last one
+            return new ValidationResult().Require(numeroDeCuenta, "numeroDeCuenta").RequireDate(string.IsNullOrEmpty(fechaInicial) ? fechaFinal : null, "fechaFinal");
         }
 
         /// <summary>Fills the dates left out: up to today, from 30 days before the last date</summary>

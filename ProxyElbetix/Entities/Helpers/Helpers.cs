@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using MqUtilsNET;
 
 namespace ProxyElbetix.Entities.Helpers
@@ -27,6 +28,14 @@ namespace ProxyElbetix.Entities.Helpers
             int number;
             if (!int.TryParse(value, out number))
                 Messages += "El campo " + field + " debe ser un numero. ";
+            return this;
+        }
+
+        public ValidationResult RequireDate(string value, string field)
+        {
+            DateTime date;
+            if (!string.IsNullOrEmpty(value) && !DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+                Messages += "El campo " + field + " debe ser una fecha (yyyy-MM-dd). ";
             return this;
         }
     }
