@@ -12,12 +12,14 @@ namespace MqDBTools404
         private string _database;
         private string _login;
         private string _password;
+        private bool _useNetworkAuthentication;
 
         /// <summary>Logs in to the server itself as administrator</summary>
         public bool LogInSA(ref string caption, ref string server, ref bool useNetworkAuthentication)
         {
             _server = server;
             _database = null;
+            _useNetworkAuthentication = useNetworkAuthentication;
             return Test();
         }
 
@@ -59,7 +61,7 @@ namespace MqDBTools404
         private OleDbConnection Open()
         {
             OleDbConnection connection = new OleDbConnection("Provider=SQLOLEDB;Data Source=" + _server
-                + (_database == null ? "" : ";Initial Catalog=" + _database + ";User ID=" + _login + ";Password=" + _password));
+                + (_database == null ? (_useNetworkAuthentication ? ";Integrated Security=SSPI" : "") : ";Initial Catalog=" + _database + ";User ID=" + _login + ";Password=" + _password));
             connection.Open();
             return connection;
         }
