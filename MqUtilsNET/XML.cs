@@ -123,7 +123,7 @@ namespace MqUtilsNET
                 writer.WriteEndElement();
                 writer.WriteEndElement();
                 writer.WriteStartElement("rs", "data", NS_ROWSET);
-                if (recordset.RecordCount > 0)
+                if (recordset.RecordCount > 0 || !recordset.EOF)
                 {
                     for (recordset.MoveFirst(); !recordset.EOF; recordset.MoveNext())
                     {
