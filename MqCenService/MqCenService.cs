@@ -30,7 +30,16 @@ namespace MqCenService
             {
                 MqEventLog.LogInformation("MqCenService.OnStart, Starting the service threads", MqEventLog.EventLogLevel.Informational);
                 foreach (IMqServiceThread thread in _threads)
-                    thread.OnStart(this);
+                {
+                    try
+                    {
+                        thread.OnStart(this);
+                    }
+                    catch (Exception ex)
+                    {
+                        MqEventLog.LogError(ex);
+                    }
+                }
             }
             catch (Exception ex)
             {
