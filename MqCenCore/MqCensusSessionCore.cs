@@ -104,6 +104,8 @@ namespace MqCenCore
         {
             MqDBTools404.CMqDataStoreCollection stores = new MqDBTools404.CMqDataStoreCollection();
             DataSet rows = _systemDataStore.ExecuteQuery("SELECT * FROM [tblDataStores] WHERE [nProjectID] IN (0, " + projectId + ") ORDER BY [nProjectID] DESC");
+            if (rows.Tables.Count == 0)
+                throw new MqException("The data stores of project " + projectId + " could not be read");
             foreach (DataRow row in rows.Tables[0].Rows)
             {
                 row["tLocation"] = Path.Combine(_systemFolder, MqCenUtils.IfNull(row["tLocation"]));
