@@ -207,5 +207,13 @@ namespace BackEnd.Tests
             Assert.Equal("0000", _routing.OnlyRepositioningCard(new ReportLostCardRequest { numeroDeCuenta = "5002" }).RespuestaWsCCReposicionTarjeta.Resultado);
             Assert.Equal(new[] { "Inactiva", "************5003" }, new[] { Card("5002").EstatusTarjeta, Card("5002").NumeroTarjeta });
         }
+
+        [Fact]
+        public void AReplacementTheBankCannotBeReachedForFails()
+        {
+            _routing.GetToken();
+            _bank.Stop();
+            Assert.ThrowsAny<Exception>(() => _routing.RepositioningCard(new CancellRepositionCardRequest { numeroDeCuenta = "5003", idMotivoCancelacionTarjeta = "38" }));
+        }
     }
 }

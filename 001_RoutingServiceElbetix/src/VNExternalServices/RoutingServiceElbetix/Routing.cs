@@ -1233,6 +1233,7 @@ namespace RoutingServiceElbetix
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
 
             return response;
@@ -1368,6 +1369,7 @@ namespace RoutingServiceElbetix
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
 
             return response;
