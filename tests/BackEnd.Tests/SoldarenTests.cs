@@ -78,5 +78,17 @@ namespace BackEnd.Tests
                 Assert.Contains("MqMessageReader.GetTotalMessagesInMailbox, The mailbox of " + address + " could not be read: CheckMail: the component is not unlocked", log);
             }
         }
+
+        [Fact]
+        public void WithoutAPollIntervalTheMailboxesAreReadEveryTwoMinutes()
+        {
+            _data.Store("Settings").ExecuteNonQuery("DELETE FROM [ConfigurationItems]");
+            MqPopEngine engine = new MqPopEngine();
+            engine.OnStart(new EvroToTests.ServiceControl());
+            Assert.True(EvroToTests.Until(() => File.Exists(_log) && File.ReadAllText(_log).Contains("The mailbox of sales@example.com")));
+            System.Threading.Thread.Sleep(1000);
+            engine.OnStop();
+            Assert.Single(File.ReadAllLines(_log).Where(line => line.Contains("Process all projects")));
+        }
     }
 }

@@ -141,6 +141,7 @@ namespace SoldaRen
 					}
 					catch (System.Exception ex)
 					{
+						MqEventLog.LogError(ex);
 					}
 				}
 			}
@@ -392,7 +393,7 @@ namespace SoldaRen
 			}
 			catch (MqException ex)
 			{
-
+				MqEventLog.LogError(ex);
 			}
 			catch (System.Exception e)
 			{
@@ -745,8 +746,14 @@ namespace SoldaRen
 						{
 							_fileStream = new FileStream(currentMimeFilename, FileMode.CreateNew);
 							var binWriter = new BinaryWriter(_fileStream);
-							binWriter.Write((byte[])chilkatEmail.GetRelatedData(i));
-							binWriter.Close();
+							try
+							{
+								binWriter.Write((byte[])chilkatEmail.GetRelatedData(i));
+							}
+							finally
+							{
+								binWriter.Close();
+							}
 							l_strMsg = l_strMsg + "(ConvertToMqEMail): " + currentMimeFilename + " created successfully" + Environment.NewLine;
 						}
 						else
@@ -941,7 +948,8 @@ namespace SoldaRen
 
 				_session = new MqCensusSessionCore(cenApp);
                 int intregritySetting = MqCenUtils.IfNullL(_session.Settings.GetSettingValue(ConfigurationItemManager.Setting.PopServiceInterval));
-                serviceFrequency = new TimeSpan(0, intregritySetting, 0);
+                if (intregritySetting > 0)
+                    serviceFrequency = new TimeSpan(0, intregritySetting, 0);
 
 				bolResult = nn;
 			}
@@ -1048,6 +1056,7 @@ namespace SoldaRen
 					}
 					catch (System.Exception ex)
 					{
+						MqEventLog.LogError(ex);
 					}
 				}
 			}
