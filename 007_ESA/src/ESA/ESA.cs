@@ -29,8 +29,8 @@ namespace VNExtConnector
                 DataSet sysDS = XML.XMLADOFileToDataSet(Path.Combine(appPath, FILE_DATASTORES), XML.Encoding.Unicode);
                 if (sysDS != null && sysDS.Tables.Count > 0)
                 {
-                    VNDataStore dsSource = new VNDataStore(sysDS.Tables[0].Rows[0]);
-                    DataTable rules = ExtSystemQueryRule.GetFromFile(appPath, dsSource);
+                    VNDataStore dsSource = sysDS.Tables[0].Rows.Count > 0 ? new VNDataStore(sysDS.Tables[0].Rows[0]) : null;
+                    DataTable rules = dsSource == null ? null : ExtSystemQueryRule.GetFromFile(appPath, dsSource);
 
                     if (rules != null && sysDS != null && sysDS.Tables.Count > 0)
                     {
