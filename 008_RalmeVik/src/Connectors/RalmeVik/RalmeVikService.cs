@@ -13,6 +13,7 @@ namespace RalmeVik
         private const int INTEGRATIONS_CHECK_INTERVAL_MINUTES = 1;
         private System.ComponentModel.IContainer components = null;
         private static System.Timers.Timer timer = new System.Timers.Timer();
+        private static bool stopped = false;
 
         [StructLayout(LayoutKind.Sequential)]
         public struct ServiceStatus
@@ -69,6 +70,7 @@ namespace RalmeVik
                 serviceStatus.dwWaitHint = 100000;
                 SetServiceStatus(this.ServiceHandle, ref serviceStatus);
 
+                stopped = false;
                 timer = new System.Timers.Timer(60000);// 60000 milliseconds = 1 minute
                 timer.Elapsed += new ElapsedEventHandler(ExecuteAllIntegrations);
 
@@ -92,7 +94,8 @@ namespace RalmeVik
             ServiceTasksExecuter scheduleAll = new ServiceTasksExecuter();
             scheduleAll.ExecuteAll();
 
-            timer.Start();
+            if (!stopped)
+                timer.Start();
         }
 
         /// <summary>
@@ -109,6 +112,7 @@ namespace RalmeVik
                 SetServiceStatus(this.ServiceHandle, ref serviceStatus);
 
                 //Stop timer
+                stopped = true;
                 timer.Stop();
 
                 // Update the service state to Stopped.

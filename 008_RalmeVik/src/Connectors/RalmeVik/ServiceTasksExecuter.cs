@@ -22,6 +22,7 @@ namespace RalmeVik
         /// </summary>
         public void ExecuteAll()
         {
+            MqCensusSessionCore session = null;
             try
             {
                 if (!_isRunning)
@@ -32,7 +33,7 @@ namespace RalmeVik
                     // Check for application setup settings
                     RunSetupTasks();
 
-                    MqCensusSessionCore session = new MqCensusSessionCore();
+                    session = new MqCensusSessionCore();
                     VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                     if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                     {
@@ -77,6 +78,8 @@ namespace RalmeVik
             catch (Exception exp)
             {
                 MqEventLog.LogError(exp);
+                if (session != null)
+                    session.CloseSession();
                 _isRunning = false;
             }
         }
