@@ -73,6 +73,7 @@ namespace EvroTo
         /// </summary>
         private void StartEvaluator()
         {
+            MqCensusSessionCore session = null;
             try
             {
                 MqEventLog.LogInformation("MqEvaluatorEngine.StartEvaluator Starting", MqEventLog.EventLogLevel.DEBUG);
@@ -83,7 +84,7 @@ namespace EvroTo
                     
                     // Retrieve session info 
                     profiler.Start("InitializeCensus");
-                    MqCensusSessionCore session = new MqCensusSessionCore();
+                    session = new MqCensusSessionCore();
 
                     VNLogonInfoFile logonParams = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                     MqEventLog.LogInformation("MqEvaluatorEngine.StartEvaluator Opening trusted session.", MqEventLog.EventLogLevel.DEBUG);
@@ -181,6 +182,8 @@ namespace EvroTo
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                if (session != null)
+                    session.CloseSession();
 
                 // If an exception occurs, stop the service
                 service.StopService();
