@@ -60,11 +60,11 @@ namespace MqCenService
             }
         }
 
-        /// <summary>Asks for the service to stop (mono-service then calls OnStop)</summary>
+        /// <summary>Asks for the service to stop (mono-service then calls OnStop), on a thread of its own: OnStop waits for the thread that asks</summary>
         public void StopService()
         {
             MqEventLog.LogWarning("MqCenService.StopService, A service thread stopped the service");
-            Stop();
+            new System.Threading.Thread(Stop).Start();
         }
     }
 }
