@@ -127,6 +127,33 @@ namespace BackEnd.Tests
             Assert.Equal(6, RuleValue(rule, "TotalAdded"));
         }
 
+        /// <summary>A PowerSchool server with one school (no address) and its student leo.park (no schedule setup), no staff; each list's next page is the given answer</summary>
+        private static StandInServer OneSchoolPowerSchool(string nextPage)
+        {
+            return new StandInServer(r => r.Url.AbsolutePath == "/oauth/access_token" ? "{\"access_token\":\"t1\"}" : r.QueryString["page"] != "1" ? nextPage
+                : r.Url.AbsolutePath.EndsWith("/school") ? "{\"schools\":{\"school\":[{\"id\":\"3\",\"name\":\"Maple\"}]}}"
+                : r.Url.AbsolutePath.EndsWith("/student") ? "{\"students\":{\"student\":[{\"id\":\"1005\",\"student_username\":\"leo.park\"}]}}" : "");
+        }
+
+        [Fact]
+        public void PowerSchoolImportEndsAtAnEmptyPageAndARuleWhoseImportFailsStaysDue()
+        {
+            using (StandInServer emptyPages = OneSchoolPowerSchool(""), failingPages = OneSchoolPowerSchool(null))
+            {
+                int ended = Rule(ImportRule.SourceSystemType.PowerSchool, emptyPages.Url, "id", PowerSchoolMapping);
+                int failed = Rule(ImportRule.SourceSystemType.PowerSchool, failingPages.Url, "id", PowerSchoolMapping);
+                MqCensusSessionCore session = OpenSession();
+                Assert.True(Task.Run(() => new PowerSchoolConnector().ImportUsers(session)).Wait(TimeSpan.FromSeconds(60)));
+
+                Assert.Equal(new[] { @"leo.park|USA \ Maple|1|1005" }, Users("UserName, School, Category, ExternalID"));
+                // The second server answers its second page of schools 404: that rule's import failed, so it runs again
+                List<ImportRule> rules = ImportRuleCollection.Load<ImportRule>(ImportRule.ImportEntityType.UserEntity, ImportRule.SourceSystemType.PowerSchool, session);
+                Assert.False(rules.Single(r => r.ID == ended).ShouldExecute());
+                Assert.True(rules.Single(r => r.ID == failed).ShouldExecute());
+                session.CloseSession();
+            }
+        }
+
         [Fact]
         public void ARuleThatIsNotDueImportsNothing()
         {
@@ -179,6 +206,22 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "|Ann|1 Main St|Springfield", "|Bob|2 Elm St|" }, table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => v.IfNull()))));
         }
 
+        public class Pupil { public string Name { get; set; } public int Grade { get; set; } public DateTime Born { get; set; } public List<string> Rooms { get; set; }
+            public List<int> Marks { get; set; } public Pupil Buddy { get; set; } public Geo Home { get; set; } }
+
+        [Fact]
+        public void DataTableConverterKeepsNumbersDatesAndListsAsValues()
+        {
+            DateTime born = new DateTime(2009, 4, 2);
+            DataTable table = new DataTableConverter(true).Convert(new List<Pupil>
+            {
+                new Pupil { Name = "Amy", Grade = 10, Born = born, Rooms = new List<string> { "101", "102" }, Marks = new List<int> { 7 }, Home = new Geo { City = "Springfield" } }
+            });
+
+            Assert.Equal(new[] { "tSID", "Name", "Grade", "Born", "Rooms", "Marks", "Buddy", "Home.City" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new[] { "|Amy|10|" + born.ToShortDateString() + "|101|||Springfield" }, table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => v.IfNull()))));
+        }
+
         public class Device { public string Id { get; set; } public string Model { get; set; } public List<string> Macs { get; set; } public int Slots { get; set; } }
 
         /// <summary>Writes a device's Model, encoded, into the Manufacturer field too, as 005's GoogleDataConverter does</summary>
@@ -208,7 +251,15 @@ namespace BackEnd.Tests
             string model = Converter.RemoveSpecialCharacters("HP & Co");
             Assert.Equal(new[] { model + "||d1|" + model + "|aa:bb|4", "||d2|||0" }, file.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => v.IfNull()))));
         }
+        [Fact]
+        public void ConverterMergesTheGivenFieldsIntoTheTSID()
+        {
+            new Converter(null).ConvertToVNXML(new List<Device> { new Device { Id = "d1", Slots = 4 }, new Device { Id = "d2" } }, null, _data.Root, "Merged.xml", new[] { "Id", "Slots" }, "tSID", "_");
+
+            Assert.Equal(new[] { "d1_4", "d2_0" }, XML.XMLADOFileToDataSet(Path.Combine(_data.Root, "Merged.xml")).Tables[0].Rows.Cast<DataRow>().Select(r => r["tSID"]));
+        }
     }
+
 
     /// <summary>
     /// A local stand-in of an outside HTTP server on 127.0.0.1 (a free port): answers each request with the JSON

@@ -52,6 +52,21 @@ namespace RecordImporter
                 if (sourceCollectionObjects != null)
                 {
                     recordset = this.ObjectsToRecordset<T>(sourceCollectionObjects, additionalFields);
+                    if (mergeToSID != null && recordset != null)
+                    {
+                        for (recordset.MoveFirst(); !recordset.EOF; recordset.MoveNext())
+                        {
+                            string tSidValue = "";
+                            foreach (string field in mergeToSID)
+                            {
+                                if (!string.IsNullOrEmpty(tSidValue))
+                                    tSidValue += tSIDFieldsDelimiter;
+                                tSidValue += recordset.Fields[field].Value;
+                            }
+                            recordset.Fields[tSIDFieldName].Value = tSidValue;
+                            recordset.Update(Type.Missing, Type.Missing);
+                        }
+                    }
                     recordset.RecordsetToADOXML(outputFilePath);
                 }
             }
@@ -284,7 +299,7 @@ namespace RecordImporter
             string newValue = string.Empty;
             if (((System.Collections.IList)value).Count > 0)
             {
-                var firstObject = ((IEnumerable<object>)(property.GetValue(obj))).FirstOrDefault();
+                var firstObject = ((System.Collections.IList)value)[0];
                 if (TryCast<string>(firstObject, out newValue))
                 {
                     newValue = firstObject.ToString();

@@ -83,7 +83,7 @@ namespace RecordImporter
         {
             foreach (var property in props)
             {
-                if (property.PropertyType != typeof(string) && _getRecursiveProperties)
+                if (IsRecursedInto(property))
                 {
                     PropertyInfo[] propsOfProp = property.PropertyType.GetProperties();
                     if (propsOfProp != null)
@@ -150,7 +150,7 @@ namespace RecordImporter
             if (((System.Collections.IList)value).Count > 0)
             {
                 string newValue = string.Empty;
-                var firstObject = ((IEnumerable<object>)(property.GetValue(obj))).FirstOrDefault();
+                var firstObject = ((System.Collections.IList)value)[0];
                 if (TryCast<string>(firstObject, out newValue) && FieldExists(row, colName))
                 {
                     row[colName] = firstObject.ToString();
@@ -186,7 +186,7 @@ namespace RecordImporter
             foreach (var property in props)
             {
                 MqEventLog.LogInformation("SetDataStructure - " + property.Name + " " + property.PropertyType.ToString(), MqEventLog.EventLogLevel.DEBUG);
-                if (property.PropertyType != typeof(String) && _getRecursiveProperties)
+                if (IsRecursedInto(property))
                 {
                     PropertyInfo[] propsOfProp = property.PropertyType.GetProperties();
                     if (propsOfProp != null && propsOfProp.Length > 0)
@@ -213,6 +213,13 @@ namespace RecordImporter
                 }
             }
             return props;
+        }
+
+        /// <summary>In recursive mode, whether a property's own properties are columns in place of its value: a class that is no string, list or the type of the property's owner</summary>
+        private bool IsRecursedInto(PropertyInfo property)
+        {
+            return _getRecursiveProperties && property.PropertyType.IsClass && property.PropertyType != property.ReflectedType
+                && !typeof(System.Collections.IEnumerable).IsAssignableFrom(property.PropertyType);
         }
 
         private bool IsList(object value)

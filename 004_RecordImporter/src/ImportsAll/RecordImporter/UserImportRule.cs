@@ -322,8 +322,11 @@ namespace RecordImporter
                     if (m != null)
                     {
                         field = project.Fields.GetField(m.FieldID);
-                        strings[i] = field.ID + "=" + VNString.PropStringEncode(record[column.ColumnName].ToString());
-                        i++;
+                        if (field != null)
+                        {
+                            strings[i] = field.ID + "=" + VNString.PropStringEncode(record[column.ColumnName].ToString());
+                            i++;
+                        }
                     }
                 }
             }

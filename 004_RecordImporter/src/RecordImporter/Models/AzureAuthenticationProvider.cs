@@ -43,7 +43,7 @@ namespace RecordImporter.Models
         public override void Clear()
         {
             base.Clear();
-            ApplicationDbContext.UserTokenCacheList.Clear();
+            ApplicationDbContext.UserTokenCacheList.RemoveAll(c => c.webUserUniqueId == User);
         }
 
         // Notification raised before ADAL accesses the cache.

@@ -67,6 +67,10 @@ namespace RecordImporter
                                 boolMoreRecords = false;
                             }
                         }
+                        else
+                        {
+                            boolMoreRecords = false;
+                        }
                     }
                     else
                     {
@@ -194,7 +198,7 @@ namespace RecordImporter
 
                                 foreach (PowerSchoolStudentDetail studentDetail in studentDetails)
                                 {
-                                    AddLocation(school, studentDetail.schedule_setup.home_room);
+                                    AddLocation(school, studentDetail.schedule_setup?.home_room);
                                 }
 
                                 _importRule.ImpRuleDefinition.TotalToImport += studentDetails.Count;
@@ -215,14 +219,16 @@ namespace RecordImporter
                                 boolMoreRecords = false;
                             }
                         }
+                        else
+                        {
+                            boolMoreRecords = false;
+                        }
                     }
                     else
                     {
                         throw new Exception(studentResponse.StatusCode.ToString());
                     }
                 }
-
-                recordImporterManager.FinalizeImport();
             }
             catch (Exception e)
             {
@@ -275,6 +281,10 @@ namespace RecordImporter
                                 boolMoreRecords = false;
                             }
                         }
+                        else
+                        {
+                            boolMoreRecords = false;
+                        }
                     }
                     else
                     {
@@ -282,8 +292,6 @@ namespace RecordImporter
                     }
 
                 }
-
-                recordImporterManager.FinalizeImport();
             }
             catch (Exception e)
             {
