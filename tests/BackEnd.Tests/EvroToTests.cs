@@ -91,9 +91,7 @@ namespace BackEnd.Tests
         public void AnEscalationUnderAnotherCalendarIsDueNow()
         {
             VNDataStore desk = AssetsUnderSLA(11, "Desk");
-            MqCensusSessionCore session = new MqCensusSessionCore();
-            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            Assert.True(session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
+            MqCensusSessionCore session = ProductData.OpenSession();
             VNProject project = session.OpenProject(11);
             MqSLACol slas = new MqSLACol(session, project);
             slas.Load();

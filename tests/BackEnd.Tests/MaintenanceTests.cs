@@ -34,14 +34,6 @@ namespace BackEnd.Tests
                 ProductData.Schema("MqCenCore", "Licensing.sql"), ProductData.Schema("MqCenCore", "Actions.sql"));
         }
 
-        private static MqCensusSessionCore OpenSession()
-        {
-            MqCensusSessionCore session = new MqCensusSessionCore();
-            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            Assert.True(session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
-            return session;
-        }
-
         private static string Date(DateTime date)
         {
             return date.ToString("yyyy-MM-dd HH:mm:ss");
@@ -59,7 +51,7 @@ namespace BackEnd.Tests
             _inventory.ExecuteNonQuery("INSERT INTO [Assets] ([nID], [Name], [Asset_Type], [Cost]) VALUES "
                 + "(1, 'PC1', 1, NULL), (2, 'PC2', 1, 999), (3, 'Cable1', 2, NULL), (4, 'Chair', NULL, NULL)");
 
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             new AssetMaintenance(session).SetAssetTypeCost();
             session.CloseSession();
 
@@ -74,7 +66,7 @@ namespace BackEnd.Tests
                 + "(1, 'PC1', '2024-03-01 10:00:00', NULL), (2, 'PC2', '2024-03-01 10:00:00', '2024-01-15 09:00:00'), "
                 + "(3, 'PC3', '2024-03-01 10:00:00', '2024-04-01 08:00:00'), (4, 'PC4', NULL, NULL)");
 
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             new AssetMaintenance(session).AutoSetLastAudit();
             session.CloseSession();
 
@@ -108,7 +100,7 @@ namespace BackEnd.Tests
         {
             InstallationsAndInstances(null);
 
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             ReconcileInstallations(session);
             session.CloseSession();
 
@@ -123,7 +115,7 @@ namespace BackEnd.Tests
         {
             InstallationsAndInstances(Date(DateTime.Now.AddMinutes(-10)));
 
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             ReconcileInstallations(session);
             session.CloseSession();
 
@@ -137,7 +129,7 @@ namespace BackEnd.Tests
             _inventory.ExecuteNonQuery("INSERT INTO [Assets] ([nID], [Name], [Cost]) VALUES (1, 'PC1', 1200.5), (2, 'Monitor', 300), (3, 'Cable', NULL)");
             string transactions = "SELECT [nProjectID] || ':' || [nRecordID] || ':' || [cAmount] FROM [tblMoneyTransactions] ORDER BY [nID]";
 
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             new MoneyTransactionMonitor().Process(session);
             new MoneyTransactionMonitor().Process(session);
             Assert.Equal(new object[] { "1:1:1200.5", "1:2:300" }, Column(_data.System, transactions));
@@ -158,7 +150,7 @@ namespace BackEnd.Tests
                     + "(1, 'vizor@example.com', 'desk@example.com', 'SLA breached', 'Call 12 is late', '" + Date(DateTime.Now.AddHours(-1)) + "'), "
                     + "(2, 'vizor@example.com', 'desk@example.com', 'SLA due tomorrow', 'Call 13', '" + Date(DateTime.Now.AddDays(1)) + "')");
 
-                MqCensusSessionCore session = OpenSession();
+                MqCensusSessionCore session = ProductData.OpenSession();
                 new MqHRITActionExec.MqHRITActionExec().ExecuteActions(session);
                 new MqHRITActionExec.MqHRITActionExec().ExecuteActions(session);
                 session.CloseSession();

@@ -36,6 +36,15 @@ namespace BackEnd.Tests
             AddProject(1, "Inventory", VNProject.ProjTemplate.ptInventory, Schema("MqCenCore", "Inventory.sql"));
         }
 
+        /// <summary>The trusted session that the services open with the installation's logon file</summary>
+        public static MqCensusSessionCore OpenSession()
+        {
+            MqCensusSessionCore session = new MqCensusSessionCore();
+            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            Assert.True(session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
+            return session;
+        }
+
         public static string Schema(string part, string file)
         {
             return TestData.RepoFile(part, "Schema", file);

@@ -48,14 +48,6 @@ namespace BackEnd.Tests
             _powerSchool.Stop();
         }
 
-        private static MqCensusSessionCore OpenSession()
-        {
-            MqCensusSessionCore session = new MqCensusSessionCore();
-            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            Assert.True(session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
-            return session;
-        }
-
         /// <summary>A user import rule (a configuration item of the Settings project), due unless it ran lastRun</summary>
         private int Rule(ImportRule.SourceSystemType source, string serviceURL, string uniqueFields, string mappedFields, string lastRun = "NULL", string secret = "ps-s3cret")
         {
@@ -90,7 +82,7 @@ namespace BackEnd.Tests
             int rule = Rule(ImportRule.SourceSystemType.MicrosoftAzure, "https://login.microsoftonline.com/{0}", "Id", "1=UserPrincipalName;3=GivenName;5=Surname;6=Mail;7=OfficeLocation;8=Manager;9=Id");
             _data.Store("ImportSettings").ExecuteNonQuery("INSERT INTO [tblImp_MappingGroup] VALUES (" + rule + ", 'Staff', 2), (" + rule + ", 'Teachers'' Aides', 3)");
             Environment.SetEnvironmentVariable("GRAPH_BASE_URL", _graphUrl + "v1.0");
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             new MSGraphImporter().GetUsers(session);
             session.CloseSession();
             Environment.SetEnvironmentVariable("GRAPH_BASE_URL", null);
@@ -112,7 +104,7 @@ namespace BackEnd.Tests
         {
             Rule(ImportRule.SourceSystemType.PowerSchool, _powerSchoolUrl, "id", PowerSchoolMapping, secret: "wrong");
             int rule = Rule(ImportRule.SourceSystemType.PowerSchool, _powerSchoolUrl, "id", PowerSchoolMapping);
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             new PowerSchoolConnector().ImportUsers(session);
             session.CloseSession();
 
@@ -142,7 +134,7 @@ namespace BackEnd.Tests
             {
                 int ended = Rule(ImportRule.SourceSystemType.PowerSchool, emptyPages.Url, "id", PowerSchoolMapping);
                 int failed = Rule(ImportRule.SourceSystemType.PowerSchool, failingPages.Url, "id", PowerSchoolMapping);
-                MqCensusSessionCore session = OpenSession();
+                MqCensusSessionCore session = ProductData.OpenSession();
                 Assert.True(Task.Run(() => new PowerSchoolConnector().ImportUsers(session)).Wait(TimeSpan.FromSeconds(60)));
 
                 Assert.Equal(new[] { @"leo.park|USA \ Maple|1|1005" }, Users("UserName, School, Category, ExternalID"));
@@ -158,7 +150,7 @@ namespace BackEnd.Tests
         public void ARuleThatIsNotDueImportsNothing()
         {
             Rule(ImportRule.SourceSystemType.PowerSchool, _powerSchoolUrl, "id", PowerSchoolMapping, "'" + DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss") + "'");
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             new PowerSchoolConnector().ImportUsers(session);
             session.CloseSession();
 
@@ -179,7 +171,7 @@ namespace BackEnd.Tests
             records.Rows.Add("ann.lee", "Ann", "Lee", "ann@school.org", "g-1");
             records.Rows.Add("bob.ray", "Bob", "Ray", "bob@school.org", "g-2");
 
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             ImportRule importRule = ImportRuleCollection.Load<ImportRule>(ImportRule.ImportEntityType.UserEntity, ImportRule.SourceSystemType.MicrosoftAzure, session).Single();
             new UserImportRule(session, importRule).Import(records);
             session.CloseSession();
@@ -193,7 +185,7 @@ namespace BackEnd.Tests
         public void ALocationFoundByItsShortNameKnowsTheLevelsAboveItAndIsNotAddedAgain()
         {
             _users.ExecuteNonQuery(@"INSERT INTO [tblLocation] VALUES (1, 'USA', 'USA', 1), (2, 'USA \ Springfield', 'Springfield', 2), (3, 'USA \ Springfield \ Lincoln High', 'Lincoln High', 3)");
-            MqCensusSessionCore session = OpenSession();
+            MqCensusSessionCore session = ProductData.OpenSession();
             VNLocation school = new VNLocationCollection(session, null).FirstWithAnyKey("Lincoln High");
 
             Assert.Equal(@"USA \ Springfield", school.GetLocationName((int)Role.Level.SiteCity));
@@ -272,7 +264,6 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "d1_4", "d2_0" }, XML.XMLADOFileToDataSet(Path.Combine(_data.Root, "Merged.xml")).Tables[0].Rows.Cast<DataRow>().Select(r => r["tSID"]));
         }
     }
-
 
     /// <summary>
     /// A local stand-in of an outside HTTP server on 127.0.0.1 (a free port): answers each request with the JSON

@@ -69,9 +69,7 @@ namespace BackEnd.Tests
         [Fact]
         public void AMailSeenUnderAnotherCalendarOrTimeSeparatorKeepsItsDate()
         {
-            MqCensusSessionCore session = new MqCensusSessionCore();
-            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            Assert.True(session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
+            MqCensusSessionCore session = ProductData.OpenSession();
             IMqMailIntegration support = new MqMailIntegrationManager(session, session.OpenProject(10)).GetMailIntegrations().GetItem(1);
             DateTime received = new DateTime(2025, 1, 2, 10, 30, 0);
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
