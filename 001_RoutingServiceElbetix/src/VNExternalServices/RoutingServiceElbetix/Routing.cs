@@ -158,7 +158,7 @@ namespace RoutingServiceElbetix
                                 {
                                     IdCliente = SampleCustomer.ExternalID,
                                     IdProspecto = SampleCustomer.ExternalID,
-                                    Resultado = "0",
+                                    Resultado = WS_RESULT_NO_ERR,
                                     MensajeResultado = ""
                                 }
                             };
@@ -173,7 +173,7 @@ namespace RoutingServiceElbetix
                     {
                         RespuestaWsCCAutenticacionFaseUno = new RespuestaWsCCAutenticacionFaseUno()
                         {
-                            Resultado = "1",
+                            Resultado = WS_RESULT_GENERAL_ERR,
                             MensajeResultado = validation.Messages
                         }
                     };
@@ -378,7 +378,7 @@ namespace RoutingServiceElbetix
                             {
                                 RespuestaWsCCValidaRespuestaPreguntaSecreta = new RespuestaWsCCValidaRespuestaPreguntaSecreta()
                                 {
-                                    Resultado = "0",
+                                    Resultado = WS_RESULT_NO_ERR,
                                     Valida = WS_RESULT_YES,
                                 }
                             };
@@ -701,7 +701,7 @@ namespace RoutingServiceElbetix
                     {
                         RespuestaWsCCConsultaTransacciones = new RespuestaWsCCConsultaTransacciones()
                         {
-                            Resultado = "1",
+                            Resultado = WS_RESULT_GENERAL_ERR,
                             MensajeResultado = data.ValidateRequest().Messages,
                             Transacciones = new Transacciones()
                             {
