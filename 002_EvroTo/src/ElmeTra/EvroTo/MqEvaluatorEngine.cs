@@ -166,7 +166,7 @@ namespace EvroTo
                         // Sleep for MaxSleepTime (miliseconds) if the TimeSpan is higher, else wait less
                         // until frequency time has been reached.
                         double difference = _evaluatorFrequency.Subtract(time).TotalMilliseconds;
-                        if (difference <= (double)Constants.MaxSleepTime)
+                        if (difference <= Constants.MaxSleepTime)
                             Thread.Sleep((int)difference);
                         else
                             Thread.Sleep(Constants.MaxSleepTime);
