@@ -509,7 +509,7 @@ namespace SoldaRen
 
 				var strCodes = new ASCIIEncoding().GetBytes(strBody);
 				// Now loop through all of the ASCII values, looking for INVALID ones...
-				for (i = 0; i <= Information.UBound((Array)strCodes, 1); i++)
+				for (i = 0; i <= Information.UBound(strCodes, 1); i++)
 				{
 					if (strCodes[i] >= 1 & strCodes[i] <= 8 | strCodes[i] == 11 | strCodes[i] == 12 | strCodes[i] >= 14 & strCodes[i] <= 31)
 					{
@@ -942,7 +942,7 @@ namespace SoldaRen
 				objCensusSession.Authenticate = true;
 
 				cenApp = (IMqCenApp)objCensusSession;
-				localObject = (String)strMQPath;
+				localObject = strMQPath;
 
 				var nn = cenApp.OpenSession(ref strAdminUser, ref strAdminPassword, ref localObject, ref adminUser);
 
