@@ -848,13 +848,11 @@ namespace SoldaRen
 
 		private string GetFormattedMessage(System.Exception e, string strAddMsg)
 		{
-			string functionReturnValue = default;
 			var sb = new StringBuilder();
 			sb.Append(e.Message);
 			sb.Append(strAddMsg);
 			sb.Append(e.StackTrace);
-			functionReturnValue = sb.ToString();
-			return functionReturnValue;
+			return sb.ToString();
 		}
 
 		public bool InitializeChilkatManager()
