@@ -942,14 +942,14 @@ namespace SoldaRen
 				cenApp = (IMqCenApp)objCensusSession;
 				localObject = strMQPath;
 
-				var nn = cenApp.OpenSession(ref strAdminUser, ref strAdminPassword, ref localObject, ref adminUser);
+				var sessionOpened = cenApp.OpenSession(ref strAdminUser, ref strAdminPassword, ref localObject, ref adminUser);
 
 				_session = new MqCensusSessionCore(cenApp);
-                int intregritySetting = MqCenUtils.IfNullL(_session.Settings.GetSettingValue(ConfigurationItemManager.Setting.PopServiceInterval));
-                if (intregritySetting > 0)
-                    serviceFrequency = new TimeSpan(0, intregritySetting, 0);
+                int popServiceInterval = MqCenUtils.IfNullL(_session.Settings.GetSettingValue(ConfigurationItemManager.Setting.PopServiceInterval));
+                if (popServiceInterval > 0)
+                    serviceFrequency = new TimeSpan(0, popServiceInterval, 0);
 
-				bolResult = nn;
+				bolResult = sessionOpened;
 			}
 			catch (System.Exception e)
 			{
