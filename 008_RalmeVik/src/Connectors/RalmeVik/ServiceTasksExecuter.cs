@@ -140,11 +140,11 @@ namespace RalmeVik
             {
                 if (session != null)
                 {
-                    SCCMConnector sccnConnect = new SCCMConnector(session);
-                    if (sccnConnect.IsEnabled)
+                    SCCMConnector sccmConnect = new SCCMConnector(session);
+                    if (sccmConnect.IsEnabled)
                     {
-                        sccnConnect.GetDataFromSource();
-                        sccnConnect.Import();
+                        sccmConnect.GetDataFromSource();
+                        sccmConnect.Import();
                     }
                 }
             }
