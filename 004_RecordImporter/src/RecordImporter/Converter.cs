@@ -195,11 +195,11 @@ namespace RecordImporter
                     object value = property.GetValue(obj);
                     string valueStr = "";
                     string propertyFieldName = property.Name;
-                    string airtableExternalID = "";
+                    string additionalTargetFieldName = "";
 
                     if (_converter.DataFieldConverter != null && _converter.DataFieldConverter.IsException(property))
                     {
-                        valueStr = _converter.DataFieldConverter.Convert(value, property, recordset, ref propertyFieldName, out airtableExternalID);
+                        valueStr = _converter.DataFieldConverter.Convert(value, property, recordset, ref propertyFieldName, out additionalTargetFieldName);
                         setDefaultValue = false;
                     }
                     if (setDefaultValue)
@@ -239,15 +239,15 @@ namespace RecordImporter
                         MqEventLog.LogWarning("ConvertibleObject.CopyValueToRS, [" + propertyFieldName + "] doesn't exist in the target recordset.");
                     }
 
-                    if (!string.IsNullOrEmpty(airtableExternalID))
+                    if (!string.IsNullOrEmpty(additionalTargetFieldName))
                     {
-                        if (recordset.FieldExistsInRec(airtableExternalID))
+                        if (recordset.FieldExistsInRec(additionalTargetFieldName))
                         {
-                            recordset.Fields[airtableExternalID].Value = valueStr;
+                            recordset.Fields[additionalTargetFieldName].Value = valueStr;
                         }
                         else
                         {
-                            MqEventLog.LogWarning("ConvertibleObject.CopyValueToRS, [" + airtableExternalID + "] doesn't exist in the target recordset.");
+                            MqEventLog.LogWarning("ConvertibleObject.CopyValueToRS, [" + additionalTargetFieldName + "] doesn't exist in the target recordset.");
 
                         }
                     }

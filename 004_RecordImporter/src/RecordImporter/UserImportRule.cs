@@ -21,14 +21,14 @@ namespace RecordImporter
         public const string FLD_USERS_GROUP = "UsersGroup";
         public const string FLD_INTERNAL_GROUP_NAME = "InternalGroupName";
         const string FLD_GID_AUTHENTICATION = "Authentication";
-        List<List<Field>> _fieldIDsTocompare;
+        List<List<Field>> _fieldIDsToCompare;
         public List<MappedUserGroup> UserGroups { get => _userGroups; set => _userGroups = value; }
         public ImportRule ImpRuleDefinition { get; set; }
         public UserImportRule(MqCensusSessionCore session, ImportRule impRuleDefinition)
         {
             ImpRuleDefinition = impRuleDefinition;
             _session = session;
-            _fieldIDsTocompare = new List<List<Field>>();
+            _fieldIDsToCompare = new List<List<Field>>();
             _projectTarget = session.Projects.GetUsersProject();
             UserGroups = new List<MappedUserGroup>();
             LoadUserGroupMappingsFromDB();
@@ -70,7 +70,7 @@ namespace RecordImporter
                 {
                     VNProject usersProject = _session.Projects.GetUsersProject();
                     VNProject settingsproject = _session.Projects.Get(VNProject.ProjTemplate.vnrpATADataImportSettings2);
-                    this.GetFieldIDsTocompareUsers(usersProject);
+                    this.GetFieldIDsToCompareUsers(usersProject);
                     string defaultValues = this.DefaultValueToStringIDs(usersProject);
                     StringBuilder sbImportedUser = new StringBuilder(@"Imported Users:" + "\n");
                     StringBuilder sbSynchUser = new StringBuilder(@"Synchronized Users:" + "\n");
@@ -107,13 +107,13 @@ namespace RecordImporter
                         }
                         this.ImpRuleDefinition.Log += "Importing User " + userToImport.UserName + "\r\n";
                         string recordData;
-                        bool recordFlag;
+                        bool urlDecode;
                         if (userID > 0)
                         {
                             recordData = userToImport.AdditionalData;
                             int recordID = userID;
-                            recordFlag = false;
-                            if (usersProject.MqProject.Record.Update(ref recordData, ref recordID, ref recordFlag, false))
+                            urlDecode = false;
+                            if (usersProject.MqProject.Record.Update(ref recordData, ref recordID, ref urlDecode, false))
                             {
                                 this.ImpRuleDefinition.Log += "User synchronized with external ID: " + userToImport.ExternalID + "\r\n";
                                 AddUserToGroup(userToImport);
@@ -132,8 +132,8 @@ namespace RecordImporter
                         {
                             userToImport.AdditionalData = userToImport.AdditionalData + ";" + GetDefaultValuesOnNew();
                             recordData = userToImport.AdditionalData;
-                            recordFlag = false;
-                            int newID = usersProject.MqProject.Record.Add(ref recordData, ref recordFlag, false);
+                            urlDecode = false;
+                            int newID = usersProject.MqProject.Record.Add(ref recordData, ref urlDecode, false);
                             if (newID > 0) // Record Added
                             {
                                 this.ImpRuleDefinition.Log += "User added with external ID: " + userToImport.ExternalID + "\r\n";
@@ -179,14 +179,14 @@ namespace RecordImporter
         }
         string GetDefaultValuesOnNew()
         {
-            string defaultValuestToInsert = "";
+            string defaultValuesToInsert = "";
             Field typeField = _projectTarget.Fields.GetField("State", true);
             if (typeField != null)
-                defaultValuestToInsert = typeField.ID + "=" + 1 + ";";
+                defaultValuesToInsert = typeField.ID + "=" + 1 + ";";
             Field authField = _projectTarget.Fields.GetField(FLD_GID_AUTHENTICATION, true);
             if (authField != null)
-                defaultValuestToInsert = defaultValuestToInsert + authField.ID + "=" + ImpRuleDefinition.ImportAuthType + ";";
-            return defaultValuestToInsert;
+                defaultValuesToInsert = defaultValuesToInsert + authField.ID + "=" + ImpRuleDefinition.ImportAuthType + ";";
+            return defaultValuesToInsert;
         }
         string DefaultValueToStringIDs(VNProject project)
         {
@@ -223,7 +223,7 @@ namespace RecordImporter
             {
                 StringBuilder sbSql = new StringBuilder();
                 sbSql.Append(@"SELECT nID FROM tblUser WHERE ");
-                foreach (List<Field> fields in _fieldIDsTocompare)
+                foreach (List<Field> fields in _fieldIDsToCompare)
                 {
                     StringBuilder sbfields = new StringBuilder();
                     foreach (Field field in fields) //Match
@@ -260,7 +260,7 @@ namespace RecordImporter
             }
             return result;
         }
-        void GetFieldIDsTocompareUsers(VNProject usersProject)
+        void GetFieldIDsToCompareUsers(VNProject usersProject)
         {
             try
             {
@@ -278,34 +278,34 @@ namespace RecordImporter
                             foreach (string s in str.Split(new char[] { ',' }))
                             {
                                 sMac = macroHelper.ResolveMacro(s);
-                                MqEventLog.LogInformation(@"GetFieldIDsTocompareUsers:Resolve Macro " + s + "=" + sMac, MqEventLog.EventLogLevel.Verbose);
+                                MqEventLog.LogInformation(@"GetFieldIDsToCompareUsers:Resolve Macro " + s + "=" + sMac, MqEventLog.EventLogLevel.Verbose);
                                 if (!string.IsNullOrEmpty(sMac))
                                 {
-                                    Field config = usersProject.Fields.GetField(MqCenUtils.IfNullL(sMac));
-                                    if (config != null)
-                                        fields.Add(config);
+                                    Field field = usersProject.Fields.GetField(MqCenUtils.IfNullL(sMac));
+                                    if (field != null)
+                                        fields.Add(field);
                                 }
                             }
                         }
                         else
                         {
                             sMac = macroHelper.ResolveMacro(str);
-                            MqEventLog.LogInformation(@"GetFieldIDsTocompareUsers:Resolve Macro " + str + "=" + sMac, MqEventLog.EventLogLevel.Verbose);
+                            MqEventLog.LogInformation(@"GetFieldIDsToCompareUsers:Resolve Macro " + str + "=" + sMac, MqEventLog.EventLogLevel.Verbose);
                             if (!string.IsNullOrEmpty(sMac))
                             {
-                                Field config = usersProject.Fields.GetField(MqCenUtils.IfNullL(sMac));
-                                if (config != null)
-                                    fields.Add(config);
+                                Field field = usersProject.Fields.GetField(MqCenUtils.IfNullL(sMac));
+                                if (field != null)
+                                    fields.Add(field);
                             }
                         }
                         if (fields.Count > 0)
-                            this._fieldIDsTocompare.Add(fields);
+                            this._fieldIDsToCompare.Add(fields);
                     }
                 }
             }
             catch (Exception ex)
             {
-                MqEventLog.LogError(@"GetFieldIDsTocompareUsers: " + ex);
+                MqEventLog.LogError(@"GetFieldIDsToCompareUsers: " + ex);
             }
         }
         string ToStringIDs(DataRow record, VNProject project)
