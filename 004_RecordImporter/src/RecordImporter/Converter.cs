@@ -123,7 +123,6 @@ namespace RecordImporter
 
         private void SetFieldsTable(Recordset recordset, PropertyInfo[] props, string[] additionalFields)
         {
-            List<PropertyInfo> convertibleFields = new List<PropertyInfo>();
             if (additionalFields != null)
             {
                 foreach (string field in additionalFields)
@@ -206,7 +205,6 @@ namespace RecordImporter
                     {
                         if (value != null)
                         {
-                            var type = value.GetType();
                             switch (GetValueType(value))
                             {
                                 case DataType.CollectionType:
@@ -261,7 +259,6 @@ namespace RecordImporter
 
         private DataType GetValueType(object value)
         {
-            var type = value.GetType();
             if (IsList(value))
             {
                 return DataType.CollectionType;

@@ -42,9 +42,8 @@ namespace RecordImporter
                 objProps = SetDataStructure(this._dataStructure, objProps, "");
                 foreach (T sourceObject in sourceCollectionObjects)
                 {
-                    object copyFromSourceObject = sourceObject;
                     DataRow row = _dataStructure.NewRow();
-                    DataRow_LoadPropertyValues(row, objProps, copyFromSourceObject, "");
+                    DataRow_LoadPropertyValues(row, objProps, sourceObject, "");
                     _dataStructure.Rows.Add(row);
                 }
             }
@@ -57,7 +56,6 @@ namespace RecordImporter
 
         private PropertyValueType GetValueType(object value)
         {
-            Type type = value.GetType();
             if (IsList(value))
             {
                 return Enums.PropertyValueType.CollectionType;
@@ -103,7 +101,6 @@ namespace RecordImporter
                         object value = GetPropValue(propsName, obj);
                         if (value != null)
                         {
-                            var type = value.GetType();
                             switch (GetValueType(value))
                             {
                                 case PropertyValueType.CollectionType:
@@ -177,7 +174,6 @@ namespace RecordImporter
 
         private PropertyInfo[] SetDataStructure(DataTable dataTable, PropertyInfo[] props, string parentName)
         {
-            List<PropertyInfo> convertibleFields = new List<PropertyInfo>();
             DataColumn col = new DataColumn("tSID");
             col.DataType = typeof(String);
             if (!dataTable.Columns.Contains(col.ColumnName))
