@@ -57,20 +57,20 @@ namespace VNExtConnector
                     + dsSource.DatabaseFullName + "\nGenerating files to folder: " + _outputPath + "\nBase file:" + queryRule.OutputBaseFile + "\nBase Query:" + queryRule.SQLQuery);
                 int totalRows = dsSource.GetCount(queryRule.SQLQuery);
                 log = "\t\tQueryAndTransfer query rule " + queryRule.OutputBaseFile + "\n\t\tTotal entities:" + totalRows + "\n\t\tEntities per range:" + _entitiesPerGroup;
-                int firstInRange;
+                int lastInRange;
                 int firstReg = 1;
-                int proccessedCount = 0;
+                int changedInRange = 0;
                 int changedEntities = 0;
                 string exportFile = Path.Combine(_outputPath, queryRule.OutputBaseFile);
                 //Start in 1 because this is SQL row number
                 for (int actualReg = 0; actualReg < totalRows; actualReg += _entitiesPerGroup)
                 {
                     //-1 because we have firstReg=1
-                    firstInRange = firstReg + _entitiesPerGroup - 1;
-                    SQLStatement sql = queryRule.SQLQuery.GetFetchRangeSQL(firstReg, firstInRange, "tSID");
-                    QueryAndTransferRange(sql, dsSource, exportFile, queryRule.UploadServerFolder, firstReg, firstInRange, out proccessedCount, fileTx);
-                    changedEntities += proccessedCount;
-                    firstReg = firstInRange + 1;
+                    lastInRange = firstReg + _entitiesPerGroup - 1;
+                    SQLStatement sql = queryRule.SQLQuery.GetFetchRangeSQL(firstReg, lastInRange, "tSID");
+                    QueryAndTransferRange(sql, dsSource, exportFile, queryRule.UploadServerFolder, firstReg, lastInRange, out changedInRange, fileTx);
+                    changedEntities += changedInRange;
+                    firstReg = lastInRange + 1;
                     if (firstReg > totalRows)
                     {
                         break;

@@ -7,7 +7,7 @@ namespace VNExtConnector
     {
         public static void Apply_IncludeOnlyLicensedApplications(ExtSystemQueryRule queryRule)
         {
-            List<string> include = new List<string>(){
+            List<string> applicationsToExclude = new List<string>(){
                 "update",
                 "Microsoft Policy Platform",
                 "runtime",
@@ -26,7 +26,7 @@ namespace VNExtConnector
             };
             SQLStatementBuilder sqlBld = new SQLStatementBuilder();
             sqlBld.AndToAllWhere(queryRule.SQLQuery.Where);
-            foreach (string applicationToExclude in include)
+            foreach (string applicationToExclude in applicationsToExclude)
             {
                 sqlBld.AddNotLikeCondition(queryRule.FilterField, applicationToExclude, true);
             }
