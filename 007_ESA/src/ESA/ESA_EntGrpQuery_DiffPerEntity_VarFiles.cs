@@ -170,7 +170,7 @@ namespace VNExtConnector
 
         string[] GetFilesToSearch(string baseExportFile, int firstInCurrentRange, int lastInCurrentRange)
         {
-            LastData lst = new LastData(baseExportFile); baseExportFile = lst.File;
+            baseExportFile = new LastData(baseExportFile).File;
             string[] searchInOtherRanges = new string[4];
             int twoRanges = _entitiesPerGroup * 2;
             searchInOtherRanges[0] = baseExportFile + DataRangeFile.FileSuffix(firstInCurrentRange + _entitiesPerGroup, lastInCurrentRange + _entitiesPerGroup);

@@ -92,8 +92,7 @@ namespace VNExtConnector
 
         private void ApplySpecialFilter()
         {
-            SpecialFilterType specialFilter = (SpecialFilterType)SpecialFilter;
-            switch (specialFilter)
+            switch (SpecialFilter)
             {
                 case SpecialFilterType.IncludeOnlyLicensedApplications:
                     SWApplicationFilter.Apply_IncludeOnlyLicensedApplications(this);
