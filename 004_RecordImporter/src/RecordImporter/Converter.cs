@@ -123,7 +123,6 @@ namespace RecordImporter
 
         private void SetFieldsTable(Recordset recordset, PropertyInfo[] props, string[] additionalFields)
         {
-            List<PropertyInfo> convertibleFields = new List<PropertyInfo>();
             if (additionalFields != null)
             {
                 foreach (string field in additionalFields)
@@ -195,18 +194,17 @@ namespace RecordImporter
                     object value = property.GetValue(obj);
                     string valueStr = "";
                     string propertyFieldName = property.Name;
-                    string airtableExternalID = "";
+                    string additionalTargetFieldName = "";
 
                     if (_converter.DataFieldConverter != null && _converter.DataFieldConverter.IsException(property))
                     {
-                        valueStr = _converter.DataFieldConverter.Convert(value, property, recordset, ref propertyFieldName, out airtableExternalID);
+                        valueStr = _converter.DataFieldConverter.Convert(value, property, recordset, ref propertyFieldName, out additionalTargetFieldName);
                         setDefaultValue = false;
                     }
                     if (setDefaultValue)
                     {
                         if (value != null)
                         {
-                            var type = value.GetType();
                             switch (GetValueType(value))
                             {
                                 case DataType.CollectionType:
@@ -239,15 +237,15 @@ namespace RecordImporter
                         MqEventLog.LogWarning("ConvertibleObject.CopyValueToRS, [" + propertyFieldName + "] doesn't exist in the target recordset.");
                     }
 
-                    if (!string.IsNullOrEmpty(airtableExternalID))
+                    if (!string.IsNullOrEmpty(additionalTargetFieldName))
                     {
-                        if (recordset.FieldExistsInRec(airtableExternalID))
+                        if (recordset.FieldExistsInRec(additionalTargetFieldName))
                         {
-                            recordset.Fields[airtableExternalID].Value = valueStr;
+                            recordset.Fields[additionalTargetFieldName].Value = valueStr;
                         }
                         else
                         {
-                            MqEventLog.LogWarning("ConvertibleObject.CopyValueToRS, [" + airtableExternalID + "] doesn't exist in the target recordset.");
+                            MqEventLog.LogWarning("ConvertibleObject.CopyValueToRS, [" + additionalTargetFieldName + "] doesn't exist in the target recordset.");
 
                         }
                     }
@@ -261,7 +259,6 @@ namespace RecordImporter
 
         private DataType GetValueType(object value)
         {
-            var type = value.GetType();
             if (IsList(value))
             {
                 return DataType.CollectionType;
