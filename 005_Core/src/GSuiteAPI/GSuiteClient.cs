@@ -348,8 +348,8 @@ namespace GSuiteAPI
             List<ChromeOsDevice> devices = GetChromeOsDevices();
             GoogleDataConverter converter = new GoogleDataConverter(assetProject, assetProject.Session, _importGSuiteRule);
             RecordImporter.Converter ci = new RecordImporter.Converter(converter);
-            string[] fromPropertyN = { Asset.DtsFields.Manufacturer.Name };
-            ci.ConvertToVNXML<ChromeOsDevice>(devices, fromPropertyN, _importFilePath, CHROMEBOOK_IMPORT_FILE, null, "", "");
+            string[] additionalFields = { Asset.DtsFields.Manufacturer.Name };
+            ci.ConvertToVNXML<ChromeOsDevice>(devices, additionalFields, _importFilePath, CHROMEBOOK_IMPORT_FILE, null, "", "");
         }
         public ExternalLogonInfo GetLogonInfo(HttpRequestBase request)
         {

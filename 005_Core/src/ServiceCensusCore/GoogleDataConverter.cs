@@ -231,21 +231,21 @@ namespace ServiceCensusCore
             string result = "";
             try
             {
-                IList<ChromeOsDevice.RecentUsersData> chromeOsDevices = (IList < ChromeOsDevice.RecentUsersData > )sourceValue;
+                IList<ChromeOsDevice.RecentUsersData> recentUsers = (IList < ChromeOsDevice.RecentUsersData > )sourceValue;
 
-                foreach (ChromeOsDevice.RecentUsersData device in chromeOsDevices)
+                foreach (ChromeOsDevice.RecentUsersData recentUser in recentUsers)
                 {
                     MqEventLog.LogInformation("GoogleDataConverter.GetRecentUsers, looping" + result, MqEventLog.EventLogLevel.maximum);
 
-                    if (device != null)
+                    if (recentUser != null)
                     {          
-                        if (!string.IsNullOrEmpty(device.Email))
+                        if (!string.IsNullOrEmpty(recentUser.Email))
                         {
                             if (!string.IsNullOrEmpty(result))
                             { 
                                 result = result + ";";
                             }
-                            result = result + device.Email;
+                            result = result + recentUser.Email;
                         }
                     }
                 }

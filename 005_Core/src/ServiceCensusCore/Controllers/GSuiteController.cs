@@ -108,10 +108,10 @@ namespace ServiceCensusCore.Controllers
                 ExternalLogonInfo externalLogonInfo = api.GetLogonInfo(Request);
 
                 ExternalLogon externalLogon = new ExternalLogon(Request);
-                string ellAtts;
-                if (externalLogon.SignIn(externalLogonInfo, out ellAtts))
+                string redirectSuffix;
+                if (externalLogon.SignIn(externalLogonInfo, out redirectSuffix))
                 {
-                    redirectURL += ellAtts;
+                    redirectURL += redirectSuffix;
                 }
 
             }

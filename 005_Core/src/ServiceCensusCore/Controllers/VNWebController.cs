@@ -105,12 +105,12 @@ namespace ServiceCensusCore.Controllers
                             strRet = vXML;
                             foreach (DataColumn col in ds.Tables[0].Columns)
                             {
-                                string FieldNAme = col.ColumnName;
-                                string value = MqCenUtils.IfNull(ds.Tables[0].Rows[0][FieldNAme]);
+                                string fieldName = col.ColumnName;
+                                string value = MqCenUtils.IfNull(ds.Tables[0].Rows[0][fieldName]);
 
-                                if (FieldNAme != "")
+                                if (fieldName != "")
                                 {
-                                    strRet = strRet.Replace("[" + FieldNAme + "]", System.Security.SecurityElement.Escape(value));
+                                    strRet = strRet.Replace("[" + fieldName + "]", System.Security.SecurityElement.Escape(value));
 
                                 }
 
