@@ -307,7 +307,7 @@ namespace ServiceCensusCore
                 if (targetField != null)
                 {
                     ChoiceTable choices = targetField.ChoiceValues;
-                    choice.ID = -5554;
+                    choice.ID = ChoiceTable.Take_Next_ID;
                     choice.Name = result;
                     choice.DependentValue = manID;
                     choices.AddChoiceToDB(choice);

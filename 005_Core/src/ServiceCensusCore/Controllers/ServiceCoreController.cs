@@ -236,7 +236,7 @@ namespace ServiceCensusCore.Controllers
                     queryInfo.LayoutID = request.LayoutID;
 
                     if (request.FieldTemplate == 0)
-                        request.FieldTemplate = 3; //Alias only template
+                        request.FieldTemplate = (int)MqQueryEngine.FieldAliasTemplateEnum.AliasOnly; //Alias only template
                     DataTable results = proj.Records.Get(queryInfo, (MqQueryEngine.FieldAliasTemplateEnum)request.FieldTemplate);
 
 
