@@ -93,7 +93,7 @@ namespace GSuiteAPI
                 throw;
             }
             
-            return Task.FromResult<T>((T)returnValue);
+            return Task.FromResult<T>(returnValue);
         }
 
         public async Task StoreAsync<T>(string key, T value)
