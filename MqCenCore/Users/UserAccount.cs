@@ -156,7 +156,7 @@ namespace MqCenCore
         }
 
         /// <summary>Logs in to the system's SQL data store of the type: true when it answers</summary>
-        public bool LoginZALTALIN(VNDataStore.DataStoreType type)
+        public bool LoginSQL(VNDataStore.DataStoreType type)
         {
             try
             {

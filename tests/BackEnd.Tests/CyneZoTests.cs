@@ -212,10 +212,10 @@ namespace BackEnd.Tests
             File.WriteAllText(Path.Combine(scripts, "Schema", "1.sql"), "CREATE TABLE [dbo].[Sites]([nID] [int] NOT NULL, [tName] [nvarchar](max) NULL)");
             File.WriteAllText(Path.Combine(scripts, "Data", "1.sql"), "INSERT [dbo].[Sites] ([nID], [tName]) VALUES (1, N'North')\nINSERT [dbo].[Sites] ([nID], [tName]) VALUES (2, N'South')\n");
 
-            Assert.True(new ZALTALINScripter().CreateDBsFromFolder(Path.Combine(_server, "scripts"), _server));
+            Assert.True(new SQLScripter().CreateDBsFromFolder(Path.Combine(_server, "scripts"), _server));
             VNDataStore created = new VNDataStore(TestData.DataStoreRow(_server, "ClientDB", VNDataStore.DataStoreType.cenClientDB));
             Assert.Equal("North,South", created.ExecuteScalarList("SELECT tName FROM [Sites] ORDER BY nID", ",", ""));
-            Assert.False(new ZALTALINScripter().CreateDBsFromFolder(Path.Combine(_server, "scripts"), _server));
+            Assert.False(new SQLScripter().CreateDBsFromFolder(Path.Combine(_server, "scripts"), _server));
         }
     }
 }

@@ -28,7 +28,7 @@ namespace RecordImporter
             try
             {
                 var mqRuleExecutionSessionCore = new MqRuleExecutionSessionCore();
-                bool blnSQL = session.DataSource.LoginZALTALIN(CyneZo.VNDataStore.DataStoreType.Users);
+                bool blnSQL = session.DataSource.LoginSQL(CyneZo.VNDataStore.DataStoreType.Users);
 
                 var importRules = ImportRuleCollection.Load<MqCenCore.ImportRule>(MqCenCore.ImportRule.ImportEntityType.UserEntity, MqCenCore.ImportRule.SourceSystemType.MicrosoftAzure, session);
                 importRules = importRules.Where(r => r.ShouldExecute() == true).ToList();

@@ -3,14 +3,14 @@ using System.Linq;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// ZALTALINScripter creates databases from folders of SQL scripts. Each folder holds a DBInfo.ini naming the database,
+/// SQLScripter creates databases from folders of SQL scripts. Each folder holds a DBInfo.ini naming the database,
 /// a Schema folder and a Data folder. The Data folder holds insert scripts, which can be big files with thousands of rows,
 /// so these are run one insert statement at a time.
 /// </summary>
 namespace CyneZo
 {
     [ComVisible(true)]
-    public class ZALTALINScripter
+    public class SQLScripter
     {
         [ComVisible(true)]
         public bool CreateDBsFromFolder(string sFolder, string sSQLServer)
@@ -23,7 +23,7 @@ namespace CyneZo
                 {
                     if (!CreateDBFromScripts(sInfoFolder, sSQLServer))
                     {
-                        MqUtilsNET.MqEventLog.LogWarning("ZALTALINScripter.CreateDBsFromFolder - failed with folder " + sInfoFolder);
+                        MqUtilsNET.MqEventLog.LogWarning("SQLScripter.CreateDBsFromFolder - failed with folder " + sInfoFolder);
                         bRet = false;
                     }
                 }
@@ -181,14 +181,14 @@ namespace CyneZo
                         int reserved2 = 0, reserved3 = 0;
                         if (!oSQLSvr.RunStoredProcedureNoResults(ref sSQL, ref UseNetworkAuthentication, ref reserved3, ref reserved2))
                         {
-                            MqUtilsNET.MqEventLog.LogWarning("ZALTALINScripter.ExecuteSQLFiles - failed with " + sSQL);
+                            MqUtilsNET.MqEventLog.LogWarning("SQLScripter.ExecuteSQLFiles - failed with " + sSQL);
                             bRet = false;
                         }
                     }
                     catch (Exception e)
                     {
                         MqUtilsNET.MqEventLog.LogError(e);
-                        MqUtilsNET.MqEventLog.LogWarning("ZALTALINScripter.ExecuteSQLFiles - failed with "+ sSQL);
+                        MqUtilsNET.MqEventLog.LogWarning("SQLScripter.ExecuteSQLFiles - failed with "+ sSQL);
                         bRet = false;
                     }
                 }
