@@ -342,30 +342,30 @@ namespace CyneZo
             //(6) Data Type
             AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_DATA_TYPE, (int)this.DataType);
             //(7) Data Size
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_DATA_SIZE, (int)this.DataSize);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_DATA_SIZE, this.DataSize);
 
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CAN_QUERY_BY, (bool)this.CanQueryBy);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CAN_QUERY_BY, this.CanQueryBy);
 
 
             AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CAPTION, this.Caption);
             //(9) Choice Table ChoiceOrder
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CHOICE_ORDER, (bool)this.ChoiceTable_ChoiceOrder);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CHOICE_ORDER, this.ChoiceTable_ChoiceOrder);
             //(10) Required
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_REQUIRED, (bool)this.Required);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_REQUIRED, this.Required);
             //(11) Choice Table
             AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_VALUE_TABLE, this.ChoiceTable);
             //(12) Choice Table DS Type
             AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_VALUE_TABLE_DS_TYPE, (int)this.ChoiceTable_DSType);
             //(13) Enabled
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_ENABLED, (bool)this.Enabled);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_ENABLED, this.Enabled);
             //(14) Keep History
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_KEEP_HISTORY, (bool)this.KeepHistory);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_KEEP_HISTORY, this.KeepHistory);
             //(17) Editable
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_EDITABLE, (bool)this.EditableInFieldEditor);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_EDITABLE, this.EditableInFieldEditor);
             //(18) Visible
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_VISIBLE, (bool)this.Visible);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_VISIBLE, this.Visible);
             //(19) Related Field
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_RELATED_FIELD, (int)this.RelatedField);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_RELATED_FIELD, this.RelatedField);
             //(20) Label Caption
             AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_LABEL_CAPTION, this.LabelCaption);
             //(21) Alias Source Table
@@ -379,9 +379,9 @@ namespace CyneZo
             //(26) Relationship Type
             AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_REL_TYPE, (int)this.RelationshipType);
             //(27) Container Type
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CONTAINER_TYPE, (int)this.ContainerType);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CONTAINER_TYPE, this.ContainerType);
             //(28) Control Type
-            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CONTROL_TYPE, (int)this.ControlType);
+            AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_CONTROL_TYPE, this.ControlType);
             //(29) Value Table - ID Field  
             AddFieldToQueryString(fieldInfo, fieldIDsToInclude, FLD_ID_VALUE_TABLE_ID_FIELD, this.ChoiceTable_IDField);
             //(30) Value Table - Name Field
