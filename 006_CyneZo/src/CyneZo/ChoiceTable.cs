@@ -439,8 +439,7 @@ namespace CyneZo
         /// </summary>
         public List<IChoiceValue> GetChoices(int maxResults)
         {
-            List<IChoiceValue> returnList = new List<IChoiceValue>();
-            return returnList;
+            return new List<IChoiceValue>();
         }
         
         #endregion

@@ -81,9 +81,7 @@ namespace CyneZo
                 sDefinitionRest += " NOT NULL";
             }
 
-            string sSql = ((" [" + fieldName + "] " + sSqlDataType) + sDefinitionRest);
-
-            return sSql;
+            return " [" + fieldName + "] " + sSqlDataType + sDefinitionRest;
         }
 
         /// <summary>

@@ -324,8 +324,7 @@ namespace CyneZo
 
     public DBTable GetTable(string tableName)
     {
-      DBTable table = new DBTable(this, tableName);
-      return table;
+      return new DBTable(this, tableName);
     }
 
     public int GetCount(SQLStatement sql)

@@ -639,8 +639,7 @@ namespace CyneZo
             string _strSQLStatement = String.Empty;
             try
             {
-                StatementType st = SQLStatementType;
-                switch (st)
+                switch (SQLStatementType)
                 {
                     case StatementType.Select:
                         _strSQLStatement = this.Select;

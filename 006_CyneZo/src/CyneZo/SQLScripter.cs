@@ -52,9 +52,7 @@ namespace CyneZo
 
                     if (sDB != "")
                     {
-                        MqDBTools404.CMqSQLServer oServer;
-                        oServer = (MqDBTools404.CMqSQLServer)Activator.CreateInstance(typeof(MqDBTools404.CMqSQLServer));
-                        MqDBTools404.CMqSQLServer oSQL = oServer;
+                        MqDBTools404.CMqSQLServer oSQL = (MqDBTools404.CMqSQLServer)Activator.CreateInstance(typeof(MqDBTools404.CMqSQLServer));
                         String szCaption = "";
                         bool bUseNetworkAuthentication = true; //there are SQL stored procedures, so needs to use admin permission
                         
