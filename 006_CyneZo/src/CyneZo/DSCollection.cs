@@ -87,8 +87,8 @@ namespace CyneZo
 
         MqEventLog.LogInformation("VNDataStore.ExecuteScalar, executing query: [" + SQLQuery + "] on " + this._oMQDataStore.DataStoreName, MqEventLog.EventLogLevel.Debug);
 
-        OleDbCommand oComand = new OleDbCommand(SQLQuery, oConnection);
-        scalarObject = oComand.ExecuteScalar();
+        OleDbCommand oCommand = new OleDbCommand(SQLQuery, oConnection);
+        scalarObject = oCommand.ExecuteScalar();
       }
       catch (Exception exc)
       {
@@ -119,8 +119,8 @@ namespace CyneZo
 
         MqEventLog.LogInformation("VNDataStore.ExecuteNonQuery, executing query: [" + SQLQuery + "] on " + this._oMQDataStore.DataStoreName, MqEventLog.EventLogLevel.Debug);
 
-        OleDbCommand oComand = new OleDbCommand(SQLQuery, oConnection);
-        recordsAffected = oComand.ExecuteNonQuery();
+        OleDbCommand oCommand = new OleDbCommand(SQLQuery, oConnection);
+        recordsAffected = oCommand.ExecuteNonQuery();
       }
       catch (Exception exc)
       {
@@ -427,15 +427,15 @@ namespace CyneZo
             {
               _dataStores = new List<VNDataStore>();
 
-              int ix2 = 0;
+              int ix = 0;
               Array vDS = (Array)mqDataStores.ItemsArray();
               foreach (int vID in (Array)mqDataStores.Keys())
               {
                   //create wrapper for mqdatastore
-                  CMqDataStore oMQDS = (CMqDataStore)vDS.GetValue(ix2);
+                  CMqDataStore oMQDS = (CMqDataStore)vDS.GetValue(ix);
                   VNDataStore dataStore = new VNDataStore(oMQDS);
                   _dataStores.Add(dataStore);
-                  ix2++;
+                  ix++;
               }
               
             }
@@ -563,7 +563,7 @@ namespace CyneZo
     }
 
     private void CompareAndProcessRow(DataRow row
-      , DataTable data2
+      , DataTable compareToTable
       , string uniqueField
       , string[] excludeColumns
       , ref TableComparisonResults comparisonResults
@@ -573,7 +573,7 @@ namespace CyneZo
       {
         if (row != null)
         {
-          ComparisonResults rslt = VNDataRow.IsChangedInTable(row, data2, uniqueField, excludeColumns);
+          ComparisonResults rslt = VNDataRow.IsChangedInTable(row, compareToTable, uniqueField, excludeColumns);
           switch (rslt)
           {
               

@@ -636,30 +636,30 @@ namespace CyneZo
         /// <returns></returns>
         public string GetSQL()
         {
-            string _strSQLStatement = String.Empty;
+            string strSQLStatement = String.Empty;
             try
             {
                 switch (SQLStatementType)
                 {
                     case StatementType.Select:
-                        _strSQLStatement = this.Select;
+                        strSQLStatement = this.Select;
                         break;
                     default:
                         break;
                 }
-                _strSQLStatement += "\n" + this.From;
+                strSQLStatement += "\n" + this.From;
 
-                _strSQLStatement += "\n" + this.Where;
-                _strSQLStatement += "\n" + this.GroupBy;
-                _strSQLStatement += "\n" + this.Union;
-                _strSQLStatement += "\n" + this.OrderBy;
+                strSQLStatement += "\n" + this.Where;
+                strSQLStatement += "\n" + this.GroupBy;
+                strSQLStatement += "\n" + this.Union;
+                strSQLStatement += "\n" + this.OrderBy;
 
             }
             catch (Exception e)
             {
                 MqUtilsNET.MqEventLog.LogError(e);
             }
-            return _strSQLStatement;
+            return strSQLStatement;
         }
         /// <summary>
         /// Get SQL Statement to count rows in SELECT Statement
