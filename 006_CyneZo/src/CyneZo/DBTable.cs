@@ -100,7 +100,7 @@ namespace CyneZo
                         string sSql = "ALTER TABLE [" + _tableName + "] ADD " + GetSQLFieldDefinition(fieldName, dataType, dataSize);
 
                         _ds.ExecuteScalar(sSql);
-                        MqEventLog.LogInformation(("DBTable.AddField, Field: [" + fieldName + "] added with: " + sSql), MqEventLog.EventLogLevel.Forwarding);
+                        MqEventLog.LogInformation("DBTable.AddField, Field: [" + fieldName + "] added with: " + sSql, MqEventLog.EventLogLevel.Forwarding);
 
                         bReturn = FieldExists(fieldName);
                     }
@@ -112,7 +112,7 @@ namespace CyneZo
             }
             catch (Exception ex)
             {
-                MqEventLog.LogError(("DBTable.AddField:" + ex));
+                MqEventLog.LogError("DBTable.AddField:" + ex);
             }
 
             return bReturn;
@@ -134,7 +134,7 @@ namespace CyneZo
                         string sSql = "ALTER TABLE [" + _tableName + "] DROP COLUMN [" + fieldName + "] ";
 
                         _ds.ExecuteScalar(sSql);
-                        MqEventLog.LogInformation(("DBTable.DeleteField, Field: [" + fieldName + "] deleted with: " + sSql), MqEventLog.EventLogLevel.Forwarding);
+                        MqEventLog.LogInformation("DBTable.DeleteField, Field: [" + fieldName + "] deleted with: " + sSql, MqEventLog.EventLogLevel.Forwarding);
 
                         bReturn = !FieldExists(fieldName);
                     }

@@ -496,7 +496,7 @@ namespace CyneZo
     public System.Data.DataRow GetRow(string uniqueField,string uniqueValue)
     {
       System.Data.DataRow retval = null;
-      System.Data.DataRow[] matchingRows = Table.Select((MqCenUtils.BracketString(uniqueField) + "=" + MqUtilsNET.VNString.SurroundSingleQuote(uniqueValue)));
+      System.Data.DataRow[] matchingRows = Table.Select(MqCenUtils.BracketString(uniqueField) + "=" + MqUtilsNET.VNString.SurroundSingleQuote(uniqueValue));
       if(matchingRows != null && matchingRows.Count()>0)
       {
         retval = matchingRows[0];
@@ -581,7 +581,7 @@ namespace CyneZo
               row.Delete();
               break;
             case ComparisonResults.NotFound:
-              comparisonResults.IDsNotFound.Add(((VNDataRow.Get(row, uniqueField))));
+              comparisonResults.IDsNotFound.Add(VNDataRow.Get(row, uniqueField));
               break;
             case ComparisonResults.Different:
               comparisonResults.ChangedCount++;
