@@ -13,7 +13,7 @@ namespace CyneZo
                         sqlName = "INT";
                         break;
 		            case DataType.Number:          
-                        if (size == 7)
+                        if (size == (int)Field.DataSizeEnum.Double)
                         {
                             sqlName = "DECIMAL(14,4)";
                         }
