@@ -87,8 +87,8 @@ namespace CyneZo
 
         MqEventLog.LogInformation("VNDataStore.ExecuteScalar, executing query: [" + SQLQuery + "] on " + this._oMQDataStore.DataStoreName, MqEventLog.EventLogLevel.Debug);
 
-        OleDbCommand oComand = new OleDbCommand(SQLQuery, oConnection);
-        scalarObject = oComand.ExecuteScalar();
+        OleDbCommand oCommand = new OleDbCommand(SQLQuery, oConnection);
+        scalarObject = oCommand.ExecuteScalar();
       }
       catch (Exception exc)
       {
@@ -119,8 +119,8 @@ namespace CyneZo
 
         MqEventLog.LogInformation("VNDataStore.ExecuteNonQuery, executing query: [" + SQLQuery + "] on " + this._oMQDataStore.DataStoreName, MqEventLog.EventLogLevel.Debug);
 
-        OleDbCommand oComand = new OleDbCommand(SQLQuery, oConnection);
-        recordsAffected = oComand.ExecuteNonQuery();
+        OleDbCommand oCommand = new OleDbCommand(SQLQuery, oConnection);
+        recordsAffected = oCommand.ExecuteNonQuery();
       }
       catch (Exception exc)
       {
@@ -324,8 +324,7 @@ namespace CyneZo
 
     public DBTable GetTable(string tableName)
     {
-      DBTable table = new DBTable(this, tableName);
-      return table;
+      return new DBTable(this, tableName);
     }
 
     public int GetCount(SQLStatement sql)
@@ -428,15 +427,15 @@ namespace CyneZo
             {
               _dataStores = new List<VNDataStore>();
 
-              int ix2 = 0;
+              int ix = 0;
               Array vDS = (Array)mqDataStores.ItemsArray();
               foreach (int vID in (Array)mqDataStores.Keys())
               {
                   //create wrapper for mqdatastore
-                  CMqDataStore oMQDS = (CMqDataStore)vDS.GetValue(ix2);
+                  CMqDataStore oMQDS = (CMqDataStore)vDS.GetValue(ix);
                   VNDataStore dataStore = new VNDataStore(oMQDS);
                   _dataStores.Add(dataStore);
-                  ix2++;
+                  ix++;
               }
               
             }
@@ -497,7 +496,7 @@ namespace CyneZo
     public System.Data.DataRow GetRow(string uniqueField,string uniqueValue)
     {
       System.Data.DataRow retval = null;
-      System.Data.DataRow[] matchingRows = Table.Select((MqCenUtils.BracketString(uniqueField) + "=" + MqUtilsNET.VNString.SurroundSingleQuote(uniqueValue)));
+      System.Data.DataRow[] matchingRows = Table.Select(MqCenUtils.BracketString(uniqueField) + "=" + MqUtilsNET.VNString.SurroundSingleQuote(uniqueValue));
       if(matchingRows != null && matchingRows.Count()>0)
       {
         retval = matchingRows[0];
@@ -564,7 +563,7 @@ namespace CyneZo
     }
 
     private void CompareAndProcessRow(DataRow row
-      , DataTable data2
+      , DataTable compareToTable
       , string uniqueField
       , string[] excludeColumns
       , ref TableComparisonResults comparisonResults
@@ -574,7 +573,7 @@ namespace CyneZo
       {
         if (row != null)
         {
-          ComparisonResults rslt = VNDataRow.IsChangedInTable(row, data2, uniqueField, excludeColumns);
+          ComparisonResults rslt = VNDataRow.IsChangedInTable(row, compareToTable, uniqueField, excludeColumns);
           switch (rslt)
           {
               
@@ -582,7 +581,7 @@ namespace CyneZo
               row.Delete();
               break;
             case ComparisonResults.NotFound:
-              comparisonResults.IDsNotFound.Add(((VNDataRow.Get(row, uniqueField))));
+              comparisonResults.IDsNotFound.Add(VNDataRow.Get(row, uniqueField));
               break;
             case ComparisonResults.Different:
               comparisonResults.ChangedCount++;

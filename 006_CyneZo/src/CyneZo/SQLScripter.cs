@@ -3,14 +3,14 @@ using System.Linq;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// ZALTALINScripter creates databases from folders of SQL scripts. Each folder holds a DBInfo.ini naming the database,
+/// SQLScripter creates databases from folders of SQL scripts. Each folder holds a DBInfo.ini naming the database,
 /// a Schema folder and a Data folder. The Data folder holds insert scripts, which can be big files with thousands of rows,
 /// so these are run one insert statement at a time.
 /// </summary>
 namespace CyneZo
 {
     [ComVisible(true)]
-    public class ZALTALINScripter
+    public class SQLScripter
     {
         [ComVisible(true)]
         public bool CreateDBsFromFolder(string sFolder, string sSQLServer)
@@ -23,7 +23,7 @@ namespace CyneZo
                 {
                     if (!CreateDBFromScripts(sInfoFolder, sSQLServer))
                     {
-                        MqUtilsNET.MqEventLog.LogWarning("ZALTALINScripter.CreateDBsFromFolder - failed with folder " + sInfoFolder);
+                        MqUtilsNET.MqEventLog.LogWarning("SQLScripter.CreateDBsFromFolder - failed with folder " + sInfoFolder);
                         bRet = false;
                     }
                 }
@@ -52,9 +52,7 @@ namespace CyneZo
 
                     if (sDB != "")
                     {
-                        MqDBTools404.CMqSQLServer oServer;
-                        oServer = (MqDBTools404.CMqSQLServer)Activator.CreateInstance(typeof(MqDBTools404.CMqSQLServer));
-                        MqDBTools404.CMqSQLServer oSQL = (MqDBTools404.CMqSQLServer)oServer;
+                        MqDBTools404.CMqSQLServer oSQL = (MqDBTools404.CMqSQLServer)Activator.CreateInstance(typeof(MqDBTools404.CMqSQLServer));
                         String szCaption = "";
                         bool bUseNetworkAuthentication = true; //there are SQL stored procedures, so needs to use admin permission
                         
@@ -181,14 +179,14 @@ namespace CyneZo
                         int reserved2 = 0, reserved3 = 0;
                         if (!oSQLSvr.RunStoredProcedureNoResults(ref sSQL, ref UseNetworkAuthentication, ref reserved3, ref reserved2))
                         {
-                            MqUtilsNET.MqEventLog.LogWarning("ZALTALINScripter.ExecuteSQLFiles - failed with " + sSQL);
+                            MqUtilsNET.MqEventLog.LogWarning("SQLScripter.ExecuteSQLFiles - failed with " + sSQL);
                             bRet = false;
                         }
                     }
                     catch (Exception e)
                     {
                         MqUtilsNET.MqEventLog.LogError(e);
-                        MqUtilsNET.MqEventLog.LogWarning("ZALTALINScripter.ExecuteSQLFiles - failed with "+ sSQL);
+                        MqUtilsNET.MqEventLog.LogWarning("SQLScripter.ExecuteSQLFiles - failed with "+ sSQL);
                         bRet = false;
                     }
                 }
