@@ -77,7 +77,9 @@ namespace MqUtilsNET
                 Console.WriteLine(line);
                 try
                 {
-                    File.AppendAllText(LogFile, line + Environment.NewLine);
+                    // Shared for reading and writing, so that a reader of the log in this process doesn't make the entry fail
+                    using (StreamWriter writer = new StreamWriter(new FileStream(LogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                        writer.WriteLine(line);
                 }
                 catch (Exception)
                 {

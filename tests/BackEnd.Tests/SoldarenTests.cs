@@ -42,13 +42,13 @@ namespace BackEnd.Tests
             engine.OnStart(new EvroToTests.ServiceControl());
             try
             {
-                Assert.True(EvroToTests.Until(() => File.Exists(_log) && Enabled.All(a => File.ReadAllText(_log).Contains("MqMessageReader." + method + ", The mailbox of " + a))));
+                Assert.True(EvroToTests.Until(() => File.Exists(_log) && Enabled.All(a => TestData.ReadLog(_log).Contains("MqMessageReader." + method + ", The mailbox of " + a))));
             }
             finally
             {
                 engine.OnStop();
             }
-            string log = File.ReadAllText(_log);
+            string log = TestData.ReadLog(_log);
             Assert.DoesNotContain("e-mail [old@example.com]", log);
             Assert.DoesNotContain("mailbox of old@example.com", log);
             return log;
@@ -109,10 +109,10 @@ namespace BackEnd.Tests
             _data.Store("Settings").ExecuteNonQuery("DELETE FROM [ConfigurationItems]");
             MqPopEngine engine = new MqPopEngine();
             engine.OnStart(new EvroToTests.ServiceControl());
-            Assert.True(EvroToTests.Until(() => File.Exists(_log) && File.ReadAllText(_log).Contains("The mailbox of sales@example.com")));
+            Assert.True(EvroToTests.Until(() => File.Exists(_log) && TestData.ReadLog(_log).Contains("The mailbox of sales@example.com")));
             System.Threading.Thread.Sleep(1000);
             engine.OnStop();
-            Assert.Single(File.ReadAllLines(_log).Where(line => line.Contains("Process all projects")));
+            Assert.Single(TestData.ReadLog(_log).Split('\n').Where(line => line.Contains("Process all projects")));
         }
     }
 }

@@ -21,6 +21,13 @@ namespace BackEnd.Tests
             return folder;
         }
 
+        /// <summary>The log's text, read as a log viewer does, without keeping the running threads from writing to it</summary>
+        public static string ReadLog(string path)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
         public static string RepoFile(params string[] parts)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
